@@ -1,0 +1,18 @@
+namespace PuppetAtelier
+{
+	public enum AppScreen
+	{
+		Menu,
+		Selection,
+		Atelier,
+		Gallery,
+		Photo
+	}
+
+	public enum GallerySort
+	{
+		Recent,
+		Name,
+		Blank
+	}
+}

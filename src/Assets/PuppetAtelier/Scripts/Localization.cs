@@ -1,0 +1,12 @@
+namespace PuppetAtelier
+{
+	public enum Plural
+	{
+		Zero,
+		One,
+		Two,
+		Few,
+		Many,
+		Other
+	}
+}

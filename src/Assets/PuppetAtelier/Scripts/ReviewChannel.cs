@@ -1,0 +1,12 @@
+namespace PuppetAtelier
+{
+	public enum ReviewStore
+	{
+		None,
+		Apple,
+		Microsoft,
+		GooglePlay,
+		HuaweiAppGallery,
+		SamsungGalaxyStore
+	}
+}

@@ -1,0 +1,9 @@
+namespace PuppetAtelier
+{
+	public enum SaveState
+	{
+		Saved,
+		Unsaved,
+		Failed
+	}
+}

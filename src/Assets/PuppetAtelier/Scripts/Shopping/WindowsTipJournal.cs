@@ -1,0 +1,8 @@
+namespace PuppetAtelier
+{
+	public interface IWindowsTipJournal
+	{
+		WindowsTipFulfillment[] Read();
+		void Write(WindowsTipFulfillment[] entries);
+	}
+}
