@@ -10,8 +10,10 @@ namespace PuppetAtelier
 {
     public sealed partial class PlayerSmoke : MonoBehaviour
     {
-        private sealed partial class bo
+        private sealed partial class FeedbackPath
         {
+            FeedbackScope sm => scope;
+
             internal void CheckFeedbackGate()
             {
                 int before = sm.report.interceptedLinks.Count;
@@ -333,6 +335,42 @@ namespace PuppetAtelier
                 SetTray("");
             }
         }
+
+        // The palette capture's screens, each a step of one PaletteSteps that keeps the blocked save.
+        PaletteSteps paletteSteps;
+        PaletteSteps Steps(AtelierApp app) => paletteSteps ??= new PaletteSteps { app = app, owner = this };
+        IEnumerator ShowMenu(AtelierApp app) => Steps(app).Menu();
+        IEnumerator ShowSelection(AtelierApp app) => Steps(app).Selection();
+        IEnumerator ShowAtelier(AtelierApp app) => Steps(app).Atelier();
+        IEnumerator ShowColors(AtelierApp app) => Steps(app).Colors();
+        void CloseColors(AtelierApp app) => Steps(app).CloseColors();
+        IEnumerator ShowStamps(AtelierApp app) => Steps(app).ShowStampTray();
+        void CloseStamps(AtelierApp app) => Steps(app).ResetBrush();
+        IEnumerator ShowSettings(AtelierApp app) => Steps(app).Settings();
+        void CloseSettings(AtelierApp app) => Steps(app).HideSettings();
+        IEnumerator ShowConfirm(AtelierApp app) => Steps(app).ResetPrompt();
+        void CloseConfirm(AtelierApp app) => Steps(app).DismissPrompt();
+        IEnumerator ShowTour(AtelierApp app) => Steps(app).Tour();
+        void CloseTour(AtelierApp app) => Steps(app).DismissTour();
+        IEnumerator ShowPhoto(AtelierApp app) => Steps(app).Photo();
+        IEnumerator ShowGallery(AtelierApp app) => Steps(app).Gallery();
+        IEnumerator ShowUnsaved(AtelierApp app) => Steps(app).FocusNameField();
+        void CloseUnsaved(AtelierApp app) => Steps(app).LeaveNameField();
+        IEnumerator ShowFailed(AtelierApp app) => Steps(app).BreakSaving();
+        void CloseFailed(AtelierApp app) => Steps(app).UnblockSaving();
+        IEnumerator ShowPhotoHover(AtelierApp app) => Steps(app).HoverPhoto();
+        IEnumerator ShowGalleryHover(AtelierApp app) => Steps(app).HoverGallery();
+        IEnumerator ShowWorkbench(AtelierApp app) => Steps(app).EraserRing();
+        void CloseWorkbench(AtelierApp app) => Steps(app).HideEraserRing();
+        IEnumerator ShowTools(AtelierApp app) => Steps(app).ToolsTray();
+        void CloseTools(AtelierApp app) => Steps(app).CloseToolsTray();
+        IEnumerator ShowBrush(AtelierApp app) => Steps(app).BrushTray();
+        void CloseBrush(AtelierApp app) => Steps(app).CloseBrushTray();
+        void RestoreBlockedSave(AtelierApp app) => Steps(app).RestoreSaving();
+        static VisualElement Root(AtelierApp app) => app.UI.document.rootVisualElement;
+        // Keeps the real pointer away from the captured screens, so nothing hovers by chance.
+        static Vector2 ScreenToPanel(Vector2 screen) => CachedLambdas.Instance.Away(screen);
+        static IEnumerator jq(Action step) => RunFrame(step);
 
         private sealed class PaletteFailure
         {

@@ -185,7 +185,7 @@ namespace PuppetAtelier
 
         private IEnumerator PoseFlows(AtelierApp app, string dir)
         {
-            yield break;
+            yield return SmokePoses(app, dir);
         }
 
         private static Unity.Profiling.ProfilerRecorder Counter(string name) =>

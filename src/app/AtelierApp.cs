@@ -905,6 +905,8 @@ namespace PuppetAtelier {
         }
         public void Say(Phrase message) => StatusPhrase = message;
         public void Say(string key, params object[] args) => StatusPhrase = Phrase.Of(key, args);
+        public void Toast(Phrase message) => UI.Toast(message);
+        public void BackNavigation() => Show(AppScreen.Menu);
         public Phrase SaveProblem { get; private set; }
         public bool Ready { get; private set; }
         public string LastPhoto { get; private set; }

@@ -10,6 +10,10 @@ namespace PuppetAtelier
 {
     public sealed partial class PlayerSmoke : MonoBehaviour
     {
+        IEnumerator ScriptCapture(AtelierApp app, string dir) => Run(dir, app);
+
+        IEnumerator SaveFailure(AtelierApp app, string dir, Action<string> fail) => Backoff(app, fail, dir);
+
         IEnumerator Run(string dir, AtelierApp app)
         {
             var report = new ScriptCaptureReport
@@ -139,7 +143,7 @@ namespace PuppetAtelier
             {
                 File.Delete(creationDir); Directory.Move(parked, creationDir);
             }
-            if (!app.TrySave() || app.Saving.State != SaveState.Idle || app.Saving.Failures != 0)
+            if (!app.TrySave() || app.Saving.State != SaveState.Saved || app.Saving.Failures != 0)
             {
                 fail("The save after a failure did not recover: " + app.Status);
                 yield break;

@@ -19,6 +19,10 @@ namespace PuppetAtelier
 
         readonly List<string> deviceEvents = new List<string>();
 
+        struct Grab { public RenderTexture target; public RepaintReport report; }
+
+        struct TouchRun { public AtelierApp app; }
+
         static Color32[] GrabScene(ref Grab a)
         {
             Texture2D t = new Texture2D(
@@ -205,6 +209,7 @@ namespace PuppetAtelier
             public PlayerSmoke smoke;
             public AtelierApp app;
             public VisualElement root;
+            public PlayerSmoke si => smoke;
 
             internal void Guard(System.Action action)
             {
@@ -221,7 +226,7 @@ namespace PuppetAtelier
                 report.rateVisible = root.Q<Button>("rate-app") != null;
                 smoke.Require(report.rateVisible == app.Reviews.Available,
                     "Rate visibility does not match configured destination");
-                if (app.Reviews.Store == ReviewStore.Direct)
+                if (app.Reviews.Store == ReviewStore.None)
                     smoke.Require(!report.rateVisible, "Direct build offers a rating");
                 PlayerSmoke.Press(root.Q<Button>("settings-about"));
             }
@@ -249,6 +254,39 @@ namespace PuppetAtelier
                 scope.smoke.Require(scope.root.Q<Label>("gate-question").text == puzzle,
                     "Rebuild changed the gate");
             }
+        }
+
+        // The feedback pass: rating and About, then each feedback link behind the parental gate,
+        // with links caught instead of opened.
+        IEnumerator FeedbackScreens(AtelierApp app, string dir)
+        {
+            var report = new FeedbackReport { platform = Application.platform.ToString(),
+                store = app.Reviews.Store.ToString(), url = app.Reviews.Url };
+            var scope = new FeedbackScope { report = report, smoke = this, app = app,
+                root = app.UI.document.rootVisualElement };
+            var open = app.UI.OpenFeedbackUrl;
+            app.UI.OpenFeedbackUrl = url => report.interceptedLinks.Add(url);
+            app.Show(AppScreen.Menu);
+            app.UI.ToggleSettings(true);
+            yield return null;
+            scope.Guard(scope.CheckRating);
+            yield return CaptureFrame(app, Path.Combine(dir, "feedback-about-player.png"));
+            scope.Guard(scope.DismissAbout);
+            foreach (bool bug in new[] { false, true })
+            {
+                var path = new FeedbackPath { bug = bug, scope = scope };
+                scope.Guard(path.OpenThroughGate);
+                yield return CaptureFrame(app, Path.Combine(dir,
+                    "feedback-" + (bug ? "bug" : "feature") + "-gate-player.png"));
+                scope.Guard(path.CheckFeedbackGate);
+            }
+            app.UI.OpenFeedbackUrl = open;
+            // Each gate check refuses a cancel and an Escape before it sets its flag.
+            report.cancelSafe = report.featureGate && report.bugGate;
+            report.passed = report.error == null && report.cancelSafe;
+            File.WriteAllText(Path.Combine(dir, "feedback-report.json"), JsonUtility.ToJson(report, true));
+            Debug.Log(report.passed ? "ATELIER_FEEDBACK_PASS" : "ATELIER_FEEDBACK_FAIL");
+            Application.Quit(report.passed ? 0 : 1);
         }
 
         static ScreenVerificationReport MeasureScreen(AtelierApp app, Vector2Int requested)

@@ -439,7 +439,7 @@ namespace PuppetAtelier
 
         /// <summary>The shortcut letters only, joined as the note strings expect.</summary>
         private string ToolKeys => string.Join(" ",
-            PaintInput.ToolKeys.Select(k => Key(k.shortcut)));
+            PaintInput.ToolKeys.Select(k => Key(k.key)));
 
         private void Settings(bool animate)
         {

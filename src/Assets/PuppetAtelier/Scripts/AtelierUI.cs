@@ -12,7 +12,7 @@ public sealed partial class AtelierUI : MonoBehaviour
     readonly List<(string id, VisualElement well)> miniWells = new List<(string, VisualElement)>();
     int shownMiniRecent = -1;
     readonly Dictionary<string, Button> selectionButtons = new Dictionary<string, Button>();
-    readonly List<(string id, Label name, Button load)> shelfJumps = new List<(string, Label, Button)>();
+    readonly List<(string shelf, Label name, Button load)> shelfJumps = new List<(string, Label, Button)>();
     readonly System.Random surprise = new System.Random();
     float pressedAt = -1f;
     readonly List<Label> watchedLabels = new List<Label>();

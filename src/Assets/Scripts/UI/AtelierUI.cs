@@ -390,7 +390,7 @@ namespace PuppetAtelier
             if (freshInstall && Compact) { rows.Add(create); create.AddToClassList("primary-row"); }
             var choose = Pill(create, freshInstall ? "menu-pill primary btn-yellow lift" : "menu-pill btn-white",
                 "\uE6A2", Loc.T(freshInstall ? "home.choose" : Compact ? "home.choose_new.short" : "home.choose_new"),
-                Compact ? 16 : 20, freshInstall ? "menu-pill-label cta-label display" : "menu-pill-label", () => app.Show(AppScreen.Blank),
+                Compact ? 16 : 20, freshInstall ? "menu-pill-label cta-label display" : "menu-pill-label", () => app.Show(AppScreen.Selection),
                 accent: freshInstall ? null : "gold", friendly: false, gap: Compact ? 6 : 8);
             choose.name = "choose-blank";
 

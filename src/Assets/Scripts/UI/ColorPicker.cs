@@ -168,13 +168,13 @@ namespace PuppetAtelier
         {
             get
             {
-                if (field == null)
+                if (@field == null)
                 {
-                    field = Make(FieldSize, FieldSize, "Atelier color field");
+                    @field = Make(FieldSize, FieldSize, "Atelier color field");
                     fieldHue = -1;
                 }
 
-                return field;
+                return @field;
             }
         }
 

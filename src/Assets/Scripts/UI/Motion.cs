@@ -106,11 +106,11 @@ namespace PuppetAtelier
             Mirror(e);
         }
 
-        public static void Enter(VisualElement e, Vector2 from, float fromScale, float delayMs, float durationMs = 500f)
+        public static void Enter(VisualElement e, Vector2 from, float fromScale, float delay = 0f, float durationMs = 500f)
         {
             if (!Enabled) return;
             if (Mirrored) from.x = -from.x;
-            Run(e, delayMs + EntranceDelay, durationMs, t =>
+            Run(e, delay + EntranceDelay, durationMs, t =>
             {
                 var r = Spring(t);
                 e.style.opacity = Mathf.Clamp01(t * 3f);
@@ -125,7 +125,7 @@ namespace PuppetAtelier
             Run(e, 0f, durationMs, t => e.style.opacity = t, () => Clear(e));
         }
 
-        public static void Bounce(VisualElement e, int turn, float durationMs = 450f)
+        public static void Bounce(VisualElement e, int turn = 1, float durationMs = 450f)
         {
             if (!Enabled) return;
             Run(e, 0f, durationMs, t =>
@@ -145,7 +145,7 @@ namespace PuppetAtelier
             }, () => Clear(e));
         }
 
-        public static void Wiggle(VisualElement e, int turn)
+        public static void Wiggle(VisualElement e, int turn = 1)
         {
             if (!Enabled) return;
             Run(e, 0f, 400f, t =>

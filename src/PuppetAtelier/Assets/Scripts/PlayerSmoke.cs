@@ -386,50 +386,20 @@ namespace PuppetAtelier
                 yield return FlightUi.Run(app, dir);
             if (Has(SiteCaptureFlag))
                 yield return SiteUi.Run(app, dir);
-            var root = app.UI.document.rootVisualElement;
+            yield return CapturePalette(app, dir);
+        }
 
-            yield return null;
-            yield return null;
-            foreach (var saved in app.Store.List())
-                app.Store.Delete(saved.metadata.id);
-            app.Shelf.Clear();
-            app.ReducedMotion = true;
-            app.NewResolution = PlatformRuntime.DefaultResolution(false);
-            app.Sound = 0.3f;
-            app.Music = 0.08f;
-            app.Neutral = false;
-            app.Input.PenPressure = true;
-            var report = new PaletteCaptureReport();
-            try
-            {
-            var two = new[] {
-                ("sprout", "Garden party", new[] { (1, "7FB069"), (2, "F2C14E") }),
-                ("mallow", "Lemon sorbet", new[] { (1, "F7E27E"), (2, "E5989B") })
-            };
-            foreach (var (doll, name, parts) in two)
-            {
-                Require(app.NewPuppet(app.catalog.Find(doll)), "Could not start " + doll);
-                app.Show(AppScreen.Atelier);
-                foreach (var (layer, hex) in parts)
-                    app.Canvas.Fill(layer, new BrushSettings { color = Hex(hex) });
-                app.Creation.name = name;
-                Require(app.TrySave(), "Could not save " + name);
-            }
-            Require(app.NewPuppet(app.catalog.puppets[0]), "Could not start the pebble");
-            app.Show(AppScreen.Atelier);
-            Physics.SyncTransforms();
-            } catch (Exception error) { report.error = error.ToString(); yield break; }
-            yield return null;
-            try
-            {
-            Decorate(app);
-            Require(app.TrySave(), "Could not save the decorated pebble");
-            app.Brush.color = Hex("517E87");
-            app.Shelf.Save(Hex("F1C96B"));
-            app.Shelf.Save(Hex("517E87"));
-            app.Orbit.SetView("Front");
-            app.Show(AppScreen.Atelier);
-            } catch (Exception error) { report.error = error.ToString(); yield break; }
+        // The script and site captures, run first when the palette capture is asked for with them.
+        private static class FlightUi
+        {
+            public static IEnumerator Run(AtelierApp app, string dir) =>
+                app.GetComponent<PlayerSmoke>().ScriptCapture(app, dir);
+        }
+
+        private static class SiteUi
+        {
+            public static IEnumerator Run(AtelierApp app, string dir) =>
+                app.GetComponent<PlayerSmoke>().SiteCapture(app, dir);
         }
 
         // Clears the store and settings, then saves two finished starters

@@ -10,6 +10,10 @@ namespace PuppetAtelier
 {
     public sealed partial class PlayerSmoke : MonoBehaviour
     {
+        IEnumerator Performance(AtelierApp app, string dir) => Absorption(app, dir);
+
+        IEnumerator RepaintProbe(AtelierApp app, string dir) => SmokeRepaint(app, dir);
+
         IEnumerator Absorption(AtelierApp app, string dir)
         {
             var report = new PerformanceReport
@@ -43,6 +47,14 @@ namespace PuppetAtelier
             var collider = canvas.Transform.GetComponent<MeshCollider>();
             var bounds = collider.bounds;
             var brush = new BrushSettings { radius = 0.05f, hardness = 0.8f };
+            var probe = new PerfProbe { report = report, canvas = canvas, clock = clock };
+            void SaveReportJson(int layers)
+            {
+                probe.Sample(layers);
+                if (performanceOutput != null) File.WriteAllText(performanceOutput, JsonUtility.ToJson(report, true));
+            }
+            // Reads the canvas in use now: it is a new one after reopening.
+            byte[] Hash() { probe.canvas = canvas; return probe.Snapshot(); }
             SaveReportJson(0);
             int layers = 0;
             double start = clock.Elapsed.TotalSeconds, last = start;
@@ -120,7 +132,7 @@ namespace PuppetAtelier
                 Require(report.undoRedoExact && report.reopenExact,
                     "Paint changed across undo/redo or reopening");
                 Require(report.samples.TrueForAll(sample =>
-                    sample.undoBytes <= report.historyBudget), "History exceeded its memory budget");
+                    sample.history <= report.historyBudget), "History exceeded its memory budget");
                 report.passed = true;
             }
             catch (Exception error) { report.error = error.ToString(); }
@@ -144,6 +156,8 @@ namespace PuppetAtelier
             };
             var names = new[] { "pizho", "kaito" };
             var report = new PoseSmokeReport();
+            IEnumerator Screenshot(string dir, string name) =>
+                new PoseCapture { report = report, app = app, dir = dir }.Capture(name);
             var saved = new List<string>();
             for (int n = 0; n < names.Length; n++)
             {
@@ -251,6 +265,9 @@ namespace PuppetAtelier
             var panel = app.UI.document.panelSettings;
             var target = panel.targetTexture;
             var fixedScreen = AtelierUI.FixedScreen;
+            Color32[] Pixels() { var grab = new Grab { target = target }; return GrabScene(ref grab); }
+            float Change(RepaintReport r, string path) { var grab = new Grab { report = r }; return RepaintSum(path, ref grab); }
+            float Immediate(RepaintReport r, string path) { var grab = new Grab { report = r }; return RepaintCopy(path, ref grab); }
             app.ReducedMotion = true;
             app.Show(AppScreen.Atelier);
             app.UI.Build();
