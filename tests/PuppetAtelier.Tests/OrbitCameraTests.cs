@@ -64,6 +64,20 @@ public class OrbitCameraTests
     }
 
     [Fact]
+    public void DraggingOrbitsAboutTheAimAndStopsShortOfThePole()
+    {
+        var orbit = Framed(Tall);
+        var distance = (orbit.view.transform.position - orbit.target).magnitude;
+        orbit.Orbit(new Vector2(300f, 0f));
+        Assert.Equal("Free", orbit.ViewName);
+        Assert.True(orbit.view.transform.position.x < -1f);
+        orbit.Orbit(new Vector2(0f, -1000f));
+        Assert.Equal(89f, orbit.pitch);
+        Assert.Equal(distance, (orbit.view.transform.position - orbit.target).magnitude, 3);
+        Near(new Vector3(0.5f, 0.5f), (Vector2)Viewport(orbit, orbit.target));
+    }
+
+    [Fact]
     public void ZoomStopsAtItsNearestAndFarthestDistance()
     {
         var orbit = Framed(Tall);

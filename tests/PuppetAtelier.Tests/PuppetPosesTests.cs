@@ -55,6 +55,27 @@ public class PuppetPosesTests
     }
 
     [Fact]
+    public void SplitVerticesOnASeamTurnAsOne()
+    {
+        PlayerLoop.Reset();
+        // Two squares side by side with their own corners on the seam at x = 1; the right one folds forward.
+        var mesh = new Mesh
+        {
+            vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(1, 1, 0), new Vector3(0, 1, 0),
+                new Vector3(1, 0, 0), new Vector3(2, 0, 0), new Vector3(2, 1, 0), new Vector3(1, 1, 0) },
+            normals = new[] { Vector3.back, Vector3.back, Vector3.back, Vector3.back, Vector3.back, Vector3.back, Vector3.back, Vector3.back },
+            triangles = new[] { 0, 2, 1, 0, 3, 2, 4, 6, 5, 4, 7, 6 },
+        };
+        var fold = new Vector3(-1, 0, -1);
+        mesh.AddBlendShapeFrame("bow", 100, new[] { Vector3.zero, Vector3.zero, Vector3.zero, Vector3.zero, Vector3.zero, fold, fold, Vector3.zero }, null, null);
+        var normals = PuppetPoses.Posed(mesh, "bow").normals;
+        Near(Vector3.back, normals[0]);
+        Near(-Vector3.right, normals[5]);
+        Near(normals[1], normals[4]);
+        Assert.InRange(Vector3.Dot(Vector3.back, normals[1]), 0.2f, 0.98f);
+    }
+
+    [Fact]
     public void ABlendShowsPartOfThePoseAndGoesBackToTheNeutralMeshAtNoWeightOrAnUnknownPose()
     {
         var mesh = Square();

@@ -31,7 +31,7 @@ public class RegionMaskTests
         Assert.Equal(1, mask.At(new Vector2(0.2f, 0.2f)));
         Assert.Equal(2, mask.At(new Vector2(0.8f, 0.2f)));
         Assert.Equal(3, mask.At(new Vector2(0.2f, 0.8f)));
-        Assert.Equal(4, mask[7, 7]);
+        Assert.Equal(2, mask[7, 0]);
         Assert.Equal(4, mask.At(new Vector2(1f, 1f)));
         Assert.Equal(1, mask.At(new Vector2(-3f, -0.5f)));
         Assert.Equal(2, mask.At(new Vector2(7f, 0f)));

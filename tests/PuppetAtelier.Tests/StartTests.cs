@@ -1,4 +1,5 @@
 using PuppetAtelier;
+using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
 
@@ -12,5 +13,40 @@ public class StartTests
         Assert.Equal(AppScreen.Menu, game.App.State);
         Assert.Equal("pebble", game.App.Creation.dollId);
         Assert.NotNull(game.Root.Q("chip"));
+        Assert.Null(game.Root.Q("creation-card"));
+
+        // A stroke on a blank, then home, which saves it. The small canvas (a choice in settings) saves quickly.
+        game.App.NewResolution = 1024;
+        game.Press("choose-blank");
+        game.Press("start-painting");
+        game.Frames(30);
+        var app = game.App;
+        Vector2 point = app.View.WorldToScreenPoint(app.Canvas.Transform.TransformPoint(new Vector3(0f, 1.5f, -0.38f)));
+        app.Input.ProcessPaint(point, true, true, false);
+        app.Input.ProcessPaint(point, false, false, false);
+        game.Press("home");
+        string id = app.Creation.id;
+
+        game.Restart();
+        Assert.Equal(AppScreen.Menu, game.App.State);
+        Assert.Equal(id, game.App.Creation.id);
+        Assert.Equal(1, game.App.Creation.strokes);
+        game.Press("continue");
+        Assert.Equal(AppScreen.Atelier, game.App.State);
+    }
+
+    [Fact]
+    public void ABlankChosenOnTheSelectionScreenIsTheOneThatOpensForPainting()
+    {
+        var game = new Game().Start();
+        string fresh = game.App.Creation.id;
+        game.Press("choose-blank");
+        Assert.Equal(AppScreen.Selection, game.App.State);
+        game.Press("blank-sprout");
+        game.Press("start-painting");
+        Assert.Equal(AppScreen.Atelier, game.App.State);
+        Assert.Equal("sprout", game.App.Creation.dollId);
+        Assert.NotEqual(fresh, game.App.Creation.id);
+        Assert.Equal(0, game.App.Canvas.History.UndoCount);
     }
 }

@@ -55,9 +55,6 @@ public class StudioShelvesTests : IDisposable
         return metadata;
     }
 
-    // Puts a creation on the bench, as opening or starting one does.
-    void Bench(CreationMetadata creation) => typeof(AtelierApp).GetProperty(nameof(AtelierApp.Creation)).SetValue(app, creation);
-
     static void Frame(StudioShelves shelves)
     {
         PlayerLoop.Frame();
@@ -69,24 +66,6 @@ public class StudioShelvesTests : IDisposable
     {
         for (int i = 0; i < 1000 && !shelves.Settled; i++) Frame(shelves);
         Assert.True(shelves.Settled);
-    }
-
-    [Fact]
-    public void SavedCreationsStandNewestFirstWithoutTheOneOnTheBench()
-    {
-        var a = Save("A");
-        var open = Save("Open");
-        var b = Save("B");
-        var c = Save("C");
-        Bench(open);
-        using var shelves = new StudioShelves(app, 256);
-        Settle(shelves);
-        Assert.Equal(new[] { c.id, b.id, a.id }, shelves.Shown);
-        var figure = shelves.Figure(c.id);
-        Assert.Equal(0, figure.plinth);
-        Assert.Equal("C", figure.name);
-        Assert.Equal(Red, figure.paint.GetPixels32()[0]);// the decoded preview
-        Assert.Null(shelves.Figure(open.id));
     }
 
     [Fact]

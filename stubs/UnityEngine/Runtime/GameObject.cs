@@ -85,15 +85,16 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var found = new List<T>();
-            Collect(found, includeInactive);
+            Collect(found, includeInactive, true);
             return found.ToArray();
         }
 
-        void Collect<T>(List<T> found, bool includeInactive)
+        /// <summary>A prefab asset is in no scene, yet a search of its own hierarchy sees its active objects.</summary>
+        void Collect<T>(List<T> found, bool includeInactive, bool top)
         {
-            if (!includeInactive && !activeInHierarchy) return;
+            if (!includeInactive && !(top && !asset ? activeInHierarchy : active)) return;
             foreach (var c in components) if (c is T t) found.Add(t);
-            foreach (var child in transform.children) child.gameObject.Collect(found, includeInactive);
+            foreach (var child in transform.children) child.gameObject.Collect(found, includeInactive, false);
         }
 
         public void SetActive(bool value)

@@ -63,8 +63,8 @@ namespace PuppetAtelier
                 Confirm(Loc.T("dialog.delete.title"), Loc.T("dialog.delete.message", "name", creation.metadata.name),
                     Loc.T("dialog.delete.confirm"), () =>
                     {
-                        try { app.Store.Delete(id); ForgetGallery(); ShowGallery(); app.Toast(Phrase.Of("status.deleted", "name", creation.metadata.name)); }
-                        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { app.Toast(Phrase.Of("status.save_failed")); }
+                        // Through the bin, so the gallery can offer to bring it back.
+                        Trash(id, creation.metadata.name);
                     }, "danger");
             }, "danger");
             menu.RegisterCallback<GeometryChangedEvent>(_ => PlaceTileMenu(anchor));

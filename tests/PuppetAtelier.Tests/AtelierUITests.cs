@@ -1,0 +1,75 @@
+using System.Linq;
+using PuppetAtelier;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+// Issue 9: AtelierUI, the UI core, on a running game.
+[Collection("Engine")]
+public class AtelierUITests
+{
+    [Fact]
+    public void EachScreenBuildsForItsStateWithTheElementsItsCallersQuery()
+    {
+        var game = new Game().Start();
+        var app = game.App;
+        Assert.All(new[] { "chip", "settings", "choose-blank", "visit-gallery", "tip-jar-entry" }, name => Assert.NotNull(game.Root.Q(name)));
+        game.Press("choose-blank");
+        Assert.Equal(AppScreen.Selection, app.State);
+        Assert.NotNull(game.Root.Q<ScrollView>(className: "puppet-scroll").Q("blank-pebble"));
+        game.Press("start-painting");
+        Assert.Equal(AppScreen.Atelier, app.State);
+        Assert.Equal(app.Creation.name, game.Root.Q<TextField>("name-field").value);
+        Assert.NotNull(game.Root.Q("home"));
+        Assert.Equal(6, game.Root.Query<Button>(className: "tool-tile").ToList().Count);
+        Assert.NotNull(game.Root.Q<Button>("Color E63946"));
+        app.Show(AppScreen.Photo);
+        Assert.NotNull(game.Root.Q("export-square"));
+        Assert.Null(game.Root.Q("name-field"));
+        game.Press("home");
+        Assert.Equal(AppScreen.Menu, app.State);
+        Assert.Null(game.Root.Q("home"));
+    }
+
+    static void Submit(Game game, VisualElement control)
+    {
+        using (var e = NavigationSubmitEvent.GetPooled())
+        {
+            e.target = control;
+            control.SendEvent(e);
+        }
+        game.Frames(1);
+    }
+
+    [Fact]
+    public void ThePopoverAndDialogsBlockThePointerTheNameFieldTakesTheKeysAndABuildKeepsAnOpenDialog()
+    {
+        var game = new Game().Start();
+        var app = game.App;
+        game.Press("choose-blank");
+        game.Press("start-painting");
+        var middle = new Vector2(Screen.width / 2f, Screen.height / 2f);
+        Assert.False(app.UI.Blocks(middle));
+        Submit(game, game.Root.Q<Button>(className: "current-color"));
+        Assert.True(app.UI.ColorsOpen);
+        Assert.True(app.UI.Blocks(middle));
+        Submit(game, game.Root.Q<Button>(className: "close-btn"));
+        Assert.False(app.UI.ColorsOpen);
+        Assert.False(app.UI.Blocks(middle));
+
+        var name = game.Root.Q<TextField>("name-field");
+        Assert.False(app.UI.Typing);
+        name.Focus();
+        Assert.True(app.UI.Typing);
+        name.Blur();
+        Assert.False(app.UI.Typing);
+
+        game.Press("settings");
+        game.Press("settings-language");
+        game.Root.Q<TextField>("language-search").value = "Fr";
+        Assert.True(app.UI.Blocks(middle));
+        app.UI.Build();
+        Assert.True(app.UI.DialogOpen);
+        Assert.Equal("Fr", game.Root.Q<TextField>("language-search").value);
+    }
+}

@@ -1,0 +1,91 @@
+using System.IO;
+using System.IO.Compression;
+using PuppetAtelier;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+[Collection("Engine")]
+public class GalleryTests
+{
+    static void Tap(Game game, VisualElement control)
+    {
+        using (var e = NavigationSubmitEvent.GetPooled()) { e.target = control; control.SendEvent(e); }
+        game.Frames(1);
+    }
+
+    // One creation painted and saved in the game, at the smaller canvas the settings offer, then a dozen
+    // more filed beside it as PlayerSmoke's gallery pass does, so the gallery sorts and searches.
+    static (Game game, string fox) Library()
+    {
+        var game = new Game().Start();
+        var app = game.App;
+        app.NewResolution = 1024;
+        game.Press("choose-blank");
+        game.Press("start-painting");
+        app.Creation.name = "Blue fox";
+        app.Canvas.MarkChanged();
+        Tap(game, game.Root.Q(className: "save-btn"));
+        var fox = app.Creation.id;
+        var saved = app.Store.Load(fox);
+        for (int i = 1; i <= 12; i++)
+        {
+            var metadata = saved.metadata.Copy();
+            metadata.id = System.Guid.NewGuid().ToString("N");
+            metadata.name = "Study " + i.ToString("D2");
+            app.Store.Save(metadata, saved.Paint, saved.Thumbnail);
+        }
+        game.Press("home");
+        game.Press("visit-gallery");
+        return (game, fox);
+    }
+
+    [Fact]
+    public void TheGalleryListsSortsSearchesOpensDuplicatesAndDeletesWithUndoAndExportsACopy()
+    {
+        var (game, fox) = Library();
+        var app = game.App;
+        Assert.Equal(AppScreen.Gallery, app.State);
+        Assert.Equal(13, app.UI.GalleryOrder.Count);
+        Assert.NotEqual(fox, app.UI.GalleryOrder[0]);
+        game.Press("sort-name");
+        Assert.Equal(fox, app.UI.GalleryOrder[0]);
+
+        game.Root.Q<TextField>("gallery-search").value = "fox";
+        game.Frames(1);
+        Assert.Equal(new[] { fox }, app.UI.GalleryOrder);
+        game.Root.Q<TextField>("gallery-search").value = "";
+        game.Frames(1);
+
+        game.Press("display-" + fox);
+        game.Press("more-" + fox);
+        game.Press("delete-" + fox);
+        Tap(game, game.Root.Q(className: "dialog-primary"));
+        Assert.False(app.Store.Has(fox));
+        Assert.DoesNotContain(fox, app.UI.GalleryOrder);
+        game.Press("undo-delete");
+        Assert.True(app.Store.Has(fox));
+        Assert.Contains(fox, app.UI.GalleryOrder);
+
+        game.Press("display-" + fox);
+        game.Press("more-" + fox);
+        game.Press("duplicate-" + fox);
+        Assert.Equal(AppScreen.Atelier, app.State);
+        Assert.NotEqual(fox, app.Creation.id);
+        Assert.Equal("Blue fox copy", app.Creation.name);
+        Assert.Equal(14, app.Store.List().Count);
+
+        game.Press("home");
+        game.Press("visit-gallery");
+        game.Press("display-" + fox);
+        game.Press("edit-" + fox);
+        Assert.Equal(AppScreen.Atelier, app.State);
+        Assert.Equal(fox, app.Creation.id);
+
+        // The copy offered where no folder can be written (the failed-save dialog writes the folder one).
+        using var zip = new ZipArchive(new MemoryStream(app.ExportCopyArchive()));
+        var copy = JsonUtility.FromJson<CreationMetadata>(new StreamReader(zip.GetEntry("creation.json").Open()).ReadToEnd());
+        Assert.Equal((fox, "Blue fox"), (copy.id, copy.name));
+        Assert.NotNull(zip.GetEntry("paint.png"));
+    }
+}
