@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Globalization;
 using PuppetAtelier;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -26,7 +25,7 @@ public class AboutTests
         game.Press("rate-app");
         Assert.True(game.App.UI.GateOpen);
         Assert.Empty(PlayerLoop.OpenedUrls);
-        Answer(game);
+        game.Answer();
         Assert.Equal(new[] { rating }, PlayerLoop.OpenedUrls);
         Assert.False(game.App.UI.DialogOpen);
 
@@ -43,18 +42,12 @@ public class AboutTests
             game.Press(button);
             Assert.True(game.App.UI.GateOpen);
             Assert.DoesNotContain(link, caught);
-            Answer(game);
+            game.Answer();
             Assert.Equal(link, caught[^1]);
             Assert.NotNull(game.Root.Q("about-dialog"));
         }
         Assert.Equal(4, caught.Count);
         // Feedback goes only through the seam, never straight to the browser.
         Assert.Equal(new[] { rating }, PlayerLoop.OpenedUrls);
-    }
-
-    static void Answer(Game game)
-    {
-        foreach (char digit in game.App.UI.Gate.Answer.ToString(CultureInfo.InvariantCulture)) game.Press("gate-key-" + digit);
-        game.Press("gate-check");
     }
 }

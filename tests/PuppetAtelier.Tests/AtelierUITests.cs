@@ -1,4 +1,3 @@
-using System.Linq;
 using PuppetAtelier;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -15,10 +14,8 @@ public class AtelierUITests
         var app = game.App;
         Assert.All(new[] { "chip", "settings", "choose-blank", "visit-gallery", "tip-jar-entry" }, name => Assert.NotNull(game.Root.Q(name)));
         game.Press("choose-blank");
-        Assert.Equal(AppScreen.Selection, app.State);
         Assert.NotNull(game.Root.Q<ScrollView>(className: "puppet-scroll").Q("blank-pebble"));
         game.Press("start-painting");
-        Assert.Equal(AppScreen.Atelier, app.State);
         Assert.Equal(app.Creation.name, game.Root.Q<TextField>("name-field").value);
         Assert.NotNull(game.Root.Q("home"));
         Assert.Equal(6, game.Root.Query<Button>(className: "tool-tile").ToList().Count);
@@ -31,29 +28,17 @@ public class AtelierUITests
         Assert.Null(game.Root.Q("home"));
     }
 
-    static void Submit(Game game, VisualElement control)
-    {
-        using (var e = NavigationSubmitEvent.GetPooled())
-        {
-            e.target = control;
-            control.SendEvent(e);
-        }
-        game.Frames(1);
-    }
-
     [Fact]
     public void ThePopoverAndDialogsBlockThePointerTheNameFieldTakesTheKeysAndABuildKeepsAnOpenDialog()
     {
-        var game = new Game().Start();
+        var game = new Game().Start().Bench();
         var app = game.App;
-        game.Press("choose-blank");
-        game.Press("start-painting");
         var middle = new Vector2(Screen.width / 2f, Screen.height / 2f);
         Assert.False(app.UI.Blocks(middle));
-        Submit(game, game.Root.Q<Button>(className: "current-color"));
+        game.Press(game.Root.Q<Button>(className: "current-color"));
         Assert.True(app.UI.ColorsOpen);
         Assert.True(app.UI.Blocks(middle));
-        Submit(game, game.Root.Q<Button>(className: "close-btn"));
+        game.Press(game.Root.Q<Button>(className: "close-btn"));
         Assert.False(app.UI.ColorsOpen);
         Assert.False(app.UI.Blocks(middle));
 

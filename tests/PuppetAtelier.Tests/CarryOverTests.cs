@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using PuppetAtelier;
 using PuppetAtelier.Player;
 using UnityEngine;
@@ -11,15 +10,11 @@ using Xunit;
 [Collection("Engine")]
 public class CarryOverTests
 {
-    static readonly Color32 Red = new Color32(200, 40, 40, 255);
-
     /// <summary>An earlier build's creation of the pebble, painted red all over on model version 0.</summary>
     static string SaveForModelZero(CreationStore store)
     {
         var metadata = CreationStore.New(new PuppetDefinition { id = "pebble", modelVersion = 0 }, 1024);
-        var paint = new Texture2D(1024, 1024, TextureFormat.RGBA32, false, true);
-        paint.SetPixels32(Enumerable.Repeat(Red, 1024 * 1024).ToArray());
-        store.Save(metadata, paint.EncodeToPNG(), new Texture2D(8, 8).EncodeToPNG());
+        store.Save(metadata, Game.RedPaint, new Texture2D(8, 8).EncodeToPNG());
         return metadata.id;
     }
 
@@ -62,7 +57,7 @@ public class CarryOverTests
             // Migrated texel by texel: paint where the model's first face lies, none in the gutter around it.
             var paint = new Texture2D(2, 2);
             paint.LoadImage(stored.Paint);
-            Assert.Equal(Red, paint.GetPixels32()[128 * 1024 + 85]);
+            Assert.Equal(Game.Red, paint.GetPixels32()[128 * 1024 + 85]);
             Assert.Equal(0, paint.GetPixels32()[0].a);
             Assert.True(Directory.Exists(Path.Combine(app.Store.Root, id, ".backup-model0-uv1")));
         }

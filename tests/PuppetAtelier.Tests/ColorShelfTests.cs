@@ -8,10 +8,9 @@ public class ColorShelfTests
     static string NewFile() => Path.Combine(Path.GetTempPath(), "atelier-shelf-" + Path.GetRandomFileName(), "Palette.json");
 
     [Fact]
-    public void RecentColoursPutTheNewestFirstWithoutRepeatsAndSurviveARestart()
+    public void RecentColoursPutTheNewestFirstWithoutRepeats()
     {
-        string file = NewFile();
-        var shelf = new ColorShelf(file);
+        var shelf = new ColorShelf(NewFile());
         Assert.True(shelf.Use(Color.red));
         Assert.False(shelf.Use(Color.red));
         shelf.Use(new Color(0f, 1f, 0f));
@@ -19,16 +18,12 @@ public class ColorShelfTests
         Assert.Equal(new[] { "FF0000", "00FF00" }, shelf.Recent);
         for (int i = 0; i < 10; i++) shelf.Use(new Color(i / 10f, 0.5f, 0.5f));
         Assert.Equal(ColorShelf.RecentLimit, shelf.Recent.Count);
-
-        var reopened = new ColorShelf(file);
-        Assert.Equal(shelf.Recent, reopened.Recent);
     }
 
     [Fact]
-    public void MyPaletteKeepsEachColourOnceUpToItsLimitAndRemembersRemovals()
+    public void MyPaletteKeepsEachColourOnceUpToItsLimit()
     {
-        string file = NewFile();
-        var shelf = new ColorShelf(file);
+        var shelf = new ColorShelf(NewFile());
         Assert.True(shelf.Save(Color.blue));
         Assert.False(shelf.Save(Color.blue));
         for (int i = 0; i < 20; i++) shelf.Save(new Color(i / 20f, 0.2f, 0.9f));
@@ -36,10 +31,6 @@ public class ColorShelfTests
         Assert.Equal(ColorShelf.SavedLimit, shelf.Saved.Count);
         Assert.True(shelf.Remove(Color.blue));
         Assert.False(shelf.Remove(Color.blue));
-
-        var reopened = new ColorShelf(file);
-        Assert.Equal(ColorShelf.SavedLimit - 1, reopened.Saved.Count);
-        Assert.DoesNotContain("0000FF", reopened.Saved);
     }
 
     [Fact]

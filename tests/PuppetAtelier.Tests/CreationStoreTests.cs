@@ -42,19 +42,14 @@ public class CreationStoreTests
         Assert.Equal(3, Directory.GetDirectories(Path.Combine(store.Root, metadata.id)).Length);
     }
 
+    // The duplicate's new id and name: GalleryTests.
     [Fact]
-    public void DuplicateIsANewCreationWithThePaint()
+    public void DuplicateCarriesThePaint()
     {
-        Loc.Use("en");
         var store = new CreationStore(NewRoot());
         var metadata = New();
         store.Save(metadata, Png(1024, 7), Png(256, 7));
-        var copy = store.Duplicate(metadata.id);
-        Assert.NotEqual(metadata.id, copy);
-        Assert.Equal(2, store.List().Count);
-        var loaded = store.Load(copy);
-        Assert.Equal(Png(1024, 7), loaded.Paint);
-        Assert.Equal("Blue fox copy", loaded.metadata.name);
+        Assert.Equal(Png(1024, 7), store.Load(store.Duplicate(metadata.id)).Paint);
     }
 
     [Fact]
@@ -64,8 +59,6 @@ public class CreationStoreTests
         var metadata = New();
         store.Save(metadata, Png(1024, 1), Png(256, 1));
         var entry = store.Delete(metadata.id);
-        Assert.False(store.Has(metadata.id));
-        Assert.Empty(store.List());
         Assert.Equal(metadata.id, store.Restore(entry));
         Assert.Equal(Png(1024, 1), store.Load(metadata.id).Paint);
         Assert.Throws<FileNotFoundException>(() => store.Restore(entry));

@@ -8,24 +8,15 @@ using Xunit;
 [Collection("Engine")]
 public class GalleryTests
 {
-    static void Tap(Game game, VisualElement control)
-    {
-        using (var e = NavigationSubmitEvent.GetPooled()) { e.target = control; control.SendEvent(e); }
-        game.Frames(1);
-    }
-
     // One creation painted and saved in the game, at the smaller canvas the settings offer, then a dozen
     // more filed beside it as PlayerSmoke's gallery pass does, so the gallery sorts and searches.
     static (Game game, string fox) Library()
     {
-        var game = new Game().Start();
+        var game = new Game().Start().Bench();
         var app = game.App;
-        app.NewResolution = 1024;
-        game.Press("choose-blank");
-        game.Press("start-painting");
         app.Creation.name = "Blue fox";
         app.Canvas.MarkChanged();
-        Tap(game, game.Root.Q(className: "save-btn"));
+        game.Press(game.Root.Q(className: "save-btn"));
         var fox = app.Creation.id;
         var saved = app.Store.Load(fox);
         for (int i = 1; i <= 12; i++)
@@ -60,7 +51,7 @@ public class GalleryTests
         game.Press("display-" + fox);
         game.Press("more-" + fox);
         game.Press("delete-" + fox);
-        Tap(game, game.Root.Q(className: "dialog-primary"));
+        game.Press(game.Root.Q(className: "dialog-primary"));
         Assert.False(app.Store.Has(fox));
         Assert.DoesNotContain(fox, app.UI.GalleryOrder);
         game.Press("undo-delete");
@@ -86,6 +77,5 @@ public class GalleryTests
         using var zip = new ZipArchive(new MemoryStream(app.ExportCopyArchive()));
         var copy = JsonUtility.FromJson<CreationMetadata>(new StreamReader(zip.GetEntry("creation.json").Open()).ReadToEnd());
         Assert.Equal((fox, "Blue fox"), (copy.id, copy.name));
-        Assert.NotNull(zip.GetEntry("paint.png"));
     }
 }

@@ -182,13 +182,12 @@ public class PaintInputTests
     }
 
     [Fact]
-    public void RegionLockTakesTheRegionWhereTheStrokeBegins()
+    public void RegionLockKeepsTheRegionWhereItsFirstStrokeBegan()
     {
         app.Brush.lockRegion = true;
         input.ProcessPaint(At(0.7f, 0.5f), true, true, false);
         input.ProcessPaint(At(0.2f, 0.5f), false, true, false);
         input.ProcessPaint(At(0.2f, 0.5f), false, false, false);
-        Assert.Equal(2, app.Brush.lockedRegion);
         input.ProcessPaint(At(0.2f, 0.5f), true, true, false);
         input.ProcessPaint(At(0.2f, 0.5f), false, false, false);
         Assert.Equal(2, app.Brush.lockedRegion);

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using PuppetAtelier;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -15,7 +14,7 @@ public class PhotoTests
         game.Press("choose-blank");
         game.Press("blank-pizho");
         game.Press("start-painting");
-        Press(game, game.Root.Query<Button>().ToList().First(b => b.tooltip == Loc.T("atelier.photo.tip")));
+        game.Press("round", Loc.T("atelier.photo.tip"));
         Assert.Equal(AppScreen.Photo, game.App.State);
 
         game.Press("pose-wave");
@@ -42,14 +41,4 @@ public class PhotoTests
     }
 
     static int BigEndian(byte[] bytes, int at) => bytes[at] << 24 | bytes[at + 1] << 16 | bytes[at + 2] << 8 | bytes[at + 3];
-
-    static void Press(Game game, VisualElement control)
-    {
-        using (var e = NavigationSubmitEvent.GetPooled())
-        {
-            e.target = control;
-            control.SendEvent(e);
-        }
-        game.Frames(1);
-    }
 }

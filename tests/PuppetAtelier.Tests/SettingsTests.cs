@@ -1,6 +1,5 @@
 using System.Linq;
 using PuppetAtelier;
-using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
 
@@ -15,11 +14,11 @@ public class SettingsTests
         game.Press("settings");
         Assert.True(game.App.UI.SettingsOpen);
 
-        Press(game, Page(game).Query<Button>(className: "segment").ToList().First(s => s.userData is int pixels && pixels == 1024));
-        Press(game, Page(game).Query<ToySwitch>().ToList().First(s => s.Q<Label>(className: "switch-label").text == Loc.T("settings.reduce_motion")));
+        game.Press(Page(game).Query<Button>(className: "segment").ToList().First(s => s.userData is int pixels && pixels == 1024));
+        game.Press(game.Switch(Loc.T("settings.reduce_motion")));
         var sliders = Page(game).Query<ToySlider>().ToList();
-        Drag(game, sliders[0], 0f);      // sound, all the way down
-        Drag(game, sliders[1], 1000f);   // music, all the way up
+        game.Slide(sliders[0], 0f);   // sound, all the way down
+        game.Slide(sliders[1], 1f);   // music, all the way up
         game.Press("text-size-125");
         foreach (string name in new[] { "cursor-ring", "key-caps", "left-handed", "hints-and-tour" }) game.Press(name);
         game.Press("settings-language");
@@ -41,31 +40,4 @@ public class SettingsTests
     }
 
     static VisualElement Page(Game game) => game.Root.Q(className: "settings-pop");
-
-    static void Press(Game game, VisualElement control)
-    {
-        using (var e = NavigationSubmitEvent.GetPooled())
-        {
-            e.target = control;
-            control.SendEvent(e);
-        }
-        game.Frames(1);
-    }
-
-    // A press and release at x on the slider, whose track has no width here: any x past its start is its end.
-    static void Drag(Game game, ToySlider slider, float x)
-    {
-        using (var down = PointerDownEvent.GetPooled())
-        {
-            down.position = new Vector2(x, 0f);
-            down.target = slider;
-            slider.SendEvent(down);
-        }
-        using (var up = PointerUpEvent.GetPooled())
-        {
-            up.target = slider;
-            slider.SendEvent(up);
-        }
-        game.Frames(1);
-    }
 }

@@ -1,5 +1,4 @@
 using PuppetAtelier;
-using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
 
@@ -15,17 +14,9 @@ public class StartTests
         Assert.NotNull(game.Root.Q("chip"));
         Assert.Null(game.Root.Q("creation-card"));
 
-        // A stroke on a blank, then home, which saves it. The small canvas (a choice in settings) saves quickly.
-        game.App.NewResolution = 1024;
-        game.Press("choose-blank");
-        game.Press("start-painting");
-        game.Frames(30);
-        var app = game.App;
-        Vector2 point = app.View.WorldToScreenPoint(app.Canvas.Transform.TransformPoint(new Vector3(0f, 1.5f, -0.38f)));
-        app.Input.ProcessPaint(point, true, true, false);
-        app.Input.ProcessPaint(point, false, false, false);
-        game.Press("home");
-        string id = app.Creation.id;
+        // A stroke on a blank; quitting saves it (QuitTests: when the save fails).
+        game.Bench().Stroke();
+        string id = game.App.Creation.id;
 
         game.Restart();
         Assert.Equal(AppScreen.Menu, game.App.State);

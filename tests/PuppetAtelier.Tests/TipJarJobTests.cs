@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using PuppetAtelier;
 using UnityEngine;
@@ -22,17 +21,15 @@ public class TipJarJobTests
         Assert.True(game.App.UI.GateOpen);
         Assert.Null(game.Root.Q("buy-" + game.App.Tips.Tips[0].id));
 
-        // A wrong answer makes the pad wait: even the right one is not taken meanwhile.
-        Answer(game, game.App.UI.Gate.Answer + 1);
+        // A wrong answer makes the pad wait (ParentalGateTests: nothing is typed meanwhile).
+        game.Answer(false);
         Assert.False(game.App.UI.TipJarOpen);
         Assert.False(game.Root.Q<Button>("gate-key-1").enabledSelf);
         Assert.NotEqual("", game.Root.Q<Label>("gate-status").text);
-        Answer(game, game.App.UI.Gate.Answer);
-        Assert.False(game.App.UI.TipJarOpen);
 
         game.Frames((int)(ParentalGate.Cooldowns[0] * 30f) + 2);
         Assert.True(game.Root.Q<Button>("gate-key-1").enabledSelf);
-        Answer(game, game.App.UI.Gate.Answer);
+        game.Answer();
         Assert.True(game.App.UI.TipJarOpen);
         Assert.False(game.App.UI.GateOpen);
 
@@ -45,11 +42,5 @@ public class TipJarJobTests
         game.Press("buy-" + game.App.Tips.Tips[0].id);
         Assert.Same(said, game.App.Tips.MessagePhrase);
         Assert.Equal(said.Text, game.Root.Q<Label>("tip-jar-status").text);
-    }
-
-    static void Answer(Game game, int answer)
-    {
-        foreach (char digit in answer.ToString(CultureInfo.InvariantCulture)) game.Press("gate-key-" + digit);
-        game.Press("gate-check");
     }
 }

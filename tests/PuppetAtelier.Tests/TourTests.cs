@@ -8,10 +8,7 @@ public class TourTests
     [Fact]
     public void TheHelpButtonStartsTheTourWhoseNextStepsThroughThreeCardsAndFinishes()
     {
-        var game = new Game().Start();
-        game.Press("choose-blank");
-        game.Press("start-painting");
-        Assert.Equal(AppScreen.Atelier, game.App.State);
+        var game = new Game().Start().Bench();
         Assert.False(game.App.UI.TourOpen);
 
         game.Press("help");

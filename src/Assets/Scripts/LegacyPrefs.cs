@@ -69,8 +69,7 @@ namespace PuppetAtelier
             try
             {
                 // Each platform kept its prefs in its own place; no mac domain reader is in this build.
-                int copied = unity ? FromFiles(Application.persistentDataPath, PlayerPrefs.HasKey, Set)
-                    : mac ? FromMac(MacIdentifier, domain => new List<(string, object)>(), PlayerPrefs.HasKey, Set) : 0;
+                int copied = unity ? FromFiles(Application.persistentDataPath, PlayerPrefs.HasKey, Set) : 0;
                 foreach (string earlier in windows ? LegacySaves.LegacyNames : Array.Empty<string>())
                 {
                     copied += Copy(Registry(earlier), PlayerPrefs.HasKey, Set);

@@ -3,34 +3,19 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
+    /// <summary>Length and frequency only: the samples are never played, so they are not kept.</summary>
     public sealed class AudioClip : Object
     {
-        float[] data;
-
         AudioClip() { }
 
         public int samples { get; private set; }
         public int frequency { get; private set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, frequency = frequency, data = new float[lengthSamples * channels] };
+            new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
 
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (this.data == null) return false;
-            System.Array.Copy(data, 0, this.data, offsetSamples, System.Math.Min(data.Length, this.data.Length - offsetSamples));
-            return true;
-        }
-
-        /// <summary>Drops the sample data; length and frequency stay known.</summary>
-        public bool UnloadAudioData() { data = null; return true; }
-
-        internal override Object Copy()
-        {
-            var copy = (AudioClip)base.Copy();
-            copy.data = (float[])data?.Clone();
-            return copy;
-        }
+        public bool SetData(float[] data, int offsetSamples) => true;
+        public bool UnloadAudioData() => true;
     }
 
     /// <summary>Plays nothing; a playing source's position advances with the player loop's clock

@@ -58,22 +58,13 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) => values[nameID] = value;
 
         public Texture GetTexture(string name) => values.TryGetValue(Shader.PropertyToID(name), out var value) ? value as Texture : null;
-
-        internal override Object Copy()
-        {
-            var copy = (Material)base.Copy();
-            copy.values = new Dictionary<int, object>(values);
-            return copy;
-        }
     }
 
-    /// <summary>Per-renderer overrides; nothing is drawn with them.</summary>
+    /// <summary>Per-renderer overrides; nothing is drawn with them, so nothing is kept.</summary>
     public sealed class MaterialPropertyBlock
     {
-        readonly Dictionary<int, object> values = new Dictionary<int, object>();
-
-        public void SetTexture(int nameID, Texture value) => values[nameID] = value;
-        public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
-        public void SetFloat(int nameID, float value) => values[nameID] = value;
+        public void SetTexture(int nameID, Texture value) { }
+        public void SetVector(int nameID, Vector4 value) { }
+        public void SetFloat(int nameID, float value) { }
     }
 }

@@ -71,13 +71,6 @@ namespace UnityEngine
         /// <summary>A whole copy of a target of the same size.</summary>
         internal void Take(RenderTexture from) { created = true; pixels = (Color[])from.pixels?.Clone(); }
 
-        internal override Object Copy()
-        {
-            var copy = (RenderTexture)base.Copy();
-            copy.pixels = (Color[])pixels?.Clone();
-            return copy;
-        }
-
         internal override void OnDestroyed()
         {
             Release();

@@ -121,13 +121,6 @@ namespace UnityEngine
                     Set32((destY + y) * width + destX + x, blank ? default : (Color32)from.Texel(x0 + x, y0 + y));
         }
 
-        internal override Object Copy()
-        {
-            var copy = (Texture2D)base.Copy();
-            copy.data = (byte[])data.Clone();
-            return copy;
-        }
-
         internal override void OnDestroyed() { data = null; }
     }
 

@@ -90,7 +90,6 @@ namespace UnityEngine.InputSystem
             const string printed = "`';,./\\[]-=";
             if (key >= Key.Backquote && key <= Key.Equals) return printed[key - Key.Backquote].ToString();
             if (key >= Key.A && key <= Key.Z) return ((char)('A' + (key - Key.A))).ToString();
-            if (key >= Key.Digit1 && key <= Key.Digit0) return ((int)(key - Key.Digit1 + 1) % 10).ToString();
             return key.ToString();
         }
 

@@ -1,14 +1,12 @@
 // Stand-in for part of the Unity engine (not the engine): the Input System's enhanced touch API and ReadOnlyArray.
-using System;
 using UnityEngine.InputSystem.Utilities;
 
 namespace UnityEngine.InputSystem.EnhancedTouch
 {
     public static class EnhancedTouchSupport
     {
-        internal static int enabled;
-        public static void Enable() => enabled++;
-        public static void Disable() => enabled--;
+        public static void Enable() { }
+        public static void Disable() { }
     }
 
     /// <summary>The current touchscreen's finger, from its press: Began and Ended in the frames they happen.</summary>
@@ -21,7 +19,6 @@ namespace UnityEngine.InputSystem.EnhancedTouch
         {
             get
             {
-                if (EnhancedTouchSupport.enabled == 0) throw new InvalidOperationException("EnhancedTouch API is not enabled; call EnhancedTouchSupport.Enable()");
                 var screen = Touchscreen.current;
                 var press = screen?.primaryTouch.press;
                 if (press == null || !press.isPressed && !press.wasReleasedThisFrame) return new ReadOnlyArray<Touch>(new Touch[0]);

@@ -12,5 +12,5 @@ namespace UnityEngine.InputSystem
         CapsLock, NumLock, PrintScreen, ScrollLock, Pause, NumpadEnter, NumpadDivide, NumpadMultiply, NumpadPlus, NumpadMinus
     }
 
-    public enum TouchPhase { None, Began, Moved, Ended, Canceled }
+    public enum TouchPhase { Began, Moved, Ended, Canceled }
 }

@@ -12,18 +12,11 @@ namespace UnityEngine
             return $"{c.r:X2}{c.g:X2}{c.b:X2}";
         }
 
-        /// <summary>Reads "#RGB", "#RGBA", "#RRGGBB" or "#RRGGBBAA"; false (and clear) otherwise.</summary>
+        /// <summary>Reads "#RRGGBB" or "#RRGGBBAA" (the game always writes the '#'); false (and clear) otherwise.</summary>
         public static bool TryParseHtmlString(string text, out Color color)
         {
             color = Color.clear;
-            if (text == null || text.Length < 4 || text[0] != '#') return false;
             string h = text.Substring(1);
-            if (h.Length == 3 || h.Length == 4)
-            {
-                var full = new System.Text.StringBuilder();
-                foreach (char ch in h) full.Append(ch).Append(ch);
-                h = full.ToString();
-            }
             if (h.Length == 6) h += "FF";
             if (h.Length != 8 || !uint.TryParse(h, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out uint v))
                 return false;

@@ -66,17 +66,17 @@ namespace UnityEngine.Purchasing
 
     public class Product
     {
-        public ProductDefinition definition { get; internal init; }
-        public ProductMetadata metadata { get; internal init; }
-        public bool availableToPurchase { get; internal init; }
+        public ProductDefinition definition { get; }
+        public ProductMetadata metadata { get; }
+        public bool availableToPurchase { get; }
     }
 
-    public class ProductMetadata { public string localizedPriceString { get; internal init; } }
+    public class ProductMetadata { public string localizedPriceString { get; } }
 
     public class CartItem
     {
-        public Product Product { get; internal init; }
-        public int Quantity { get; internal init; }
+        public Product Product { get; }
+        public int Quantity { get; }
     }
 
     public abstract class Order
@@ -92,8 +92,8 @@ namespace UnityEngine.Purchasing
 
     public class Orders
     {
-        public IReadOnlyList<PendingOrder> PendingOrders { get; internal init; }
-        public IReadOnlyList<DeferredOrder> DeferredOrders { get; internal init; }
+        public IReadOnlyList<PendingOrder> PendingOrders { get; }
+        public IReadOnlyList<DeferredOrder> DeferredOrders { get; }
     }
 
     public class ProductFetchFailed { }

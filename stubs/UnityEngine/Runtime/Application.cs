@@ -30,7 +30,7 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
         public static bool isBatchMode { get; private set; }
-        public static bool isFocused { get; internal set; } = true;
+        public static bool isFocused => true;
         public static string version => "1.0";
         public static string unityVersion => "6000.0-stand-in";
         public static string identifier => "com.briromex.puppetatelier";
@@ -55,7 +55,7 @@ namespace UnityEngine
         }
 
         public static event Func<bool> wantsToQuit;
-        public static event Action lowMemory;
+        public static event Action lowMemory { add { } remove { } }
 
         public static void OpenURL(string url)
         {
@@ -81,18 +81,13 @@ namespace UnityEngine
             return true;
         }
 
-        internal static void RaiseLowMemory() => lowMemory?.Invoke();
-
         internal static void Reset()
         {
             platform = RuntimePlatform.LinuxPlayer;
             isBatchMode = false;
-            isFocused = true;
             targetFrameRate = -1;
-            runInBackground = false;
             dataPath = null;
             wantsToQuit = null;
-            lowMemory = null;
         }
 
         static SystemLanguage Language(string posix)

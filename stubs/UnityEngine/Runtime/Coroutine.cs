@@ -14,19 +14,10 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public abstract class CustomYieldInstruction : IEnumerator
+    public sealed class WaitForSecondsRealtime : YieldInstruction
     {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        readonly float until;
+        internal readonly float until;
         public WaitForSecondsRealtime(float time) { until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < until;
     }
 
     /// <summary>A running coroutine: a stack of enumerators, a yielded IEnumerator runs as a sub-coroutine.</summary>
@@ -53,7 +44,7 @@ namespace UnityEngine
         {
             if (done || AtEndOfFrame != endOfFrame || !endOfFrame && Time.frameCount <= yieldFrame) return;
             if (waiting is WaitForSeconds && Time.time < waitUntil) return;
-            if (waiting is CustomYieldInstruction custom && custom.keepWaiting) return;
+            if (waiting is WaitForSecondsRealtime real && Time.realtimeSinceStartup < real.until) return;
             Step();
         }
 
@@ -70,7 +61,7 @@ namespace UnityEngine
                 if (owner.destroyed || done) return;
                 if (!more) { stack.Pop(); continue; }
                 var current = top.Current;
-                if (current is IEnumerator nested && !(current is CustomYieldInstruction)) { stack.Push(nested); continue; }
+                if (current is IEnumerator nested) { stack.Push(nested); continue; }
                 waiting = current;
                 yieldFrame = Time.frameCount;
                 if (current is WaitForSeconds wait) waitUntil = Time.time + wait.seconds;

@@ -43,7 +43,6 @@ namespace UnityEngine
 
         public static void FromJsonOverwrite(string json, object objectToOverwrite)
         {
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
             if (string.IsNullOrWhiteSpace(json)) return;
             using var doc = Parse(json);
             Populate(objectToOverwrite, doc.RootElement, 0);
@@ -163,7 +162,6 @@ namespace UnityEngine
             else if (t == typeof(float)) WriteReal(sb, (float)v, ((float)v).ToString("R", Inv));
             else if (t == typeof(double)) WriteReal(sb, (double)v, ((double)v).ToString("R", Inv));
             else if (t.IsEnum) sb.Append(Convert.ToInt64(v, Inv).ToString(Inv));
-            else if (t == typeof(char)) sb.Append(((int)(char)v).ToString(Inv));
             else if (t.IsPrimitive) sb.Append(Convert.ToString(v, Inv));
             // A null nested object is written as a default one, since the format has no null objects.
             else WriteObject(sb, v ?? New(t), pretty, depth);
@@ -270,7 +268,7 @@ namespace UnityEngine
                 object n = json.TryGetInt64(out long l) ? l : json.TryGetUInt64(out ulong u) ? u : (object)(long)json.GetDouble();
                 try
                 {
-                    result = t.IsEnum ? Enum.ToObject(t, n) : t == typeof(char) ? (char)Convert.ToUInt16(n, Inv) : Convert.ChangeType(n, t, Inv);
+                    result = t.IsEnum ? Enum.ToObject(t, n) : Convert.ChangeType(n, t, Inv);
                 }
                 catch (OverflowException) { return false; }
                 return true;

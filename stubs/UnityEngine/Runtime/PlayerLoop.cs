@@ -140,22 +140,6 @@ namespace UnityEngine
         static List<MonoBehaviour> AllBehaviours() =>
             Snapshot().SelectMany(go => go.components).OfType<MonoBehaviour>().Where(b => !b.destroyed && b.awoken).ToList();
 
-        /// <summary>Sends OnApplicationFocus to every behaviour, as when the window gains or loses focus.</summary>
-        public static void Focus(bool focused)
-        {
-            Application.isFocused = focused;
-            foreach (var b in AllBehaviours()) b.Send("OnApplicationFocus", focused);
-        }
-
-        /// <summary>Sends OnApplicationPause to every behaviour, as when the app is sent to or back from the background.</summary>
-        public static void Pause(bool paused)
-        {
-            foreach (var b in AllBehaviours()) b.Send("OnApplicationPause", paused);
-        }
-
-        /// <summary>Sends Application.lowMemory, as when the system runs short of memory.</summary>
-        public static void LowMemory() => Application.RaiseLowMemory();
-
         /// <summary>For tests: destroys every object, lets each part clear its state, and restarts time and the application state.</summary>
         public static void Reset()
         {
@@ -171,7 +155,6 @@ namespace UnityEngine
             OpenedUrls.Clear();
             Application.Reset();
             Screen.Reset();
-            Cursor.visible = true;
             Resources.Reset();
         }
     }

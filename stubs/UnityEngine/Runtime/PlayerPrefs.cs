@@ -33,7 +33,6 @@ namespace UnityEngine
                 {
                     if (!File.Exists(FilePath)) return prefs;
                     var root = XDocument.Load(FilePath).Root;
-                    bool base64 = int.TryParse((string)root.Attribute("version_minor"), out int minor) && minor >= 1;
                     foreach (var pref in root.Elements("pref"))
                     {
                         string key = (string)pref.Attribute("name"), text = pref.Value;
@@ -42,7 +41,7 @@ namespace UnityEngine
                         {
                             case "int": if (int.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int i)) prefs[key] = i; break;
                             case "float": if (float.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float f)) prefs[key] = f; break;
-                            case "string": prefs[key] = base64 ? Encoding.UTF8.GetString(Convert.FromBase64String(text.Trim())) : text; break;
+                            case "string": prefs[key] = Encoding.UTF8.GetString(Convert.FromBase64String(text.Trim())); break;
                         }
                     }
                 }

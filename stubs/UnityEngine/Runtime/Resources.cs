@@ -45,18 +45,11 @@ namespace UnityEngine
             return typeof(T).IsAssignableFrom(typeof(TextAsset)) ? (T)(Object)Text(path) : null;
         }
 
-        /// <summary>Everything of type T at the path or in the folder it names, subfolders included.</summary>
+        /// <summary>The registered objects of type T in the folder the path names (the game loads only clips this way).</summary>
         public static T[] LoadAll<T>(string path) where T : Object
         {
-            var found = new List<T>();
-            string folder = path.TrimEnd('/') + "/";
             lock (registered)
-                foreach (var (p, asset) in registered)
-                    if (asset is T t && t && (string.Equals(p, path, StringComparison.OrdinalIgnoreCase) || p.StartsWith(folder, StringComparison.OrdinalIgnoreCase) || path.Length == 0)) found.Add(t);
-            if (typeof(T).IsAssignableFrom(typeof(TextAsset)) && Directory.Exists(Path.Combine(Folder, path)))
-                foreach (var file in Directory.GetFiles(Path.Combine(Folder, path), "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
-                    found.Add((T)(Object)Text(Path.ChangeExtension(Path.GetRelativePath(Folder, file), null)));
-            return found.ToArray();
+                return registered.Where(r => r.path.StartsWith(path + "/", StringComparison.OrdinalIgnoreCase)).Select(r => r.asset).OfType<T>().Where(t => t).ToArray();
         }
 
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live().OfType<T>().ToArray();

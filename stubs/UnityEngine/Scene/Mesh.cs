@@ -15,7 +15,6 @@ namespace UnityEngine
         internal int[] indices = new int[0];
         Vector3[] normalArray = new Vector3[0];
         Vector4[] tangentArray = new Vector4[0];
-        Color32[] colorArray = new Color32[0];
         internal Vector4[][] channels = new Vector4[8][];
         // each blend shape: its name and frames, a frame being its vertex, normal and tangent deltas
         List<(string name, List<Vector3[][]> frames)> shapes = new List<(string, List<Vector3[][]>)>();
@@ -36,7 +35,8 @@ namespace UnityEngine
 
         public void SetVertices(IEnumerable<Vector3> inVertices) => positions = inVertices.ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void SetColors(Color32[] inColors) => colorArray = Copied(inColors);
+        /// <summary>Vertex colours are only drawn.</summary>
+        public void SetColors(Color32[] inColors) { }
         public void SetUVs(int channel, Vector2[] uvs) => channels[channel] = uvs?.Select(u => new Vector4(u.x, u.y)).ToArray();
         public void SetUVs(int channel, Vector4[] uvs) => channels[channel] = Copied(uvs);
 
@@ -60,7 +60,7 @@ namespace UnityEngine
         public void Clear()
         {
             positions = new Vector3[0]; indices = new int[0]; normalArray = new Vector3[0];
-            tangentArray = new Vector4[0]; colorArray = new Color32[0]; channels = new Vector4[8][];
+            tangentArray = new Vector4[0]; channels = new Vector4[8][];
             ClearBlendShapes();
         }
 

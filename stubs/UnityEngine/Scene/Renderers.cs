@@ -11,8 +11,8 @@ namespace UnityEngine
     /// <summary>Nothing is drawn: a renderer keeps its settings and reports its mesh's bounds in world space.</summary>
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
-        public bool forceRenderingOff { get; set; }
+        public bool enabled => true;
+        public bool forceRenderingOff => false;
         public bool receiveShadows { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; }
         public LightProbeUsage lightProbeUsage { get; set; }

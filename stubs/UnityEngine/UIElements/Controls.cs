@@ -31,7 +31,7 @@ namespace UnityEngine.UIElements
         {
             public GlyphKind kind;
             public int line;
-            public TextRange textRange { get; internal set; }
+            public TextRange textRange { get; }
         }
 
         public struct GlyphsEnumerable

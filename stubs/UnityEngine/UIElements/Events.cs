@@ -36,7 +36,7 @@ namespace UnityEngine.UIElements
         {
             e.target ??= this;
             if (e is IPointerEvent pointer && PointerCaptureHelper.Holder(pointer.pointerId) is VisualElement holder) e.target = holder;
-            if (!(e.target is VisualElement target)) { e.target.Run(e, true, true); return; }
+            var target = (VisualElement)e.target;
             var path = new List<VisualElement>();
             if (e.Propagates)
                 for (var p = target.hierarchy.parent; p != null; p = p.hierarchy.parent) path.Add(p);

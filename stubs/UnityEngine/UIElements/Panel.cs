@@ -91,14 +91,13 @@ namespace UnityEngine.UIElements
     public class PanelSettings : ScriptableObject
     {
         Panel panel;
-        internal Func<Vector2, Vector2> screenToPanel;
 
         public bool clearColor { get; set; }
         public float scale { get; set; } = 1f;
         public RenderTexture targetTexture { get; set; }
 
-        /// <summary>Kept: no device input reaches the panel here, so nothing maps through it.</summary>
-        public void SetScreenToPanelSpaceFunction(Func<Vector2, Vector2> screentoPanelSpaceFunction) => screenToPanel = screentoPanelSpaceFunction;
+        /// <summary>No device input reaches the panel here, so nothing maps through it.</summary>
+        public void SetScreenToPanelSpaceFunction(Func<Vector2, Vector2> screentoPanelSpaceFunction) { }
 
         internal Panel Panel => panel ??= new Panel(this);
 

@@ -17,7 +17,7 @@ namespace UnityEngine.UIElements
         public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement
             => new UQueryBuilder<T>(e, name, className, null);
 
-        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, string className = null) => e.Query<VisualElement>(name, className);
+        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string className = null) => e.Query<VisualElement>(null, className);
     }
 
     /// <summary>The element itself and its whole hierarchy, depth first, that are a T with the name and class asked for.</summary>
@@ -48,11 +48,7 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public UQueryBuilder<T> Where(Func<T, bool> selectorPredicate)
-        {
-            var before = filter;
-            return new UQueryBuilder<T>(root, name, className, before == null ? selectorPredicate : t => before(t) && selectorPredicate(t));
-        }
+        public UQueryBuilder<T> Where(Func<T, bool> selectorPredicate) => new UQueryBuilder<T>(root, name, className, selectorPredicate);
 
         public List<T> ToList() => new List<T>(All());
 

@@ -68,83 +68,58 @@ namespace UnityEngine.UIElements
 
     public struct Background
     {
-        internal RenderTexture renderTexture;
         public Texture2D texture { get; private set; }
         public static Background FromTexture2D(Texture2D t) => new Background { texture = t };
-        public static Background FromRenderTexture(RenderTexture rt) => new Background { renderTexture = rt };
+        /// <summary>A render texture is only drawn, so it is not kept.</summary>
+        public static Background FromRenderTexture(RenderTexture rt) => default;
     }
 
     public struct StyleBackground
     {
         internal Background value;
-        internal StyleKeyword keyword;
         public StyleBackground(Texture2D v) : this() { value = Background.FromTexture2D(v); }
         public StyleBackground(Background v) : this() { value = v; }
-        public static implicit operator StyleBackground(StyleKeyword k) => new StyleBackground { keyword = k };
+        public static implicit operator StyleBackground(StyleKeyword k) => default;
     }
 
-    public struct Translate
-    {
-        internal Length x, y;
-        public Translate(Length x, Length y) { this.x = x; this.y = y; }
-    }
+    // Transforms and transitions only change what is drawn: they are taken and not kept.
+    public struct Translate { public Translate(Length x, Length y) { } }
 
     public struct StyleTranslate
     {
-        internal Translate value;
-        internal StyleKeyword keyword;
-        public static implicit operator StyleTranslate(Translate v) => new StyleTranslate { value = v };
-        public static implicit operator StyleTranslate(StyleKeyword k) => new StyleTranslate { keyword = k };
+        public static implicit operator StyleTranslate(Translate v) => default;
+        public static implicit operator StyleTranslate(StyleKeyword k) => default;
     }
 
-    public struct Scale
-    {
-        internal Vector2 value;
-        public Scale(Vector2 scale) { value = scale; }
-    }
+    public struct Scale { public Scale(Vector2 scale) { } }
 
     public struct StyleScale
     {
-        internal Scale value;
-        internal StyleKeyword keyword;
-        public StyleScale(Vector2 v) : this() { value = new Scale(v); }
-        public static implicit operator StyleScale(Scale v) => new StyleScale { value = v };
-        public static implicit operator StyleScale(StyleKeyword k) => new StyleScale { keyword = k };
+        public StyleScale(Vector2 v) : this() { }
+        public static implicit operator StyleScale(Scale v) => default;
+        public static implicit operator StyleScale(StyleKeyword k) => default;
     }
 
     public struct Angle
     {
-        internal float value;
-        public Angle(float value) { this.value = value; }
-        public static implicit operator Angle(float value) => new Angle(value);
+        public Angle(float value) { }
+        public static implicit operator Angle(float value) => default;
     }
 
-    public struct Rotate
-    {
-        internal Angle angle;
-        public Rotate(Angle angle) { this.angle = angle; }
-    }
+    public struct Rotate { public Rotate(Angle angle) { } }
 
     public struct StyleRotate
     {
-        internal Rotate value;
-        internal StyleKeyword keyword;
-        public static implicit operator StyleRotate(Rotate v) => new StyleRotate { value = v };
-        public static implicit operator StyleRotate(StyleKeyword k) => new StyleRotate { keyword = k };
+        public static implicit operator StyleRotate(Rotate v) => default;
+        public static implicit operator StyleRotate(StyleKeyword k) => default;
     }
 
-    public struct TimeValue
-    {
-        internal float value;
-        public TimeValue(float value) { this.value = value; }
-    }
+    public struct TimeValue { public TimeValue(float value) { } }
 
     public struct StyleList<T>
     {
-        internal List<T> value;
-        internal StyleKeyword keyword;
-        public StyleList(List<T> v) : this() { value = v; }
-        public static implicit operator StyleList<T>(StyleKeyword k) => new StyleList<T> { keyword = k };
+        public StyleList(List<T> v) : this() { }
+        public static implicit operator StyleList<T>(StyleKeyword k) => default;
     }
 
     /// <summary>The inline style: what the game set, read back as set; unset properties answer StyleKeyword.Null.</summary>

@@ -565,6 +565,7 @@ namespace PuppetAtelier
         string Left => Key(PaintInput.Shortcut.RotateLeft);
         string Right => Key(PaintInput.Shortcut.RotateRight);
         string UndoTip => Loc.T("atelier.undo.tip", "key", Key(PaintInput.Shortcut.Undo));
+        // Redo has no key of its own: it is the undo key with Shift.
         string RedoTip => Loc.T("atelier.redo.tip", "key", Key(PaintInput.Shortcut.Undo));
         string SizeTip => Loc.T("brush.size.tip", "smaller", Smaller, "larger", Larger);
         string RotationTip => Loc.T("brush.rotation.tip", "left", Left, "right", Right);
@@ -879,12 +880,12 @@ namespace PuppetAtelier
             if (ShowKeys) Text(head, Loc.Integer(1) + "–" + Loc.Integer(5), "slider-keys w700");
         }
 
+        // No RecordAction: wiping is no stroke, and the brush's colour was not used.
         void ResetPaint()
         {
             if (app.Canvas == null) return;
             app.Input.End();
             app.Canvas.Reset();
-            app.RecordAction();
             Toast(Phrase.Of("atelier.reset.toast"));
         }
 
@@ -971,9 +972,9 @@ namespace PuppetAtelier
                 languageQuery = search.value ?? "";
                 choices.Clear();
                 string q = languageQuery.Trim();
-                LocaleTable table = Loc.Table;
-                foreach (LocaleInfo locale in (table?.locales ?? new LocaleInfo[0])
-                             .Where(l => Loc.EveryLocale || Array.IndexOf(table.shippable ?? new string[0], l.tag) >= 0)
+                // Find answers a locale itself only where it may be chosen: released, or every one while EveryLocale is set.
+                foreach (LocaleInfo locale in (Loc.Table.locales ?? new LocaleInfo[0])
+                             .Where(l => Loc.Find(l.tag) == l)
                              .Where(l => q == "" || (l.endonym + " " + l.name + " " + l.tag).IndexOf(q, StringComparison.CurrentCultureIgnoreCase) >= 0)
                              .OrderBy(l => l.rank))
                 {

@@ -16,7 +16,6 @@ namespace PuppetAtelier
     {
         private static FontTable table;
         private static PanelSettings panel;
-        private static StyleSheet sheet;
         private static string shown = "Latn";
         private static readonly HashSet<string> covered = new HashSet<string>();
         private static string[] faces = Array.Empty<string>();
@@ -60,10 +59,10 @@ namespace PuppetAtelier
             _ => "linux",
         };
 
+        /// <summary>Follows a panel's faces from now on; the font table is read at the first attach.</summary>
         public static void Attach(PanelSettings settings, StyleSheet style)
         {
             panel = settings;
-            sheet = style;
             if (table == null)
             {
                 var asset = Resources.Load<TextAsset>("Fonts");
@@ -72,10 +71,10 @@ namespace PuppetAtelier
             Apply();
         }
 
+        /// <summary>The panel is gone: nothing more to follow.</summary>
         public static void Detach()
         {
             panel = null;
-            sheet = null;
             covered.Clear();
             faces = Array.Empty<string>();
         }
@@ -92,9 +91,9 @@ namespace PuppetAtelier
         public static void Cover(string text, bool apply = true, TextElement element = null)
         {
             if (string.IsNullOrEmpty(text)) return;
-            for (int i = 0; i < text.Length; i += CodePointLength(text, i))
+            for (int i = 0, n; i < text.Length; i += n)
             {
-                string script = Script(CodePoint(text, i, out _));
+                string script = Script(CodePoint(text, i, out n));
                 if (script != null && script != shown && script != "Latn") covered.Add(script);
             }
             if (apply) Apply();
@@ -131,31 +130,25 @@ namespace PuppetAtelier
         }
 
         /// <summary>The characters of text no face on the platform is listed for, or that its table blocks.</summary>
-        public static string Missing(string text, string language, string script, string platform = null)
-        {
-            var missing = new StringBuilder();
-            for (int i = 0; i < (text?.Length ?? 0); i += CodePointLength(text, i))
-            {
-                int c = CodePoint(text, i, out int n);
-                string own = Script(c);
-                if (own == null) continue;
-                bool blocked = table?.blocked != null && table.blocked.Any(one => one.script == own);
-                if ((blocked || Chain(own, language, platform ?? Platform).Length == 0) && missing.ToString().IndexOf(text.Substring(i, n), StringComparison.Ordinal) < 0)
-                    missing.Append(text, i, n);
-            }
-            return missing.ToString();
-        }
+        public static string Missing(string text, string language, string script, string platform = null) =>
+            Lacking(text, own => table?.blocked != null && table.blocked.Any(one => one.script == own)
+                || Chain(own, language, platform ?? Platform).Length == 0);
 
         /// <summary>The characters of text whose script has no face in the panel now.</summary>
         public static string Uncovered(string text)
         {
             var scripts = new HashSet<string>(Scripts);
+            return Lacking(text, own => !scripts.Contains(own));
+        }
+
+        /// <summary>Each character of text once, where its script lacks a face.</summary>
+        private static string Lacking(string text, Func<string, bool> lacks)
+        {
             var missing = new StringBuilder();
-            for (int i = 0; i < (text?.Length ?? 0); i += CodePointLength(text, i))
+            for (int i = 0, n; i < (text?.Length ?? 0); i += n)
             {
-                int c = CodePoint(text, i, out int n);
-                string script = Script(c);
-                if (script != null && !scripts.Contains(script) && missing.ToString().IndexOf(text.Substring(i, n), StringComparison.Ordinal) < 0)
+                string own = Script(CodePoint(text, i, out n));
+                if (own != null && lacks(own) && missing.ToString().IndexOf(text.Substring(i, n), StringComparison.Ordinal) < 0)
                     missing.Append(text, i, n);
             }
             return missing.ToString();
@@ -186,12 +179,6 @@ namespace PuppetAtelier
             if (panel == null) return;
             string language = Loc.Locale.language;
             faces = Scripts.SelectMany(script => Chain(script, language, Platform)).Distinct().ToArray();
-        }
-
-        private static int CodePointLength(string text, int i)
-        {
-            CodePoint(text, i, out int n);
-            return n;
         }
 
         /// <summary>The script a face is chosen for, or null for common characters any face has.</summary>

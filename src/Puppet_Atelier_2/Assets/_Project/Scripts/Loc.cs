@@ -86,17 +86,16 @@ namespace PuppetAtelier
         public static void Use(string tag)
         {
             var owner = Array.Find(table.locales ?? Array.Empty<LocaleInfo>(), l => l.owner && l.translation == tag);
-            var locale = Find(tag, true) ?? owner ?? Find(SourceId, true) ?? SourceLocale;
-            Switch(owner ?? locale, owner != null ? tag : locale.translation);
+            var locale = owner ?? Find(tag, true) ?? Find(SourceId, true) ?? SourceLocale;
+            Switch(locale, owner != null ? tag : locale.translation);
         }
 
-        /// <summary>The player's choice of language, or null to follow the system; kept in prefs.</summary>
+        /// <summary>The language the player chose in the dialog; kept in prefs, so it outlasts the system's.</summary>
         public static void Choose(string tag)
         {
-            Choice = string.IsNullOrEmpty(tag) ? null : tag;
-            PlayerPrefs.SetString(ChoiceKey, Choice ?? ""); PlayerPrefs.Save();
-            var locale = Negotiate();
-            if (locale.tag != Tag) Switch(locale, locale.translation);
+            Choice = tag;
+            PlayerPrefs.SetString(ChoiceKey, tag); PlayerPrefs.Save();
+            Use(tag);
         }
 
         static LocaleInfo Negotiate()
@@ -114,7 +113,8 @@ namespace PuppetAtelier
         static LocaleInfo Find(string tag, bool any)
         {
             if (string.IsNullOrEmpty(tag)) return null;
-            tag = Pair(table.aliases, tag.Replace('_', '-').Split('.', '@')[0]) ?? tag.Replace('_', '-').Split('.', '@')[0];
+            tag = tag.Replace('_', '-').Split('.', '@')[0];
+            tag = Pair(table.aliases, tag) ?? tag;
             for (string at = tag; !string.IsNullOrEmpty(at); )
             {
                 var locale = Array.Find(table.locales ?? Array.Empty<LocaleInfo>(), l => string.Equals(l.tag, at, StringComparison.OrdinalIgnoreCase));
@@ -253,13 +253,8 @@ namespace PuppetAtelier
         public static string PuppetDescription(PuppetDefinition puppet) => Has("puppet." + puppet.id + ".description") ? T("puppet." + puppet.id + ".description") : puppet.description;
         public static Phrase PuppetPhrase(PuppetDefinition puppet) =>
             puppet == null ? Phrase.Literal("") : Has("puppet." + puppet.id) ? Phrase.Of("puppet." + puppet.id) : Phrase.Literal(puppet.displayName);
-        public static string Region(PuppetDefinition puppet, int region)
-        {
-            string key = "puppet." + puppet?.id + ".region." + region;
-            if (puppet != null && Has(key)) return T(key);
-            var names = puppet?.regionNames;
-            return names != null && region >= 0 && region < names.Length && !string.IsNullOrEmpty(names[region]) ? names[region] : T("region.numbered", "id", Integer(region));
-        }
+        public static string Region(PuppetDefinition puppet, int region) =>
+            puppet == null ? "" : Has("puppet." + puppet.id + ".region." + region) ? T("puppet." + puppet.id + ".region." + region) : puppet.RegionName(region);
         public static string Stamp(StampDefinition stamp) => stamp == null ? "" : Has("stamp." + stamp.id) ? T("stamp." + stamp.id) : stamp.displayName;
         public static string StampGroup(string group) => Has("stamp_group." + group) ? T("stamp_group." + group) : group;
         public static string Shelf(string shelf) => Has("shelf." + shelf) ? T("shelf." + shelf) : shelf ?? "";
