@@ -77,5 +77,23 @@ public class GalleryTests
         using var zip = new ZipArchive(new MemoryStream(app.ExportCopyArchive()));
         var copy = JsonUtility.FromJson<CreationMetadata>(new StreamReader(zip.GetEntry("creation.json").Open()).ReadToEnd());
         Assert.Equal((fox, "Blue fox"), (copy.id, copy.name));
+
+        // Renamed blank from its tile while open: the toast names what was stored, and Continue, a save and
+        // a restart keep it.
+        string untitled = Loc.T("creation.untitled");
+        game.Press("home");
+        game.Press("visit-gallery");
+        game.Press("display-" + fox);
+        game.Press("more-" + fox);
+        game.Press("rename-" + fox);
+        game.Root.Q<TextField>(className: "rename-field").value = "   ";
+        game.Press(game.Root.Q(className: "dialog-primary"));
+        Assert.Equal(Phrase.Of("status.renamed", "name", untitled).Text, game.Root.Q<Label>(className: "toast-copy").text);
+        game.Press("home");
+        game.Press("continue");
+        Assert.Equal(untitled, game.Root.Q<TextField>("name-field").value);
+        game.Stroke();
+        game.Press(game.Root.Q(className: "save-btn"));
+        Assert.Equal(untitled, game.Restart().App.Creation.name);
     }
 }

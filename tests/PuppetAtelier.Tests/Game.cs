@@ -113,13 +113,15 @@ sealed class Game
     /// <summary>A short stroke across the front of the puppet's head.</summary>
     public void Stroke() => Stroke(new Vector3(-0.1f, 1.5f, -0.38f), new Vector3(0.1f, 1.5f, -0.38f));
 
-    /// <summary>A press, a drag and a release, from one point of the puppet (in its own space) to another.</summary>
-    public void Stroke(Vector3 from, Vector3 to)
+    /// <summary>A press, a drag and a release, from one point of the puppet (in its own space) to another;
+    /// <paramref name="held"/> runs before the release.</summary>
+    public void Stroke(Vector3 from, Vector3 to, Action held = null)
     {
         Vector2 start = App.View.WorldToScreenPoint(App.Canvas.Transform.TransformPoint(from));
         Vector2 end = App.View.WorldToScreenPoint(App.Canvas.Transform.TransformPoint(to));
         App.Input.ProcessPaint(start, true, true, false);
         App.Input.ProcessPaint(end, false, true, false);
+        held?.Invoke();
         App.Input.ProcessPaint(end, false, false, false);
     }
 }

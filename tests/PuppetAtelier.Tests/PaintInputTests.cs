@@ -182,18 +182,6 @@ public class PaintInputTests
     }
 
     [Fact]
-    public void RegionLockKeepsTheRegionWhereItsFirstStrokeBegan()
-    {
-        app.Brush.lockRegion = true;
-        input.ProcessPaint(At(0.7f, 0.5f), true, true, false);
-        input.ProcessPaint(At(0.2f, 0.5f), false, true, false);
-        input.ProcessPaint(At(0.2f, 0.5f), false, false, false);
-        input.ProcessPaint(At(0.2f, 0.5f), true, true, false);
-        input.ProcessPaint(At(0.2f, 0.5f), false, false, false);
-        Assert.Equal(2, app.Brush.lockedRegion);
-    }
-
-    [Fact]
     public void ATouchWaitsBeforePaintingFromWhereItLandedAndATapStillPaints()
     {
         input.ProcessTouch(At(0.15f, 0.5f), TouchPhase.Began);

@@ -41,19 +41,24 @@ public class PaintingTests
         Counted(3, 3, 0);
         game.Press("switch-row", mirror);
 
-        // Locked, a stroke that runs from the head down the body is held to the head, where it began,
-        // and the lock row names it.
+        // Locked, a stroke is held to the part where it began, until the drag lets go, and the lock row
+        // names that part while the pointer is over another: head down to the body, then body up to the head.
+        void Held(Vector3 from, Vector3 to, string part) => game.Stroke(from, to, () =>
+        {
+            game.Frames(1);
+            Assert.Equal(part, app.UI.PartLine);
+        });
         game.Press("lock-to-part");
-        game.Stroke(Head, new Vector3(0f, 0.6f, -0.28f));
-        game.Frames(1);
-        Assert.Equal("Head", app.UI.PartLine);
-        Counted(4, 4, 0);
+        var body = new Vector3(0f, 0.6f, -0.28f);
+        Held(Head, body, "Head");
+        Held(body, Head, "Body");
+        Counted(5, 5, 0);
         game.Press("lock-to-part");
 
         game.Press("tool-tile", Loc.T("tool.fill"));
         game.Press("Color 4D96FF");
         game.Stroke(Head, Head);
-        Counted(5, 5, 0);
+        Counted(6, 6, 0);
 
         // From behind: the eraser leaves a back mark and uses no colour; a stamp counts as a stamp.
         game.Press("view-cell", Loc.T("view.back.tip"));
@@ -61,12 +66,12 @@ public class PaintingTests
         game.Press("Color F15BB5");
         game.Press("tool-tile", Loc.T("tool.eraser"));
         game.Stroke(new Vector3(0.1f, 1.5f, 0.38f), new Vector3(-0.1f, 1.5f, 0.38f));
-        Counted(6, 5, 1);
+        Counted(7, 6, 1);
         Assert.DoesNotContain("F15BB5", creation.usedColors);
         game.Press("tool-tile", Loc.T("tool.stamp"));
         game.Press("Stamp flower");
         game.Stroke(new Vector3(0f, 0.6f, 0.28f), new Vector3(0f, 0.6f, 0.28f));
-        Counted(7, 5, 2);
+        Counted(8, 6, 2);
         Assert.Equal((1, 1), (creation.stampCount, creation.flowerStamps));
     }
 

@@ -27,7 +27,7 @@ public class SavingTests
         using (var e = FocusOutEvent.GetPooled()) { e.target = field; field.SendEvent(e); }
         Assert.Equal("Blue fox", app.Creation.name);
 
-        game.Stroke();
+        // A rename alone is work to keep, kept across a restart.
         game.Frames(2);
         Assert.Equal("unsaved", app.UI.SaveChipState);
         game.Press(game.Root.Q(className: "save-btn"));
@@ -35,12 +35,15 @@ public class SavingTests
         Assert.Equal("Blue fox", app.Store.Load(app.Creation.id).metadata.name);
         Seconds(game, 1);
         Assert.Equal("saved", app.UI.SaveChipState);
+        app = game.Restart().App;
+        game.Press("continue");
+        Assert.Equal("Blue fox", game.Root.Q<TextField>("name-field").value);
 
         game.Stroke();
         Seconds(game, 10);
-        Assert.Equal(1, app.Store.Load(app.Creation.id).metadata.strokes);
+        Assert.Equal(0, app.Store.Load(app.Creation.id).metadata.strokes);
         Seconds(game, 7);
-        Assert.Equal(2, app.Store.Load(app.Creation.id).metadata.strokes);
+        Assert.Equal(1, app.Store.Load(app.Creation.id).metadata.strokes);
         Assert.Equal("saved", app.UI.SaveChipState);
     }
 

@@ -33,6 +33,7 @@ public class StartTests
         string fresh = game.App.Creation.id;
         game.Press("choose-blank");
         Assert.Equal(AppScreen.Selection, game.App.State);
+        Assert.Equal("Everyday objects", game.Root.Q<Label>("shelf-everyday-objects").text);
         game.Press("blank-sprout");
         game.Press("start-painting");
         Assert.Equal(AppScreen.Atelier, game.App.State);

@@ -51,12 +51,12 @@ namespace PuppetAtelier
         public void End()
         {
             touchPending = false;
-            if (stroking) { app.Canvas?.EndOperation(); app.RecordStroke(lastHit); } stroking = false; hasLast = false;
+            if (stroking) { app.Canvas?.EndOperation(); app.RecordStroke(lastHit); app.Brush.lockedRegion = 0; } stroking = false; hasLast = false;
         }
         public void CancelTouchForNavigation()
         {
             touchPending = false;
-            if (stroking) app.Canvas?.CancelOperation();
+            if (stroking) { app.Canvas?.CancelOperation(); app.Brush.lockedRegion = 0; }
             stroking = false; hasLast = false; HideCursor();
             blockedUntilRelease = true;
         }

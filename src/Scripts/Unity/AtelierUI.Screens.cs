@@ -409,7 +409,7 @@ namespace PuppetAtelier
             {
                 var cleaned = CreationStore.CleanName(field.value);
                 if (field.value != cleaned) field.SetValueWithoutNotify(cleaned);
-                if (app.Creation != null) app.Creation.name = cleaned;
+                if (app.Creation != null && app.Creation.name != cleaned) { app.Creation.name = cleaned; app.Canvas?.MarkChanged(); }
             }, TrickleDown.NoTrickleDown);
         }
 

@@ -47,7 +47,7 @@ namespace PuppetAtelier
                 CloseTileMenu();
                 AskName(Loc.T("dialog.rename.title"), creation.metadata.name, r =>
                 {
-                    try { app.Store.Rename(id, r); ForgetGallery(); ShowGallery(); app.Toast(Phrase.Of("status.renamed", "name", r)); }
+                    try { r = app.Store.Rename(id, r); if (app.Creation?.id == id) app.Creation.name = r; ForgetGallery(); ShowGallery(); app.Toast(Phrase.Of("status.renamed", "name", r)); }
                     catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { app.Toast(Phrase.Of("status.save_failed")); }
                 });
             });
