@@ -35,6 +35,14 @@ namespace PuppetAtelier.Player
             (new Vector3(-0.43f, 0.65f, 0f), new Vector3(0.26f, 0.6f, 0.26f), 4),
         };
 
+        /// <summary>The pebble's earlier model (version 0): an armless figure, a longer body under a smaller head,
+        /// on the same atlas cells, so its paint is carried over through the nearest point of the old surface.</summary>
+        static readonly (Vector3 centre, Vector3 size, int region)[] EarlierPebble =
+        {
+            (new Vector3(0f, 0.6f, 0f), new Vector3(0.7f, 1.2f, 0.6f), 1),
+            (new Vector3(0f, 1.55f, 0f), new Vector3(0.6f, 0.7f, 0.66f), 2),
+        };
+
         static readonly Vector3[] Normals = { Vector3.back, Vector3.forward, -Vector3.right, Vector3.right, Vector3.up, Vector3.down };
 
         /// <summary>Registers the assets, then builds the scene's objects and wakes them as a loaded scene
@@ -58,7 +66,9 @@ namespace PuppetAtelier.Player
                     puppets.Add(new PuppetDefinition
                     {
                         id = id, displayName = char.ToUpperInvariant(id[0]) + id.Substring(1), shelf = shelf,
-                        regionNames = RegionNames, prefab = Prefab(id, id == "pizho" || id == "kaito")
+                        regionNames = RegionNames, prefab = Prefab(id, id == "pizho" || id == "kaito"),
+                        legacy = id != "pebble" ? null : new[] { new LegacyModel
+                            { mesh = Prefab(id, false, EarlierPebble).GetComponent<MeshFilter>().sharedMesh, modelVersion = 0 } }
                     });
                     Resources.Register("Regions/" + id, new TextAsset(mask) { name = id });
                 }
@@ -99,15 +109,16 @@ namespace PuppetAtelier.Player
         }
 
         /// <summary>The figure as one mesh with MeshFilter, MeshRenderer and MeshCollider on one object, kept
-        /// out of the scene as a prefab. Each box face has its own cell of a 6 x 4 UV atlas.</summary>
-        static GameObject Prefab(string id, bool poses)
+        /// out of the scene as a prefab. Each box face has its own cell of a 6 x 4 UV atlas. The boxes are the
+        /// figure's Parts unless others are given.</summary>
+        static GameObject Prefab(string id, bool poses, (Vector3 centre, Vector3 size, int region)[] parts = null)
         {
             var vertices = new List<Vector3>();
             var normals = new List<Vector3>();
             var uvs = new List<Vector2>();
             var triangles = new List<int>();
             int cell = 0;
-            foreach (var (centre, size, _) in Parts)
+            foreach (var (centre, size, _) in parts ?? Parts)
                 foreach (var n in Normals)
                 {
                     // U = n x V and V make corners whose (0, 2, 1) winding is clockwise seen from outside

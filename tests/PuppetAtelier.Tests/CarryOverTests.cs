@@ -10,10 +10,10 @@ using Xunit;
 [Collection("Engine")]
 public class CarryOverTests
 {
-    /// <summary>An earlier build's creation of the pebble, painted red all over on model version 0.</summary>
-    static string SaveForModelZero(CreationStore store)
+    /// <summary>An earlier build's creation of a puppet, painted red all over on model version 0.</summary>
+    static string SaveForModelZero(CreationStore store, string puppet)
     {
-        var metadata = CreationStore.New(new PuppetDefinition { id = "pebble", modelVersion = 0 }, 1024);
+        var metadata = CreationStore.New(new PuppetDefinition { id = puppet, modelVersion = 0 }, 1024);
         store.Save(metadata, Game.RedPaint, new Texture2D(8, 8).EncodeToPNG());
         return metadata.id;
     }
@@ -34,7 +34,7 @@ public class CarryOverTests
             // Where the build called Calterix kept its prefs and saves.
             var earlier = Path.Combine(config, "unity3d", "Calterix", "Calterix");
             var old = new CreationStore(Path.Combine(earlier, "Creations"));
-            string id = SaveForModelZero(old);
+            string id = SaveForModelZero(old, "pebble");
             old.Remember(id);
             new ColorShelf(Path.Combine(earlier, "Palette.json")).Save(Color.red);
             File.WriteAllText(Path.Combine(earlier, "prefs"),
@@ -42,8 +42,6 @@ public class CarryOverTests
 
             PlayerLoop.RunInitializers(typeof(AtelierApp).Assembly);
             var app = Scene.Build();
-            var pebble = app.catalog.Find("pebble");
-            pebble.legacy = new[] { new LegacyModel { mesh = pebble.prefab.GetComponentInChildren<MeshFilter>(true).sharedMesh, modelVersion = 0 } };
             for (int i = 0; i < 3; i++) PlayerLoop.Frame();
 
             Assert.Equal(0.25f, app.Music);
@@ -75,7 +73,7 @@ public class CarryOverTests
     {
         var game = new Game().Start();
         var app = game.App;
-        string id = SaveForModelZero(app.Store);
+        string id = SaveForModelZero(app.Store, "sprout");
         Assert.False(app.Open(id));
         Assert.Equal(AppScreen.Menu, app.State);
         Assert.NotEqual(id, app.Creation.id);
