@@ -6,8 +6,8 @@ using Xunit;
 [Collection("Engine")]
 public class PaintingTests
 {
-    // Points on the Player's figure, in the puppet's own space: the head's front and the left arm's front.
-    static readonly Vector3 Head = new Vector3(-0.1f, 1.5f, -0.38f);
+    // Points on the Player's figure, in the puppet's own space: the head's, the body's and the left arm's front.
+    static readonly Vector3 Head = new Vector3(-0.1f, 1.5f, -0.38f), Body = new Vector3(0f, 0.6f, -0.28f);
     static readonly Vector3 Arm = new Vector3(0.43f, 0.5f, -0.13f), ArmUp = new Vector3(0.43f, 0.8f, -0.13f);
 
     [Fact]
@@ -49,9 +49,8 @@ public class PaintingTests
             Assert.Equal(part, app.UI.PartLine);
         });
         game.Press("lock-to-part");
-        var body = new Vector3(0f, 0.6f, -0.28f);
-        Held(Head, body, "Head");
-        Held(body, Head, "Body");
+        Held(Head, Body, "Head");
+        Held(Body, Head, "Body");
         Counted(5, 5, 0);
         game.Press("lock-to-part");
 
