@@ -91,6 +91,7 @@ namespace PuppetAtelier
         {
             if (PlayerPrefs.HasKey(key) && Get(key, value) == value) return;
             PlayerPrefs.SetInt(key, value ? 1 : 0);
+            PlayerPrefs.Save();
             Changed?.Invoke();
         }
     }

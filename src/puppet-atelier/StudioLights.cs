@@ -85,8 +85,8 @@ namespace PuppetAtelier
                 Apply(Rig, Enabled ? Now : Off, Enabled ? probe : null);
             }
 
-            // Visible only while the lamp is lit and motion is not reduced.
-            bool visible = Enabled && !app.ReducedMotion && Now.lampLevel > 0.05f;
+            // Visible only while the lamp is lit, motion is not reduced and no shot holds the lights.
+            bool visible = !held && Enabled && !app.ReducedMotion && Now.lampLevel > 0.05f;
             if (motes != null && motes.activeSelf != visible)
                 motes.SetActive(visible);
             if (visible)
@@ -207,7 +207,7 @@ namespace PuppetAtelier
                 typeof(MeshFilter), typeof(MeshRenderer));
             // Parented to the studio at its origin, unscaled.
             motes.transform.SetParent(app.studio.transform, false);
-            motes.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
+            motes.transform.SetLocalPositionAndRotation(Vector3.zero, Quaternion.identity);
             motes.transform.localScale = Vector3.one;
             motes.GetComponent<MeshFilter>().sharedMesh = moteMesh;
             var rend = motes.GetComponent<MeshRenderer>();

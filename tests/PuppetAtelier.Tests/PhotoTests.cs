@@ -38,6 +38,11 @@ public class PhotoTests
         // Linux has no image clipboard: the booth offers no copy, and shows the photo in its folder instead.
         Assert.Null(game.Root.Q("copy-photo"));
         Assert.NotNull(game.Root.Q("show-in-folder"));
+        // The web build hands photos to the browser's downloads: it has no folder to show.
+        PlayerLoop.SetPlatform(RuntimePlatform.WebGLPlayer);
+        game.App.UI.Build();
+        PlayerLoop.SetPlatform(RuntimePlatform.LinuxPlayer);
+        Assert.Null(game.Root.Q("show-in-folder"));
     }
 
     static int BigEndian(byte[] bytes, int at) => bytes[at] << 24 | bytes[at + 1] << 16 | bytes[at + 2] << 8 | bytes[at + 3];

@@ -47,6 +47,7 @@ public static class PaintVerification
         VerificationReport report = new VerificationReport { device = SystemInfo.graphicsDeviceName, backend = SystemInfo.graphicsDeviceType.ToString(), unity = Application.unityVersion };
         GameObject subject = null, cameraObject = null;
         PaintCanvas canvas = null;
+        Texture2D snapshot = null;
         try
         {
             PuppetDefinition def = catalog.puppets[0];
@@ -74,7 +75,7 @@ public static class PaintVerification
             canvas.Dab(front.point, front.normal, camera, brush, 1f);
             dabTime.Stop(); report.dabMilliseconds = (float)dabTime.Elapsed.TotalMilliseconds;
             canvas.EndOperation();
-            Texture2D snapshot = canvas.Readback();
+            snapshot = canvas.Readback();
             File.WriteAllBytes(Path.Combine(directory, "slice-paint.png"), snapshot.EncodeToPNG());
             report.paintedPixels = AlphaPixels(snapshot);
             Require(report.paintedPixels > 30, "Brush produced no paint");
@@ -99,7 +100,7 @@ public static class PaintVerification
             using (PaintCanvas clean = new PaintCanvas(filter, def.regions, catalog.ceramic, catalog.brush, catalog.maps, 1024))
             {
                 Texture2D check = clean.Readback();
-                Require(AlphaPixels(check) == 0, "Two canvases share mutable state"); UnityEngine.Object.DestroyImmediate(check);
+                try { Require(AlphaPixels(check) == 0, "Two canvases share mutable state"); } finally { UnityEngine.Object.DestroyImmediate(check); }
                 report.independentCanvases = true;
                 RaycastHit leftArm, rightArm;
                 Require(collider.Raycast(new Ray(new Vector3(9.570f, 0.65f, -3f), Vector3.forward), out leftArm, 10f), "Left arm miss");
@@ -108,25 +109,25 @@ public static class PaintVerification
                 Require(region > 0 && region != clean.RegionAt(rightArm.textureCoord), "Arms share a region mask");
                 clean.Fill(region, brush);
                 Texture2D regionCheck = clean.Readback();
-                Require(regionCheck.GetPixelBilinear(leftArm.textureCoord.x, leftArm.textureCoord.y).a > .8f && regionCheck.GetPixelBilinear(rightArm.textureCoord.x, rightArm.textureCoord.y).a < .01f, "Region fill leaked between arms"); UnityEngine.Object.DestroyImmediate(regionCheck);
+                try { Require(regionCheck.GetPixelBilinear(leftArm.textureCoord.x, leftArm.textureCoord.y).a > .8f && regionCheck.GetPixelBilinear(rightArm.textureCoord.x, rightArm.textureCoord.y).a < .01f, "Region fill leaked between arms"); } finally { UnityEngine.Object.DestroyImmediate(regionCheck); }
                 report.independentRegions = true;
                 Texture2D after = canvas.Readback();
-                Require(Differences(beforeOtherCanvas, after.GetRawTextureData()) == 0, "Filling another canvas changed the first"); UnityEngine.Object.DestroyImmediate(after);
+                try { Require(Differences(beforeOtherCanvas, after.GetRawTextureData()) == 0, "Filling another canvas changed the first"); } finally { UnityEngine.Object.DestroyImmediate(after); }
             }
             canvas.History.Undo();
             Texture2D erased = canvas.Readback();
-            Require(AlphaPixels(erased) == 0, "Undo failed"); UnityEngine.Object.DestroyImmediate(erased);
+            try { Require(AlphaPixels(erased) == 0, "Undo failed"); } finally { UnityEngine.Object.DestroyImmediate(erased); }
             canvas.History.Redo();
             Texture2D redone = canvas.Readback();
-            Require(Differences(beforeOtherCanvas, redone.GetRawTextureData()) == 0, "Redo failed"); UnityEngine.Object.DestroyImmediate(redone);
+            try { Require(Differences(beforeOtherCanvas, redone.GetRawTextureData()) == 0, "Redo failed"); } finally { UnityEngine.Object.DestroyImmediate(redone); }
             brush.tool = PaintTool.Eraser;
             canvas.BeginOperation();
             canvas.Dab(front.point, front.normal, camera, brush, 1f);
             canvas.EndOperation();
             Texture2D afterEraser = canvas.Readback();
             report.erasedPixels = AlphaPixels(afterEraser);
-            Require(report.erasedPixels < report.paintedPixels, "Eraser did not remove alpha");
             UnityEngine.Object.DestroyImmediate(afterEraser);
+            Require(report.erasedPixels < report.paintedPixels, "Eraser did not remove alpha");
             canvas.History.Undo();
             canvas.BaseColor = new Color(0.6f, 0.8f, 0.7f);
             string dir = Path.Combine(directory, "test-saves");
@@ -141,8 +142,8 @@ public static class PaintVerification
             canvas.Load(saved.Paint, saved.metadata.baseColor);
             Texture2D roundTrip = canvas.Readback();
             report.roundTripDifferentBytes = Differences(beforeOtherCanvas, roundTrip.GetRawTextureData());
-            Require(report.roundTripDifferentBytes == 0, "Saved colors/details changed");
             UnityEngine.Object.DestroyImmediate(roundTrip);
+            Require(report.roundTripDifferentBytes == 0, "Saved colors/details changed");
             store.Save(meta, png, png);
             File.WriteAllText(Path.Combine(store.Load(meta.id, true, null).directory, "paint.png"), "interrupted/corrupt");
             Require(store.Load(meta.id, true, null).recovered, "Corrupt generation did not recover");
@@ -162,8 +163,8 @@ public static class PaintVerification
                 photo.ReadPixels(new Rect(0, 0, 768, 768), 0, 0); photo.Apply();
                 File.WriteAllBytes(Path.Combine(directory, "slice-reloaded.png"), photo.EncodeToPNG());
                 Color centre = photo.GetPixel(384, 460), corner = photo.GetPixel(0, 0);
-                Require(Vector3.Distance(new Vector3(centre.r, centre.g, centre.b), new Vector3(corner.r, corner.g, corner.b)) > .05f, "Photo contains only background");
                 RenderTexture.active = previous; camera.targetTexture = null; PaintCanvas.Release(target); UnityEngine.Object.DestroyImmediate(photo);
+                Require(Vector3.Distance(new Vector3(centre.r, centre.g, centre.b), new Vector3(corner.r, corner.g, corner.b)) > .05f, "Photo contains only background");
                 UnityEngine.Object.DestroyImmediate(snapshot);
             }
             else UnityEngine.Object.DestroyImmediate(snapshot);
@@ -180,6 +181,7 @@ public static class PaintVerification
             if (canvas != null) canvas.Dispose();
             if (subject != null) UnityEngine.Object.DestroyImmediate(subject);
             if (cameraObject != null) UnityEngine.Object.DestroyImmediate(cameraObject);
+            if (snapshot != null) UnityEngine.Object.DestroyImmediate(snapshot);
         }
         return report;
     }

@@ -20,7 +20,11 @@ namespace PuppetAtelier
             {
                 runId = Guid.NewGuid().ToString("N"), platform = Fonts.Platform, textSizePercent = Prefs.TextSize,
                 startupSeconds = Time.realtimeSinceStartup, locale = Loc.Tag, startupOnly = Has("--atelier-startup-only"),
+#if ENABLE_IL2CPP
+                backend = "IL2CPP"
+#else
                 backend = "Mono"
+#endif
             };
             using var usedCounter = Counter("Total Used Memory"); using var textureCounter = Counter("Texture Memory"); using var gcCounter = Counter("GC Used Memory");
             yield return null;

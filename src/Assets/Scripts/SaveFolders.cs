@@ -1,3 +1,4 @@
+using System.IO;
 using UnityEngine;
 
 namespace PuppetAtelier
@@ -8,8 +9,8 @@ namespace PuppetAtelier
     public static class SaveFolders
     {
         /// <summary>
-        /// The internal save folder and the shared one, both resolved from Unity's
-        /// persistent data path.
+        /// The internal save folder, Unity's persistent data path, and the shared one:
+        /// the app's own folder on Android's shared storage, while it is mounted.
         /// </summary>
         static string files, shared;
 
@@ -20,7 +21,9 @@ namespace PuppetAtelier
             {
                 return;
             }
-            files = shared = Application.persistentDataPath;
+            files = Application.persistentDataPath;
+            shared = Path.Combine("/storage/emulated/0/Android/data", Application.identifier, "files");
+            if (!Directory.Exists(shared)) shared = null;
         }
 
         /// <summary>The folder saves live in.</summary>

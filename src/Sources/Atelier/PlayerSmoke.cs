@@ -204,7 +204,7 @@ public sealed partial class PlayerSmoke : MonoBehaviour {
             app.UI.DismissToast();
             Physics.SyncTransforms();
             if (Physics.Raycast(new Ray(new Vector3(0, 1.28f, -3f), Vector3.forward),
-                    out RaycastHit stampHit, 10, ThumbnailSize)) {
+                    out RaycastHit stampHit, 10, 1 << 8)) {
                 var tool = app.Brush.tool;
                 string stamp = app.Brush.stampId;
                 float radius = app.Brush.radius;

@@ -47,6 +47,12 @@ namespace UnityEngine
             this.position = position;
         }
 
+        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
+        {
+            this.localPosition = localPosition;
+            this.localRotation = localRotation;
+        }
+
         public void LookAt(Vector3 worldPosition)
         {
             var direction = worldPosition - position;

@@ -423,10 +423,9 @@ namespace PuppetAtelier
         StoredCreation HomeCreation(out bool onBench)
         {
             onBench = false;
-            if (app.Creation == null) return null;
             try
             {
-                if (app.Store.Has(app.Creation.id))
+                if (app.Creation != null && app.Store.Has(app.Creation.id))
                 {
                     onBench = true;
                     return app.Store.Load(app.Creation.id);   // the durable record carries the thumbnail

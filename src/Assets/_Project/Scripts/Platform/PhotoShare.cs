@@ -25,8 +25,9 @@ namespace PuppetAtelier
         public static void Open(string path) { }
 
         /// <summary>True on the systems that show where a file is — on a mobile
-        /// device showing a path means nothing to the child there.</summary>
-        public static bool CanReveal { get { return !Application.isMobilePlatform; } }
+        /// device showing a path means nothing to the child there, and the web
+        /// build has no folder to show.</summary>
+        public static bool CanReveal { get { return !Application.isMobilePlatform && !Downloads; } }
 
         /// <summary>
         /// Shows <paramref name="path"/> selected in the file browser's own

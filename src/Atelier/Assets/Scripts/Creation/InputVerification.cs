@@ -40,6 +40,7 @@ namespace PuppetAtelier
         {
             InputVerificationReport report = new InputVerificationReport
             { resolution = app.Canvas.Resolution };
+            Texture2D fast = null;
             try
             {
                 Physics.SyncTransforms();
@@ -53,7 +54,7 @@ namespace PuppetAtelier
                 app.Input.ProcessPaint(start, true, true, false, 1f);
                 app.Input.ProcessPaint(end, false, true, false, 1f);
                 app.Input.ProcessPaint(end, false, false, false, 1f);
-                Texture2D fast = app.Canvas.Readback();
+                fast = app.Canvas.Readback();
                 timer.Stop();
                 report.fastStrokeAndReadbackMilliseconds = timer.Elapsed.TotalMilliseconds;
                 for (int sample = 0; sample <= 30; sample++)
@@ -140,6 +141,7 @@ namespace PuppetAtelier
             finally
             {
                 app.Input.End(); app.Canvas.Reset(); app.Canvas.History.Clear();
+                if (fast != null) UnityEngine.Object.Destroy(fast);
             }
             return report;
         }
