@@ -14,7 +14,7 @@ namespace PuppetAtelier
         /// </summary>
         static string files, shared;
 
-        /// <summary>Resolves both folders from persistentDataPath, once.</summary>
+        /// <summary>Resolves both folders, once.</summary>
         static void Ask()
         {
             if (files != null)
