@@ -12,37 +12,35 @@ namespace PuppetAtelier
     {
         private sealed partial class FeedbackPath
         {
-            FeedbackScope sm => scope;
-
             internal void CheckFeedbackGate()
             {
-                int before = sm.report.interceptedLinks.Count;
+                int before = scope.report.interceptedLinks.Count;
                 string entry = bug ? "about-bug" : "about-feature";
 
-                Press(sm.root.Q<Button>("gate-cancel"));
-                sm.si.Require(!sm.app.UI.DialogOpen && sm.report.interceptedLinks.Count == before, "Cancel opened feedback");
+                Press(scope.root.Q<Button>("gate-cancel"));
+                scope.smoke.Require(!scope.app.UI.DialogOpen && scope.report.interceptedLinks.Count == before, "Cancel opened feedback");
 
-                sm.app.UI.AboutDialog();
-                Press(sm.root.Q<Button>(entry));
-                sm.app.UI.Escape();
-                sm.si.Require(!sm.app.UI.DialogOpen && sm.report.interceptedLinks.Count == before, "Escape opened feedback");
+                scope.app.UI.AboutDialog();
+                Press(scope.root.Q<Button>(entry));
+                scope.app.UI.Escape();
+                scope.smoke.Require(!scope.app.UI.DialogOpen && scope.report.interceptedLinks.Count == before, "Escape opened feedback");
 
-                sm.app.UI.AboutDialog();
-                Press(sm.root.Q<Button>(entry));
-                string answer = sm.app.UI.Gate.Answer.ToString();
+                scope.app.UI.AboutDialog();
+                Press(scope.root.Q<Button>(entry));
+                string answer = scope.app.UI.Gate.Answer.ToString();
                 foreach (char digit in answer)
-                    Press(sm.root.Q<Button>("gate-key-" + digit));
-                Press(sm.root.Q<Button>("gate-check"));
+                    Press(scope.root.Q<Button>("gate-key-" + digit));
+                Press(scope.root.Q<Button>("gate-check"));
 
-                sm.si.Require(sm.report.interceptedLinks.Count == before + 1, "Feedback did not open exactly once");
-                sm.si.Require(sm.report.interceptedLinks[before].Contains(bug ? "%5BBug%5D" : "%5BFeature%5D"), "Wrong feedback destination");
+                scope.smoke.Require(scope.report.interceptedLinks.Count == before + 1, "Feedback did not open exactly once");
+                scope.smoke.Require(scope.report.interceptedLinks[before].Contains(bug ? "%5BBug%5D" : "%5BFeature%5D"), "Wrong feedback destination");
                 if (bug)
-                    sm.report.bugGate = true;
+                    scope.report.bugGate = true;
                 else
-                    sm.report.featureGate = true;
+                    scope.report.featureGate = true;
 
-                Press(sm.root.Q<Button>("about-close"));
-                sm.si.Require(!sm.app.UI.DialogOpen, "About close failed");
+                Press(scope.root.Q<Button>("about-close"));
+                scope.smoke.Require(!scope.app.UI.DialogOpen, "About close failed");
             }
         }
 
@@ -134,7 +132,7 @@ namespace PuppetAtelier
 
             internal IEnumerator Menu()
             {
-                return jq(ShowMenu);
+                return RunFrame(ShowMenu);
             }
 
             internal void ShowMenu()
@@ -144,7 +142,7 @@ namespace PuppetAtelier
 
             internal IEnumerator Selection()
             {
-                return jq(ShowSelection);
+                return RunFrame(ShowSelection);
             }
 
             internal void ShowSelection()
@@ -154,7 +152,7 @@ namespace PuppetAtelier
 
             internal IEnumerator Atelier()
             {
-                return jq(ShowAtelier);
+                return RunFrame(ShowAtelier);
             }
 
             internal void ShowAtelier()
@@ -164,7 +162,7 @@ namespace PuppetAtelier
 
             internal IEnumerator Colors()
             {
-                return jq(ShowColors);
+                return RunFrame(ShowColors);
             }
 
             internal void ShowColors()
@@ -188,7 +186,7 @@ namespace PuppetAtelier
 
             internal IEnumerator Settings()
             {
-                return jq(ShowSettings);
+                return RunFrame(ShowSettings);
             }
 
             internal void ShowSettings()
@@ -204,7 +202,7 @@ namespace PuppetAtelier
 
             internal IEnumerator ResetPrompt()
             {
-                return jq(ShowResetPrompt);
+                return RunFrame(ShowResetPrompt);
             }
 
             internal void ShowResetPrompt()
@@ -220,7 +218,7 @@ namespace PuppetAtelier
 
             internal IEnumerator Tour()
             {
-                return jq(ShowTour);
+                return RunFrame(ShowTour);
             }
 
             internal void ShowTour()
@@ -236,7 +234,7 @@ namespace PuppetAtelier
 
             internal IEnumerator Photo()
             {
-                return jq(ShowPhoto);
+                return RunFrame(ShowPhoto);
             }
 
             internal void ShowPhoto()
@@ -246,7 +244,7 @@ namespace PuppetAtelier
 
             internal IEnumerator Gallery()
             {
-                return jq(ShowGallery);
+                return RunFrame(ShowGallery);
             }
 
             internal void ShowGallery()
@@ -282,7 +280,7 @@ namespace PuppetAtelier
 
             internal IEnumerator EraserRing()
             {
-                return jq(ShowEraserRing);
+                return RunFrame(ShowEraserRing);
             }
 
             internal void ShowEraserRing()
@@ -305,7 +303,7 @@ namespace PuppetAtelier
 
             internal IEnumerator ToolsTray()
             {
-                return jq(ShowToolsTray);
+                return RunFrame(ShowToolsTray);
             }
 
             internal void ShowToolsTray()
@@ -321,7 +319,7 @@ namespace PuppetAtelier
 
             internal IEnumerator BrushTray()
             {
-                return jq(ShowBrushTray);
+                return RunFrame(ShowBrushTray);
             }
 
             internal void ShowBrushTray()
@@ -370,7 +368,6 @@ namespace PuppetAtelier
         static VisualElement Root(AtelierApp app) => app.UI.document.rootVisualElement;
         // Keeps the real pointer away from the captured screens, so nothing hovers by chance.
         static Vector2 ScreenToPanel(Vector2 screen) => CachedLambdas.Instance.Away(screen);
-        static IEnumerator jq(Action step) => RunFrame(step);
 
         private sealed class PaletteFailure
         {

@@ -245,7 +245,7 @@ namespace PuppetAtelier
             var problems = new List<string>();
             if (root?.panel == null) return problems;
             var area = new UnityEngine.Rect(0f, 0f, root.layout.width, root.layout.height);
-            WalkPhone(root, Vector2.zero, false, targets, area, problems);
+            CollectLayoutProblems(root, Vector2.zero, false, targets, area, problems);
             return problems;
         }
 

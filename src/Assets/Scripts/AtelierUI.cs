@@ -209,7 +209,7 @@ namespace PuppetAtelier
             {
                 if (current == null || one.shelf != shelf)
                 {
-                    EnterInteractive();
+                    PadShelfRow();
                     string name = Loc.Shelf(one.shelf);
                     Label title = Text(scroll, name, "shelf-title display" +
                         (current == null ? "" : " later"));
@@ -232,11 +232,11 @@ namespace PuppetAtelier
                     new StyleBackground(PuppetPortraits.For(app.catalog, one));
                 Label name2 = Text(it, Loc.PuppetName(one), "puppet-name display");
                 this.Fit(name2, it);
-                Keep(name2, null, 3, null, 0, false, () => ScaleShown(), true);
+                Keep(name2, null, 3, null, 0, false, () => DropToTwoColumns(), true);
                 if (!Phone) Text(it, Loc.Plural("selection.part_count", PaintableParts(one)), "part-count");
                 cells++;
             }
-            EnterInteractive();
+            PadShelfRow();
             ScrollView navigation = card as ScrollView ?? scroll;
             navigation.verticalScroller.valueChanged += _ => SpyShelves();
             navigation.RegisterCallback<GeometryChangedEvent>(evt => SpyShelves());

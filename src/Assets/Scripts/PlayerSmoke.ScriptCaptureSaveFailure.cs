@@ -10,11 +10,7 @@ namespace PuppetAtelier
 {
     public sealed partial class PlayerSmoke : MonoBehaviour
     {
-        IEnumerator ScriptCapture(AtelierApp app, string dir) => Run(dir, app);
-
-        IEnumerator SaveFailure(AtelierApp app, string dir, Action<string> fail) => Backoff(app, fail, dir);
-
-        IEnumerator Run(string dir, AtelierApp app)
+        IEnumerator ScriptCapture(AtelierApp app, string dir)
         {
             var report = new ScriptCaptureReport
             {
@@ -118,7 +114,7 @@ namespace PuppetAtelier
             }
         }
 
-        static IEnumerator Backoff(AtelierApp app, Action<string> fail, string dir)
+        static IEnumerator SaveFailure(AtelierApp app, string dir, Action<string> fail)
         {
             var creationDir = Path.Combine(app.Store.Root, app.Creation.id);
             var parked = creationDir + ".blocked";

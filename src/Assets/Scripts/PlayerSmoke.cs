@@ -209,7 +209,6 @@ namespace PuppetAtelier
             public PlayerSmoke smoke;
             public AtelierApp app;
             public VisualElement root;
-            public PlayerSmoke si => smoke;
 
             internal void Guard(System.Action action)
             {

@@ -342,7 +342,7 @@ public sealed partial class AtelierUI : MonoBehaviour
         var container = document.rootVisualElement;
         container.Clear();
         container.styleSheets.Add(Sheet);
-        Fonts.Attach(document.panelSettings, stylesheet);
+        Fonts.Attach(document.panelSettings, Sheet);
         Fonts.Show(Loc.Locale);
         root = new VisualElement { name = "safe-root" };
         container.Add(root);

@@ -166,7 +166,7 @@ namespace PuppetAtelier
         };
 
         // The view dial, three to a row; a null facet leaves its cell empty.
-        static readonly (string facet, string icon, bool left, string help)[] DialDefs =
+        static readonly (string facet, string icon, bool bold, string help)[] DialDefs =
         {
             (null, null, false, null), ("Top", Glyph.CaretUp, true, "view.top.tip"), ("Zoom in", Glyph.ZoomIn, false, "view.zoom_in.tip"),
             ("Left", Glyph.CaretLeft, true, "view.left.tip"), ("Front", Glyph.Smiley, false, "view.front.tip"), ("Right", Glyph.CaretRight, true, "view.right.tip"),
@@ -394,10 +394,10 @@ namespace PuppetAtelier
             return label;
         }
 
-        /// <summary>A glyph from the icon font; friendly draws it in the bold weight.</summary>
-        Label Icon(VisualElement parent, string glyph, float size, string ink = null, bool friendly = false)
+        /// <summary>A glyph from the icon font; bold draws it in the bold weight.</summary>
+        Label Icon(VisualElement parent, string glyph, float size, string ink = null, bool bold = false)
         {
-            Label icon = Text(parent, glyph, "icon " + ink + (friendly ? " bold" : ""));
+            Label icon = Text(parent, glyph, "icon " + ink + (bold ? " bold" : ""));
             icon.style.fontSize = size;
             return icon;
         }
@@ -420,13 +420,13 @@ namespace PuppetAtelier
             return button;
         }
 
-        /// <summary>A button with an icon and a kept label; foretop and letter are the gap and steps under their other names.</summary>
+        /// <summary>A button with an icon and a kept label.</summary>
         Button Pill(VisualElement parent, string classes, string glyph, string label, float size, string labelClasses, Action action,
-            string accent = null, bool friendly = false, float gap = 8f, int steps = 1, bool iconOnly = false, float foretop = -1f, int letter = 0)
+            string accent = null, bool bold = false, float gap = 8f, int steps = 1, bool iconOnly = false)
         {
             Button button = Button(parent, classes, action);
-            After(Icon(button, glyph, size, accent, friendly), foretop >= 0f ? foretop : gap);
-            Keep(Text(button, label, labelClasses), button, letter > 0 ? letter : steps, null, 0, iconOnly, null, false);
+            After(Icon(button, glyph, size, accent, bold), gap);
+            Keep(Text(button, label, labelClasses), button, steps, null, 0, iconOnly, null, false);
             return button;
         }
 
@@ -546,16 +546,9 @@ namespace PuppetAtelier
         // The desktop rail holds one tool a row; the caption sits level with the chosen one.
         float ToolTagTop(int index) => 14f + 60f * index;
 
-        static int CompareNames(string a, string b) => CompareText(a, b);
-        static int CompareRecent(StoredCreation a, StoredCreation b) => CompareNewestFirst(a, b);
-
-        void WalkPhone(VisualElement element, Vector2 origin, bool scrolled, bool targets, Rect area, List<string> problems) =>
-            CollectLayoutProblems(element, origin, scrolled, targets, area, problems);
-
         bool KeysChanged => ShowKeys && app.Input.KeysVersion != keysShown;
 
         static StyleSheet Sheet => global::PuppetAtelier.Palette.Sheet;
-        StyleSheet stylesheet => Sheet;
 
         static int ScreenWidth => FixedScreen?.x ?? Screen.width;
         static int ScreenHeight => FixedScreen?.y ?? Screen.height;
@@ -619,7 +612,7 @@ namespace PuppetAtelier
                 container.styleSheets.Remove(paletteOverride);
                 container.styleSheets.Add(paletteOverride);
             }
-            Fonts.Attach(document.panelSettings, stylesheet);
+            Fonts.Attach(document.panelSettings, Sheet);
             Fonts.Show(Loc.Locale);
             root = new VisualElement { name = "safe-root" };
             root.style.position = Position.Absolute;
@@ -779,7 +772,7 @@ namespace PuppetAtelier
         // === Selection ===============================================
 
         // A shelf's last row is padded out, so its cards keep the width of the full rows above.
-        void EnterInteractive()
+        void PadShelfRow()
         {
             VisualElement grid = puppetScroll?.Children().LastOrDefault(e => e.ClassListContains("puppet-grid"));
             if (grid == null || grid.childCount < 2) return;
@@ -788,7 +781,7 @@ namespace PuppetAtelier
         }
 
         // A name that cannot fit three across drops the browser to two, for this screen, language and text size.
-        void ScaleShown()
+        void DropToTwoColumns()
         {
             string key = Loc.Version + ":" + ScreenWidth + "x" + ScreenHeight + ":" + TextScale;
             if (!Compact || twoColumns == key) return;
@@ -819,8 +812,8 @@ namespace PuppetAtelier
 
             public int ByBlank(StoredCreation a, StoredCreation b)
             {
-                int order = CompareNames(blankName(a.metadata.dollId), blankName(b.metadata.dollId));
-                return order == 0 ? CompareRecent(a, b) : order;
+                int order = CompareText(blankName(a.metadata.dollId), blankName(b.metadata.dollId));
+                return order == 0 ? CompareNewestFirst(a, b) : order;
             }
         }
 

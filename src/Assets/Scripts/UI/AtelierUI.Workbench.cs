@@ -41,7 +41,7 @@ namespace PuppetAtelier
               Well(well, "well", code, "Color " + code); wells.Add((code, well)); }
 
             var baseCoat = Pill(card, "base-coat btn-lime", "\uE6F4", Loc.T(Compact ? "colors.base_coat.compact" : "colors.base_coat"), 16, "base-label", () =>
-            { app.Canvas.SetBase(app.Brush.color); app.RecordAction(); }, "orange", foretop: 6);
+            { app.Canvas.SetBase(app.Brush.color); app.RecordAction(); }, "orange", gap: 6);
             Tip(baseCoat, Loc.T("colors.base_coat.tip"));
         }
 
@@ -213,14 +213,14 @@ namespace PuppetAtelier
             var grid = Ghost(card, "view-grid");
             viewTiles.Clear(); shownView = null;
             for (var i = 0; i < DialDefs.Length; i++)
-            { var (facet, icon, left, help) = DialDefs[i];
+            { var (facet, icon, bold, help) = DialDefs[i];
               var cell = Cell(grid, i, 3);
               if (facet == null) { Ghost(cell, "view-cell empty" + Gx(i, 3)); continue; }
               var view = facet == "Reset" ? "Front" : facet;
               var zoom = view.StartsWith("Zoom");
               System.Action action = zoom ? () => app.Orbit.ZoomStep(view == "Zoom in") : () => app.Orbit.TurnTo(view);
               var tile = Button(cell, "view-cell" + (facet == "Reset" ? " reset" : zoom ? " zoom" : "") + Gx(i, 3), action, Loc.T(help));
-              Icon(tile, icon, facet == "Front" ? iconSize + 4 : iconSize, null, left);
+              Icon(tile, icon, facet == "Front" ? iconSize + 4 : iconSize, null, bold);
               if (facet != "Reset" && !zoom) viewTiles[facet] = tile; }
             if (!Compact) NeutralRow(card);
         }
@@ -230,7 +230,7 @@ namespace PuppetAtelier
             var dock = Ghost(root, "action-dock");
             var bar = actionBar = Box(dock, "action-bar card-cyan soft");
             var tall = Compact ? 22 : 24;
-            if (Compact) { toolsToggle = Pill(bar, "tray-toggle", "\uE6C8", Loc.T("atelier.tools"), tall, "", () => ToggleTray("tools"), foretop: 5); Ghost(bar, "divider"); }
+            if (Compact) { toolsToggle = Pill(bar, "tray-toggle", "\uE6C8", Loc.T("atelier.tools"), tall, "", () => ToggleTray("tools"), gap: 5); Ghost(bar, "divider"); }
             undoButton = Flip<Button>(Round(bar, "raised", "\uE038", tall, true, () => app.Canvas.History.Undo(), UndoTip));
             redoButton = Flip<Button>(Round(bar, "raised", "\uE036", tall, true, () => app.Canvas.History.Redo(), RedoTip));
             if (!Compact) { history = Text(bar, "", "history"); Ghost(bar, "divider"); }
@@ -238,7 +238,7 @@ namespace PuppetAtelier
                 Phrase.Of("atelier.reset.action"), "\uEC54", ResetPaint), Loc.T("atelier.reset.tip"));
             Round(bar, "", "\uE10E", tall, false, () => app.Show(AppScreen.Photo), Loc.T("atelier.photo.tip"));
             saveButton = Pill(bar, "save-btn btn-yellow lift", "\uE248", Loc.T(Compact ? "atelier.save.short" : "atelier.save"), Compact ? 20 : 22,
-                "save-label display", Save, foretop: Compact ? 8 : 10, letter: 1);
+                "save-label display", Save, gap: Compact ? 8 : 10, steps: 1);
             Tip(saveButton, Loc.T("atelier.save"));
             helpButton = Round(bar, "", "\uE3E8", tall, true, ReplayTour, Loc.T("atelier.help.tip")); helpButton.name = "help";
             return bar;

@@ -348,7 +348,7 @@ namespace PuppetAtelier
                 // into the count.
                 var row = Ghost(progressBox, "progress-row");
                 Text(row, Loc.T("home.challenges"), "progress-title");
-                Before(Icon(row, "\uE320", 15, "gold", friendly: false), 4);
+                Before(Icon(row, "\uE320", 15, "gold", bold: false), 4);
                 fill = Ghost(Ghost(row, "bar"), "bar-fill");
                 Text(row, Progress(unlocked), "bar-count");
             }
@@ -357,7 +357,7 @@ namespace PuppetAtelier
                 var head = Ghost(progressBox, "progress-head");
                 var progressLabel = Box(head, "progress-label");
                 Text(progressLabel, Loc.T("challenge.title"), "progress-title");
-                Before(Icon(progressLabel, "\uE320", 18, "gold", friendly: false), 8);
+                Before(Icon(progressLabel, "\uE320", 18, "gold", bold: false), 8);
                 Tip(progressLabel, Loc.T("home.challenges.title"));
                 var meter = Box(head, "progress-meter");
                 fill = Ghost(Ghost(meter, "bar home-bar"), "bar-fill");
@@ -370,7 +370,7 @@ namespace PuppetAtelier
                     var chip = Box(chips, "challenge-chip row-" + i + (i > 0 ? " gx" : ""));
                     chip.name = "challenge-" + i;
                     Tip(chip, Loc.T(tipKey));
-                    Icon(Ghost(chip, "chip-tile"), icon, MinimumText, hue, friendly: false);
+                    Icon(Ghost(chip, "chip-tile"), icon, MinimumText, hue, bold: false);
                     Keep(Text(chip, Loc.T(nameKey), "chip-name wrap"), chip, flex: 1);
                     Check(chip, "chip-check", 14, earned[i]);
                 }
@@ -391,20 +391,20 @@ namespace PuppetAtelier
             var choose = Pill(create, freshInstall ? "menu-pill primary btn-yellow lift" : "menu-pill btn-white",
                 "\uE6A2", Loc.T(freshInstall ? "home.choose" : Compact ? "home.choose_new.short" : "home.choose_new"),
                 Compact ? 16 : 20, freshInstall ? "menu-pill-label cta-label display" : "menu-pill-label", () => app.Show(AppScreen.Selection),
-                accent: freshInstall ? null : "gold", friendly: false, gap: Compact ? 6 : 8);
+                accent: freshInstall ? null : "gold", bold: false, gap: Compact ? 6 : 8);
             choose.name = "choose-blank";
 
             var visitRow = freshInstall && Compact ? Ghost(column, "menu-row") : create;
             var gallery = Pill(visitRow, "menu-pill btn-white" + (visitRow.childCount > 0 ? " gx" : ""),
                 "\uE834", Loc.T(Compact ? "home.gallery.short" : "home.gallery"),
                 Compact ? 16 : 20, "menu-pill-label", () => app.Show(AppScreen.Gallery), accent: "rose",
-                friendly: false, gap: Compact ? 6 : 8);
+                bold: false, gap: Compact ? 6 : 8);
             gallery.name = "visit-gallery";
             rows.Add(visitRow);
 
             var tipPill = Pill(Phone ? visitRow : column, Phone ? "menu-pill gx btn-white" : "tip-jar-entry btn-white", "\uE2A8", Loc.T("home.tip_jar"),
                 Compact ? 16 : 18, "menu-pill-label", TipJarDialog, accent: "red",
-                friendly: false, gap: Phone ? 6 : 10);
+                bold: false, gap: Phone ? 6 : 10);
             tipPill.name = "tip-jar-entry";
             if (!Phone) rows.Add(tipPill);
 

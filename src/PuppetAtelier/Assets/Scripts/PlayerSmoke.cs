@@ -383,14 +383,14 @@ namespace PuppetAtelier
         private IEnumerator PaletteCapture(AtelierApp app, string dir)
         {
             if (Has(ScriptCaptureFlag))
-                yield return FlightUi.Run(app, dir);
+                yield return ScriptUi.Run(app, dir);
             if (Has(SiteCaptureFlag))
                 yield return SiteUi.Run(app, dir);
             yield return CapturePalette(app, dir);
         }
 
         // The script and site captures, run first when the palette capture is asked for with them.
-        private static class FlightUi
+        private static class ScriptUi
         {
             public static IEnumerator Run(AtelierApp app, string dir) =>
                 app.GetComponent<PlayerSmoke>().ScriptCapture(app, dir);

@@ -409,15 +409,15 @@ namespace PuppetAtelier
                 case GallerySort.Name:
                     order = (a, b) =>
                     {
-                        var byName = CompareNames(a.metadata.name, b.metadata.name);
-                        return byName == 0 ? CompareRecent(a, b) : byName;
+                        var byName = CompareText(a.metadata.name, b.metadata.name);
+                        return byName == 0 ? CompareNewestFirst(a, b) : byName;
                     };
                     break;
                 case GallerySort.Blank:
                     order = match.ByBlank;
                     break;
                 default:
-                    order = CompareRecent;
+                    order = CompareNewestFirst;
                     break;
             }
             shown.Sort(order);

@@ -10,11 +10,7 @@ namespace PuppetAtelier
 {
     public sealed partial class PlayerSmoke : MonoBehaviour
     {
-        IEnumerator Performance(AtelierApp app, string dir) => Absorption(app, dir);
-
-        IEnumerator RepaintProbe(AtelierApp app, string dir) => SmokeRepaint(app, dir);
-
-        IEnumerator Absorption(AtelierApp app, string dir)
+        IEnumerator Performance(AtelierApp app, string dir)
         {
             var report = new PerformanceReport
             {
@@ -259,7 +255,7 @@ namespace PuppetAtelier
             File.WriteAllText(Path.Combine(dir, "poses-report.json"), JsonUtility.ToJson(report, true));
         }
 
-        IEnumerator SmokeRepaint(AtelierApp app, string dir)
+        IEnumerator RepaintProbe(AtelierApp app, string dir)
         {
             var report = new RepaintReport();
             var panel = app.UI.document.panelSettings;
