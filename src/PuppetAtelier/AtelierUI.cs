@@ -30,7 +30,7 @@ namespace PuppetAtelier
             }
             // A visual paints when it has a colour or an image; a button always
             // counts as one.
-            bool Box(VisualElement child)
+            bool Paints(VisualElement child)
             {
                 var style = child.resolvedStyle;
                 return child is Button || style.backgroundColor.a > 0.01f
@@ -54,7 +54,7 @@ namespace PuppetAtelier
                     var overrun = 0f;
                     if ((scroll & 2) == 0) overrun = Mathf.Max(overrun, Mathf.Max(box.xMin - layout.xMin, layout.xMax - box.xMax));
                     if ((scroll & 1) == 0) overrun = Mathf.Max(overrun, Mathf.Max(box.yMin - layout.yMin, layout.yMax - box.yMax));
-                    if (overrun > 1.5f) found.Add($"{Name(e)} leaves {Name(decoration)} by {overrun:0} units");
+                    if (overrun > Overlap) found.Add($"{Name(e)} leaves {Name(decoration)} by {overrun:0} units");
                 }
 
                 if (e is Label label && !string.IsNullOrEmpty(label.text) && !e.ClassListContains("icon"))
@@ -78,7 +78,7 @@ namespace PuppetAtelier
                         var limit = decoration != null && !absolute && (scroll & 2) == 0
                             ? decoration.worldBound : layout;
                         var beyond = Mathf.Max(limit.xMin - pen, pen + measured - limit.xMax);
-                        if (beyond > 1.5f) found.Add(
+                        if (beyond > Overlap) found.Add(
                             $"{Name(e)} needs {measured:0} units and runs {beyond:0} past {(limit == layout ? "its box" : Name(decoration))}");
                     }
                     // A wrapping label must fit its height at the width it was given.
@@ -95,26 +95,26 @@ namespace PuppetAtelier
                 // Neighbours in a row must not overlap.
                 if (style.flexDirection is FlexDirection.Row or FlexDirection.RowReverse)
                 {
-                    VisualElement keep = null;
+                    VisualElement previous = null;
                     for (var i = 0; i < e.hierarchy.childCount; i++)
                     {
                         var child = e.hierarchy[i];
                         if (Hidden(child) || child.resolvedStyle.position == Position.Absolute) continue;
-                        if (keep != null)
+                        if (previous != null)
                         {
-                            var left = keep.worldBound;
+                            var left = previous.worldBound;
                             var right = child.worldBound;
                             var shared = Mathf.Min(left.xMax, right.xMax) - Mathf.Max(left.xMin, right.xMin);
                             if (shared > Overlap && Mathf.Min(left.yMax, right.yMax) - Mathf.Max(left.yMin, right.yMin) > Overlap)
-                                found.Add($"{Name(keep)} and {Name(child)} overlap by {shared:0} units");
+                                found.Add($"{Name(previous)} and {Name(child)} overlap by {shared:0} units");
                         }
-                        keep = child;
+                        previous = child;
                     }
                 }
 
                 if (e is TextField) return;
 
-                var judged = Box(e) ? e : absolute ? null : decoration;
+                var judged = Paints(e) ? e : absolute ? null : decoration;
 
                 var window = scroll;
                 if (e is ScrollView view)
@@ -165,10 +165,10 @@ namespace PuppetAtelier
             var marker = Array.IndexOf(args, "--atelier-phone-preview");
             if (marker < 0) return null;
 
-            (string name, int width, int height, int dpi, int cutLeft, int cutTop) se = args.ElementAtOrDefault(marker + 1) == "se"
+            (string name, int width, int height, int dpi, int cutLeft, int cutTop) phone = args.ElementAtOrDefault(marker + 1) == "se"
                 ? ("iPhone SE", 1334, 750, 326, 0, 0)
                 : ("iPhone 17 Pro", 2622, 1206, 460, 186, 63);
-            return (se.name, se.width, se.height, se.dpi, se.cutLeft, se.cutTop);
+            return (phone.name, phone.width, phone.height, phone.dpi, phone.cutLeft, phone.cutTop);
         }
 
         /// The dpi of the screen the layout is drawn for, scaled to the previewed

@@ -393,11 +393,11 @@ namespace PuppetAtelier {
 
         /// <summary>The pose the photo booth would print, clamped to what the mesh supplies.</summary>
         public string PhotoPose => Creation != null && Canvas != null
-            ? PuppetPoses.Shown(Canvas.Mesh, Creation.pose) : "neutral";
+            ? PuppetPoses.Shown(Canvas.Mesh, Creation.pose) : PuppetPoses.Neutral;
 
         /// <summary>The pose on the stage, which trails <see cref="PhotoPose"/> while it travels so
         /// the change reads as movement rather than substitution.</summary>
-        public string PoseShown => poseBlend?.Pose ?? "neutral";
+        public string PoseShown => poseBlend?.Pose ?? PuppetPoses.Neutral;
         /// <summary>How far the displayed puppet has traveled between its two shapes.</summary>
         public float PoseWeight => poseBlend?.Weight ?? 0f;
         /// <summary>True while the stage has not yet arrived at the chosen pose.</summary>
@@ -435,9 +435,9 @@ namespace PuppetAtelier {
         /// shaped it. Reduced motion snaps already there.</summary>
         void StagePose() {
             if (poseBlend == null) return;
-            string reach = State == AppScreen.Photo ? PhotoPose : "neutral";
+            string reach = State == AppScreen.Photo ? PhotoPose : PuppetPoses.Neutral;
             if (State != AppScreen.Photo || ReducedMotion) { poseTarget = null; poseBlend.Show(reach, 1f); return; }
-            if (poseBlend.Pose == reach && (reach == "neutral" || poseBlend.Weight >= 1f)) { poseTarget = null; return; }
+            if (poseBlend.Pose == reach && (reach == PuppetPoses.Neutral || poseBlend.Weight >= 1f)) { poseTarget = null; return; }
             // A fresh choice restarts its own travel but keeps the shape already seen, so changing
             // one's mind now hands over wherever the puppet had reached rather than where it was
             // headed. The outgoing pose then eases out before the newcomer rises.
@@ -452,13 +452,13 @@ namespace PuppetAtelier {
             float elapsed = Time.unscaledDeltaTime * 1000f;
             string shown = poseBlend.Pose;
             if (State != AppScreen.Photo) { StagePose(); return; }
-            if (shown != "neutral" && shown != poseTarget) {
+            if (shown != PuppetPoses.Neutral && shown != poseTarget) {
                 float weight = poseBlend.Weight - elapsed / PoseOutMilliseconds;
                 poseBlend.Show(shown, Mathf.Max(0f, weight));
                 if (weight <= 0f) poseClock = 0f;
                 return;
             }
-            if (poseTarget == "neutral") { poseTarget = null; return; }
+            if (poseTarget == PuppetPoses.Neutral) { poseTarget = null; return; }
             poseClock += elapsed;
             float travel = Mathf.Clamp01(poseClock / PoseMilliseconds);
             if (travel >= 1f) { poseBlend.Show(poseTarget, 1f); poseTarget = null; return; }
@@ -602,7 +602,7 @@ namespace PuppetAtelier {
             }
             if ((State != AppScreen.Atelier && State != AppScreen.Photo) || Input.IsPainting)
                 return;
-            if (Saving.Due(Time.unscaledTime, Application.platform == RuntimePlatform.WebGLPlayer ? 1f : 15f))
+            if (Saving.Due(Time.unscaledTime, Application.platform == RuntimePlatform.WebGLPlayer ? 1f : SaveTracker.Idle))
                 StartSave();
         }
 
@@ -1205,7 +1205,7 @@ namespace PuppetAtelier {
             for (int i = 0; i < pcm.Length; i++) pcm[i] = Mathf.Sin(i * 2 * Mathf.PI * 640f / 22050) * 0.06f * Mathf.Exp(-i / 230f);
             tap = AudioClip.Create("Original ceramic tap", pcm.Length, 1, 22050, false);
             tap.SetData(pcm, 0);
-            music.Initialize(Resources.LoadAll<AudioClip>("Music"), Music, true);
+            music.Initialize(Resources.LoadAll<AudioClip>(BackgroundMusic.ResourcePath), Music, true);
         }
 
         void DisposePuppet() {

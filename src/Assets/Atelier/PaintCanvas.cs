@@ -27,7 +27,7 @@ namespace PuppetAtelier
             trianglePixels = new RectInt[triangleBounds.Length];
             triangleTexels = new float[triangleBounds.Length];
             triangleNormals = new Vector3[triangleBounds.Length];
-            var mesh = Mesh.vertices;
+            var vertices = Mesh.vertices;
             var triangles = Mesh.triangles;
             var uvs = Mesh.uv;
             double area = 0, uvArea = 0;
@@ -36,9 +36,9 @@ namespace PuppetAtelier
                 var a = triangles[t * 3];
                 var b = triangles[t * 3 + 1];
                 var c = triangles[t * 3 + 2];
-                var pa = Transform.TransformPoint(mesh[a]);
-                var pb = Transform.TransformPoint(mesh[b]);
-                var pc = Transform.TransformPoint(mesh[c]);
+                var pa = Transform.TransformPoint(vertices[a]);
+                var pb = Transform.TransformPoint(vertices[b]);
+                var pc = Transform.TransformPoint(vertices[c]);
                 var bounds = new Bounds(pa, Vector3.zero);
                 bounds.Encapsulate(pb);
                 bounds.Encapsulate(pc);
@@ -447,13 +447,13 @@ namespace PuppetAtelier
             }
             // Vertices at the same position share one index, so edges split by uv seams still connect.
             var vertexByPosition = new Dictionary<Vector3, int>();
-            var vertexByTriangle = new int[vertices.Length];
+            var weldedVertex = new int[vertices.Length];
             for (var v = 0; v < vertices.Length; v++)
             {
-                if (!vertexByPosition.TryGetValue(vertices[v], out vertexByTriangle[v]))
+                if (!vertexByPosition.TryGetValue(vertices[v], out weldedVertex[v]))
                 {
-                    vertexByTriangle[v] = vertexByPosition.Count;
-                    vertexByPosition[vertices[v]] = vertexByTriangle[v];
+                    weldedVertex[v] = vertexByPosition.Count;
+                    vertexByPosition[vertices[v]] = weldedVertex[v];
                 }
             }
             across = new int[indices.Length];
@@ -461,8 +461,8 @@ namespace PuppetAtelier
             long welded = vertexByPosition.Count;
             for (var e = 0; e < indices.Length; e++)
             {
-                var from = vertexByTriangle[indices[e]];
-                var to = vertexByTriangle[indices[e - e % 3 + (e % 3 + 1) % 3]];
+                var from = weldedVertex[indices[e]];
+                var to = weldedVertex[indices[e - e % 3 + (e % 3 + 1) % 3]];
                 var key = Math.Min(from, to) * welded + Math.Max(from, to);
                 across[e] = -1;
                 if (openEdges.TryGetValue(key, out var other))

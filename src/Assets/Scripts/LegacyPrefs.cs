@@ -57,10 +57,10 @@ namespace PuppetAtelier
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Startup()
         {
-            bool unity = Application.platform == RuntimePlatform.LinuxPlayer;
+            bool linux = Application.platform == RuntimePlatform.LinuxPlayer;
             bool mac = Application.platform == RuntimePlatform.OSXPlayer;
             bool windows = Application.platform == RuntimePlatform.WindowsPlayer;
-            if (!(unity || mac || windows) || PlayerSmoke.Requested
+            if (!(linux || mac || windows) || PlayerSmoke.Requested
                 || PlayerPrefs.GetInt(DoneKey, 0) == 1)
             {
                 return;
@@ -69,7 +69,7 @@ namespace PuppetAtelier
             try
             {
                 // Each platform kept its prefs in its own place; no mac domain reader is in this build.
-                int copied = unity ? FromFiles(Application.persistentDataPath, PlayerPrefs.HasKey, Set) : 0;
+                int copied = linux ? FromFiles(Application.persistentDataPath, PlayerPrefs.HasKey, Set) : 0;
                 foreach (string earlier in windows ? LegacySaves.LegacyNames : Array.Empty<string>())
                 {
                     copied += Copy(Registry(earlier), PlayerPrefs.HasKey, Set);

@@ -15,9 +15,9 @@ namespace PuppetAtelier
         /// <summary>
         /// The region's own name, or "Region" followed by its number where it has none.
         /// </summary>
-        public string RegionName(int id)
-            => regionNames != null && id >= 0 && id < regionNames.Length
-               && !string.IsNullOrEmpty(regionNames[id]) ? regionNames[id] : $"Region {id}";
+        public string RegionName(int region)
+            => regionNames != null && region >= 0 && region < regionNames.Length
+               && !string.IsNullOrEmpty(regionNames[region]) ? regionNames[region] : $"Region {region}";
         public float frontPitch = 8f;
         public float portraitPitch = 8f;
         public GameObject prefab;

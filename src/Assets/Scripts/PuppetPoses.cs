@@ -125,10 +125,10 @@ namespace PuppetAtelier
                 for (int i = 0; i < count; i++)
                 {
                     Vector3 before = swingBefore[group[i]], after = swingAfter[group[i]];
-                    float stretch = before.magnitude, bend = after.magnitude;
-                    turns[i] = before.Equals(after) || stretch <= 0f || bend <= 0f
+                    float beforeLength = before.magnitude, afterLength = after.magnitude;
+                    turns[i] = before.Equals(after) || beforeLength <= 0f || afterLength <= 0f
                         ? Quaternion.identity
-                        : Quaternion.FromToRotation(before / stretch, after / bend);
+                        : Quaternion.FromToRotation(before / beforeLength, after / afterLength);
                 }
             }
 

@@ -1,3 +1,3 @@
 using System.Runtime.InteropServices;
-namespace PuppetAtelier{public static class WebPlayer{public static bool Leave()=>false;public static void CloseSaved(bool _){}
-public static void Download(byte[] _,string __,string ___)=>throw new System.PlatformNotSupportedException("Browser downloads require the web player.");}}
+namespace PuppetAtelier{public static class WebPlayer{public static bool Leave()=>false;public static void CloseSaved(bool saved){}
+public static void Download(byte[] data,string fileName,string mimeType)=>throw new System.PlatformNotSupportedException("Browser downloads require the web player.");}}

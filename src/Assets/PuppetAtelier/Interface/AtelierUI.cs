@@ -405,8 +405,8 @@ namespace PuppetAtelier
         /// <summary>The hover tip on a rail tool; with keys shown, the key line comes first.</summary>
         private string ToolTip(int i)
         {
-            (PaintTool tool, string name, _, _, string tip, string describedness) = ToolDefs[i];
-            string tooltip = tool == PaintTool.Stamp ? StampTip : Loc.T(describedness);
+            (PaintTool tool, string name, _, _, _, string tip) = ToolDefs[i];
+            string tooltip = tool == PaintTool.Stamp ? StampTip : Loc.T(tip);
             if (!ShowKeys) return tooltip;
             string toolName = Loc.T(name);
             string keyed = Loc.T("tool.key.tip", "tool", toolName,
@@ -445,7 +445,7 @@ namespace PuppetAtelier
             shownChallenges = -1;
             for (int i = 0; i < ChallengeDefs.Length; i++)
             {
-                (string key, string eyebrow, string icon, string hue) = ChallengeDefs[i];
+                (string key, string tip, string icon, string hue) = ChallengeDefs[i];
                 VisualElement row = Ghost(pillRows, "pill-row row-" + i);
                 Icon(Ghost(row, "pill-tile"), icon, MinimumText, hue, false);
                 Keep(Text(row, Loc.T(key), "pill-row-label"), pill, 1, null, 0, false, null, false);
@@ -525,7 +525,7 @@ namespace PuppetAtelier
             rotationSlider = null;
             Text(card, Loc.T("brush.title"), "card-title");
             sizeSlider = SliderRow(card, "\uE18A", false, "blue", "blue", Loc.T("brush.size"),
-                0.008f, 0.24f, app.Brush.EffectiveRadius, Centimetres,
+                BrushSettings.MinRadius, BrushSettings.MaxRadius, app.Brush.EffectiveRadius, Centimetres,
                 v => app.Brush.radius = v, false, SizeTip, "mini-icon", true);
             SliderKeys(sizeSlider, Smaller + " " + Larger);
             shownFloor = -1f; // fresh row: let the floor line arrive on its own tick.
@@ -533,10 +533,10 @@ namespace PuppetAtelier
                 Loc.T("brush.opacity"), 0.05f, 1f, app.Brush.opacity, Percent,
                 v => app.Brush.opacity = v, false, Loc.T("brush.opacity.tip"), "mini-icon", false);
             hardnessSlider = SliderRow(card, "\uE18C", false, "pink", "pink",
-                Loc.T("brush.hardness"), 0.05f, 0.98f, app.Brush.hardness,
+                Loc.T("brush.hardness"), BrushSettings.MinHardness, BrushSettings.MaxHardness, app.Brush.hardness,
                 v => Percent(BrushSettings.Edge(app.Brush.tool, v)),
                 v => app.Brush.hardness = v, false,
-                Loc.T("brush.hardness.tip", "limit", Percent(PressedFill)), "mini-icon", false);
+                Loc.T("brush.hardness.tip", "limit", Percent(BrushSettings.SoftHardness)), "mini-icon", false);
             edgeTool = app.Brush.tool;
             hardnessKeys = SliderKeys(hardnessSlider, "");
             shownSoft = null;
@@ -570,8 +570,8 @@ namespace PuppetAtelier
             if (shownSoft == soft) return;
             shownSoft = soft;
             hardnessKeys.text = soft
-                ? Loc.T("brush.hardness.soft", "min", Loc.Integer(Mathf.RoundToInt(5f), true),
-                    "max", Percent(PressedFill)) : "";
+                ? Loc.T("brush.hardness.soft", "min", Loc.Integer(5, true),
+                    "max", Percent(BrushSettings.SoftHardness)) : "";
             hardnessKeys.style.display = soft ? DisplayStyle.Flex : DisplayStyle.None;
         }
 

@@ -201,18 +201,18 @@ namespace PuppetAtelier
             if (!Enabled) return;
             for (var i = 0; i < 8; i++)
             {
-                var plenty = i % 2 == 0 ? 11 : 9;
+                var size = i % 2 == 0 ? 11 : 9;
                 var piece = new VisualElement { pickingMode = PickingMode.Ignore };
                 var path = ConfettiPaths[i];
                 var spin = i % 2 == 0 ? 200f : -200f;
                 piece.style.position = Position.Absolute;
                 piece.style.left = Length.Percent(50f);
                 piece.style.top = Length.Percent(50f);
-                piece.style.width = plenty;
-                piece.style.height = plenty;
-                piece.style.marginLeft = -plenty / 2f;
-                piece.style.marginTop = -plenty / 2f;
-                var corner = new StyleLength(i % 2 == 0 ? plenty / 2f : 2f);
+                piece.style.width = size;
+                piece.style.height = size;
+                piece.style.marginLeft = -size / 2f;
+                piece.style.marginTop = -size / 2f;
+                var corner = new StyleLength(i % 2 == 0 ? size / 2f : 2f);
                 piece.style.borderTopLeftRadius = corner;
                 piece.style.borderTopRightRadius = corner;
                 piece.style.borderBottomLeftRadius = corner;

@@ -264,11 +264,11 @@ namespace PuppetAtelier
         public static string Integer(long value, bool grouped = false) => Number(value, 0, 0, grouped);
 
         /// <summary>A number with at most <paramref name="fraction"/> and at least
-        ///  <paramref name="other"/> fraction digits, grouped as the locale's pattern says.</summary>
-        public static string Number(double value, int fraction, int other, bool grouped = true, LocaleFormat format = null)
+        ///  <paramref name="minimumFraction"/> fraction digits, grouped as the locale's pattern says.</summary>
+        public static string Number(double value, int fraction, int minimumFraction, bool grouped = true, LocaleFormat format = null)
         {
             format ??= current.format;
-            return Digits(Pattern(format.pattern, value, fraction, other, grouped, format), format);
+            return Digits(Pattern(format.pattern, value, fraction, minimumFraction, grouped, format), format);
         }
 
         public static string Percent(double fraction, LocaleFormat format = null)
@@ -282,7 +282,7 @@ namespace PuppetAtelier
 
         /// <summary>Formats by a CLDR number pattern's positive part: prefix and suffix literals
         ///  around the digits, primary and secondary group sizes.</summary>
-        static string Pattern(string pattern, double value, int fraction, int other, bool grouped, LocaleFormat format)
+        static string Pattern(string pattern, double value, int fraction, int minimumFraction, bool grouped, LocaleFormat format)
         {
             pattern = (pattern ?? "#,##0.###").Split(';')[0];
             int start = pattern.IndexOfAny("#0,.".ToCharArray()), end = pattern.LastIndexOfAny("#0,.".ToCharArray()) + 1;
@@ -292,7 +292,7 @@ namespace PuppetAtelier
             string text = Math.Round(Math.Abs(value), Math.Max(0, fraction), MidpointRounding.AwayFromZero).ToString("F" + Math.Max(0, fraction), CultureInfo.InvariantCulture);
             string[] parts = text.Split('.');
             string digits = parts[0], decimals = parts.Length > 1 ? parts[1] : "";
-            while (decimals.Length > other && decimals.EndsWith("0")) decimals = decimals.Substring(0, decimals.Length - 1);
+            while (decimals.Length > minimumFraction && decimals.EndsWith("0")) decimals = decimals.Substring(0, decimals.Length - 1);
             var result = new StringBuilder();
             if (grouped && primary > 0 && digits.Length >= primary + Math.Max(1, format.minimumGrouping))
             {

@@ -54,11 +54,11 @@ namespace PuppetAtelier
 			try
 			{
 				this.definitions = definitions;
-				var products = await api.Request(WindowsTipOperation.Products);
+				var reply = await api.Request(WindowsTipOperation.Products);
 				if (disposed) return;
-				RequireSuccess(products);
+				RequireSuccess(reply);
 				this.products.Clear();
-				foreach (var product in products.products ?? Array.Empty<WindowsTipProduct>())
+				foreach (var product in reply.products ?? Array.Empty<WindowsTipProduct>())
 					if (definitions.Any(d => d.id == product.id) && !string.IsNullOrWhiteSpace(product.storeId) && !this.products.ContainsKey(product.id))
 						this.products.Add(product.id, product);
 				unfinished.Clear();
