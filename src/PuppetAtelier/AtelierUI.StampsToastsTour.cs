@@ -481,7 +481,7 @@ namespace PuppetAtelier
             if (hole.width <= 0) return;
             // The next button's height moves when a line wraps, so the card is re-measured every time.
             Vector2 card = tourCard.layout.size;
-            float gap = Compact ? SearchAfter : 16f;
+            float gap = Compact ? 12f : 16f;
             float top = Compact ? 64f : 100f;
             float cutoff = (actionBar?.panel != null
                 ? root.WorldToLocal(actionBar.worldBound).yMin : root.layout.height) - gap;

@@ -259,12 +259,12 @@ namespace PuppetAtelier {
         public static LightPreset Preset(PhotoLight light) {
             switch (light) {
                 case PhotoLight.Daylight:
-                    return new LightPreset(StudioRig.WindowFrom, StudioClock.Balanced(7000f, 1f),
+                    return new LightPreset(StudioRig.WindowFrom, StudioClock.Balanced(StudioClock.DaylightKelvin, 1f),
                         1.08f, 1.06f, new Color(0.95f, 1f, 1.08f));
                 case PhotoLight.Lamp:
                     // The lamp's own shade strikes from its own side, not from the rig's window.
                     return new LightPreset((StudioRig.Default.bulb - StudioRig.Subject).normalized,
-                        StudioClock.Balanced(2700f, 0.75f), 0.9f, 0.82f, new Color(1f, 0.86f, 0.7f));
+                        StudioClock.Balanced(StudioClock.EveningKelvin, StudioClock.LampBalance), 0.9f, 0.82f, new Color(1f, 0.86f, 0.7f));
                 default:
                     // Studio is the authored rig itself; scale 1 and a clear colour leave it as built.
                     return new LightPreset(Vector3.zero, Color.clear, 1f, 1f, Color.white);

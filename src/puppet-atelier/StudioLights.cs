@@ -31,7 +31,7 @@ namespace PuppetAtelier
         /// both at zero level.
         /// </summary>
         public static readonly StudioClock.State Off =
-            new StudioClock.State(12f, 2700f, 0f, 7000f, 0f);
+            new StudioClock.State(12f, StudioClock.EveningKelvin, 0f, StudioClock.DaylightKelvin, 0f);
 
         readonly AtelierApp app;
         readonly Texture probe;
@@ -135,7 +135,7 @@ namespace PuppetAtelier
                 StudioRig.WindowFrom.x, StudioRig.WindowFrom.y, StudioRig.WindowFrom.z,
                 state.windowLevel));
             Shader.SetGlobalVector(WindowColorId, new Vector4(
-                windowColor.r, windowColor.g, windowColor.b, -3.6f));
+                windowColor.r, windowColor.g, windowColor.b, StudioRig.WindowPlane));
             Shader.SetGlobalVector(WindowRectId, StudioRig.WindowRect);
             Shader.SetGlobalVector(ShelfFacesId, rig.shelfFaces);
             Shader.SetGlobalVector(ShelfDepthId, rig.shelfDepth);

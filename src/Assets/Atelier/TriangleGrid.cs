@@ -78,13 +78,13 @@ namespace PuppetAtelier
                         {
                             if (seen[t] == query) continue;
                             seen[t] = query;
-                            if (Distance(triangles[t], point) <= radius * radius) visit(t);
+                            if (SqrDistance(triangles[t], point) <= radius * radius) visit(t);
                         }
                     }
         }
 
         // Squared distance from a point to a box; zero inside it.
-        static float Distance(Bounds b, Vector3 p)
+        static float SqrDistance(Bounds b, Vector3 p)
         {
             var lo = b.min;
             var hi = b.max;

@@ -91,7 +91,7 @@ namespace PuppetAtelier
             {
                 bool first = shownBenchTool == null;
                 shownBenchTool = app.Brush.tool;
-                var (_, name, icon, ink, _, _) = Array.Find(ToolDefs, t => t.Item1 == app.Brush.tool);
+                var (_, name, icon, ink, _, _) = Array.Find(ToolDefs, t => t.tool == app.Brush.tool);
                 if (miniToolIcon != null)
                 {
                     miniToolIcon.text = icon;
@@ -360,8 +360,8 @@ namespace PuppetAtelier
             Rect card = previewCard.worldBound, page = document.rootVisualElement.worldBound;
             float width = page.width;
             if (width < 1f) return;
-            bool hard = Loc.RightToLeft;
-            float left = Mathf.Clamp(((hard ? width - card.xMin : card.xMax) + 20f) / width, 0.25f, 0.8f);
+            bool rightToLeft = Loc.RightToLeft;
+            float left = Mathf.Clamp(((rightToLeft ? width - card.xMin : card.xMax) + 20f) / width, 0.25f, 0.8f);
             float length = Mathf.Max(0.15f, 0.97f - left);
             float top = 0.1f, height = 0.73f;
             if (app.State == AppScreen.Selection)
@@ -370,10 +370,10 @@ namespace PuppetAtelier
                 // The model keeps to the band above the detail card once that card is laid out.
                 if (previewDetail?.panel != null && !float.IsNaN(previewDetail.layout.height) && page.height > 1f)
                     top = Mathf.Clamp((page.yMax - previewDetail.worldBound.yMin) / page.height + 0.03f,
-                        0.3f, PressedFill);
+                        0.3f, 0.6f);
                 height = Mathf.Max(0.2f, 0.83f - top);
             }
-            app.Orbit.FrameContent(new Rect(hard ? 0.03f : left, top, length, height));
+            app.Orbit.FrameContent(new Rect(rightToLeft ? 0.03f : left, top, length, height));
         }
 
         private void DisplayCreation(StoredCreation listed)

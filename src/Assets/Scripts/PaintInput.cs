@@ -132,14 +132,13 @@ namespace PuppetAtelier
             if (!stroking) return;
             app.Canvas.PrepareVisibility(app.View, app.Brush.mirror);
             var steps = hasLast ? Mathf.Clamp(Mathf.CeilToInt(Vector2.Distance(lastScreen, point) / 2f), 1, 128) : 1;
-            var start2 = lastScreen;
             var startPressure = hasLast ? lastPressure : pressure;
             if (Scales(startPressure) || Scales(pressure))
                 JsonUtility.FromJsonOverwrite(JsonUtility.ToJson(app.Brush), pressed);
             var hadLast = hasLast;
             for (int step = 1; step <= steps; step++)
             {
-                var screen = hadLast ? Vector2.Lerp(start2, point, step / (float)steps) : point;
+                var screen = hadLast ? Vector2.Lerp(lastScreen, point, step / (float)steps) : point;
                 var p = Mathf.Lerp(startPressure, pressure, step / (float)steps);
                 var brush = DabBrush(p);
                 if (!Pick(screen, out var stepHit)) { hasLast = false; continue; }
@@ -184,9 +183,9 @@ namespace PuppetAtelier
             var m = app.Canvas.Display;
             PreviewRegion = app.Canvas.RegionAt(hit.textureCoord);
             var locked = app.Brush.lockRegion && app.Brush.lockedRegion > 0 ? app.Brush.lockedRegion : PreviewRegion;
-            m.SetFloat("_PreviewRegion", (float)(app.Brush.tool == PaintTool.RegionFill ||
+            m.SetFloat("_PreviewRegion", (app.Brush.tool == PaintTool.RegionFill ||
                 app.Brush.lockRegion ? locked : 0));
-            m.SetFloat("_PreviewMirrorRegion", (float)(app.Brush.mirror && (locked == 3 || locked == 4) ? 7 - locked : 0));
+            m.SetFloat("_PreviewMirrorRegion", (app.Brush.mirror && (locked == 3 || locked == 4) ? 7 - locked : 0));
             app.Canvas.Preview(hit.point, hit.normal, app.View, app.Brush);
             var mirror = app.Canvas.MirrorPoint(hit.point);
             bool showMirror = app.Brush.mirror && app.Brush.tool != PaintTool.Picker &&
@@ -312,8 +311,8 @@ namespace PuppetAtelier
             if (k.ctrlKey.isPressed || k.altKey.isPressed || k.leftMetaKey.isPressed || k.rightMetaKey.isPressed) return;
             var b = app.Brush.Floor;
             if (Pressed(Shortcut.Smaller) && app.Brush.radius > b)
-                app.Brush.radius = Mathf.Max(Mathf.Max(.008f, b), app.Brush.radius * .8f);
-            if (Pressed(Shortcut.Larger)) app.Brush.radius = Mathf.Min(.24f, app.Brush.EffectiveRadius * 1.25f);
+                app.Brush.radius = Mathf.Max(Mathf.Max(BrushSettings.MinRadius, b), app.Brush.radius * .8f);
+            if (Pressed(Shortcut.Larger)) app.Brush.radius = Mathf.Min(BrushSettings.MaxRadius, app.Brush.EffectiveRadius * 1.25f);
             if (Pressed(Shortcut.RotateLeft)) app.Brush.rotation -= 15f;
             if (Pressed(Shortcut.RotateRight)) app.Brush.rotation += 15f;
             if (Pressed(Shortcut.Mirror)) app.Brush.mirror = !app.Brush.mirror;

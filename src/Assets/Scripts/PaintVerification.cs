@@ -39,7 +39,7 @@ public static class PaintVerification
     {
         Require(a.Length == b.Length, "Image sizes differ");
         int count = 0;
-        for (int i = 0; i < a.Length; i++) if (Math.Abs((int)a[i] - b[i]) > 1) count++;
+        for (int i = 0; i < a.Length; i++) if (Math.Abs(a[i] - b[i]) > 1) count++;
         return count;
     }
     public static VerificationReport Run(PuppetCatalog catalog, string directory, bool capture = false)

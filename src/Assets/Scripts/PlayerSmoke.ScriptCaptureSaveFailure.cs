@@ -34,10 +34,9 @@ namespace PuppetAtelier
             }
             catch (Exception error) { report.error = "request: " + error.Message; }
             if (report.startupOnly || report.error != null) { Finish(report, dir); yield break; }
-            var size = RequestedSize ?? new Vector2Int(Screen.width, Screen.height);
-            shotSize = size; AtelierUI.FixedScreen = shotSize;
+            shotSize = RequestedSize ?? new Vector2Int(Screen.width, Screen.height); AtelierUI.FixedScreen = shotSize;
             report.screenWidth = shotSize.x; report.screenHeight = shotSize.y;
-            var document = app.UI.document; var panel = document.panelSettings;
+            var panel = app.UI.document.panelSettings;
             var targetTexture = panel.targetTexture; var clearColor = panel.clearColor;
             var frames = new CaptureFrames(app, shotSize.x, shotSize.y);
             panel.targetTexture = frames.ui; panel.clearColor = true;
@@ -123,7 +122,7 @@ namespace PuppetAtelier
             File.WriteAllText(creationDir, "A file where the creation folder belongs makes saving throw.");
             try
             {
-                app.Saving.Changed(Time.unscaledTime - 15f - 1f);
+                app.Saving.Changed(Time.unscaledTime - SaveTracker.Idle - 1f);
                 var timeout = Stopwatch.StartNew();
                 while (timeout.Elapsed.TotalSeconds < 10.0 && app.Saving.Failures == 0) yield return null;
                 for (int quiet = 0; quiet < 10; quiet++) yield return null;

@@ -82,7 +82,7 @@ namespace PuppetAtelier
                 }
                 float a = Motion.Spring(t);
                 card.style.translate = new Translate(to.x * a, to.y * a);
-                card.style.scale = new Scale(Vector2.one * Mathf.LerpUnclamped(1f, PressedFill, a));
+                card.style.scale = new Scale(Vector2.one * Mathf.LerpUnclamped(1f, 0.6f, a));
                 card.style.opacity = Mathf.Clamp01(1f - t * 1.25f);
             }, null);
         }
@@ -311,8 +311,8 @@ namespace PuppetAtelier
                 return 0.33f;
             }
             if (pressedAt < 0f) pressedAt = Time.unscaledTime;
-            if (!Motion.Enabled) return 0.6f;
-            return Mathf.Lerp(0.33f, 0.6f, Motion.EaseOut(Mathf.Clamp01((Time.unscaledTime - pressedAt) * 1000f / 160f)));
+            if (!Motion.Enabled) return PressedFill;
+            return Mathf.Lerp(0.33f, PressedFill, Motion.EaseOut(Mathf.Clamp01((Time.unscaledTime - pressedAt) * 1000f / 160f)));
         }
 
         /// <summary>
@@ -339,7 +339,7 @@ namespace PuppetAtelier
         /// <summary>A ring that expands and fades; the mirrored echo is dashed.</summary>
         private void Ripple(Vector2 centre, float diameter, bool dashed, Color? color)
         {
-            VisualElement ring = dashed ? (VisualElement)new EchoRing() : new VisualElement();
+            VisualElement ring = dashed ? new EchoRing() : new VisualElement();
             ring.pickingMode = PickingMode.Ignore;
             ring.AddToClassList(dashed ? "stroke-echo" : "stroke-ripple");
             Spot(ring, centre, diameter);
@@ -385,13 +385,13 @@ namespace PuppetAtelier
             VisualElement puff = new VisualElement { pickingMode = PickingMode.Ignore };
             puff.AddToClassList("stamp-puff");
             Spot(puff, at, 2f * diameter);
-            Color span = brush.color;
-            span.a = 1f;
-            puff.style.borderTopColor = puff.style.borderRightColor = puff.style.borderBottomColor = puff.style.borderLeftColor = span;
+            Color tint = brush.color;
+            tint.a = 1f;
+            puff.style.borderTopColor = puff.style.borderRightColor = puff.style.borderBottomColor = puff.style.borderLeftColor = tint;
             Play(puff, 450, t =>
             {
                 float e = Motion.EaseOut(t);
-                puff.style.scale = new Scale(Vector2.one * Mathf.Lerp(PressedFill, 1.9f, e));
+                puff.style.scale = new Scale(Vector2.one * Mathf.Lerp(0.6f, 1.9f, e));
                 puff.style.opacity = 0.9f * (1f - t);
             });
         }

@@ -622,7 +622,7 @@ namespace PuppetAtelier
             {
                 try
                 {
-                    Require(app.Shelves == null || report.figures == 8, "Expected eight figures on the shelves, found " + report.figures);
+                    Require(app.Shelves == null || report.figures == StudioShelves.Plinths, "Expected eight figures on the shelves, found " + report.figures);
                 }
                 catch (Exception e)
                 {

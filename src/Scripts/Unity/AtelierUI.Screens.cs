@@ -33,7 +33,7 @@ namespace PuppetAtelier
 
             var card = photoCard.layout;
             card.position += rootRect.position;
-            return GuideFor(rootRect, card, top, Compact ? 8 : SearchAfter, aspect);
+            return GuideFor(rootRect, card, top, Compact ? 8 : 12, aspect);
         }
 
         /// <summary>The guide rectangle for a screen, a card, and where the page's own bars end.</summary>
@@ -235,7 +235,7 @@ namespace PuppetAtelier
             chips.name = "photo-pose";
             Tip(chips, Loc.T("photo.pose.tip"));
 
-            names.Insert(0, "neutral");              // The neutral pose, always there to go back to.
+            names.Insert(0, PuppetPoses.Neutral);    // The neutral pose, always there to go back to.
             foreach (var id in names)
             {
                 var pose = id;
@@ -471,8 +471,7 @@ namespace PuppetAtelier
             foreach (var size in new[] { 0, 100, 125, 150 })
             {
                 var percent = size == 0 ? Loc.T("settings.text_size.system") : Loc.Percent(size / 100f);
-                var choice = size;
-                var segment = Button(sizeChoices, "segment", () => Prefs.TextSize = choice, percent);
+                var segment = Button(sizeChoices, "segment", () => Prefs.TextSize = size, percent);
                 segment.name = "text-size-" + size;
                 segment.EnableInClassList("active", Prefs.TextSize == size);
                 Text(segment, percent, "segment-label");

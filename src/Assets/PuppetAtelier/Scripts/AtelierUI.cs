@@ -35,7 +35,7 @@ public sealed partial class AtelierUI : MonoBehaviour
     readonly List<(string name, VisualElement button)> finishChoices = new List<(string, VisualElement)>();
     readonly List<(PhotoLight light, VisualElement button)> lightSegments = new List<(PhotoLight, VisualElement)>();
     readonly List<(string id, VisualElement chip)> poseChips = new List<(string, VisualElement)>();
-    readonly List<(ToySwitch slider, Func<bool> initial)> settingSwitches = new List<(ToySwitch, Func<bool>)>();
+    readonly List<(ToySwitch control, Func<bool> initial)> settingSwitches = new List<(ToySwitch, Func<bool>)>();
     readonly Dictionary<string, Button> stampTiles = new Dictionary<string, Button>();
     readonly Dictionary<string, Button> stampTabs = new Dictionary<string, Button>();
     float tourDue = -1f, tourMoved = -1f;
@@ -353,7 +353,7 @@ public sealed partial class AtelierUI : MonoBehaviour
         Text(card, Loc.T("fatal.title"), "selection-title display");
         Text(card, message.Text, "dialog-copy muted w700 wrap");
     }
-    void CleanupGallery(bool keepPreview = false)
+    void CleanupPage(bool keepPreview = false)
     {
         reopen = null;
         aboutOpen = false;
@@ -402,7 +402,7 @@ public sealed partial class AtelierUI : MonoBehaviour
     void OnDestroy()
     {
         UnhookFocus();
-        CleanupGallery();
+        CleanupPage();
         PruneGalleryThumbs(Array.Empty<string>());
         PuppetPortraits.Release();
         ColorPicker.Release();

@@ -135,7 +135,7 @@ namespace PuppetAtelier
 
         // === Constants and tables ====================================
 
-        const int SearchAfter = 12;                 // covers ColorShelf.SavedLimit in rows of six
+        const int SearchAfter = 12;                 // the gallery offers a search past this many creations
         const float PopMilliseconds = 320f, PressedFill = 0.6f, MinimumText = 13f, PointDpi = 163f;
         const float BrowserLag = 80f, LandLag = 450f, RippleScale = 1.8f;
         const float ToastSeconds = 3.5f, ToastOutMilliseconds = 250f;
@@ -600,7 +600,7 @@ namespace PuppetAtelier
             if (document.panelSettings != null) document.panelSettings.scale = Scale;
 
             HideTip();
-            CleanupGallery(keepPreview: app.State == AppScreen.Gallery && builtState == AppScreen.Gallery);
+            CleanupPage(keepPreview: app.State == AppScreen.Gallery && builtState == AppScreen.Gallery);
             root?.RemoveFromHierarchy();
 
             VisualElement container = document.rootVisualElement;

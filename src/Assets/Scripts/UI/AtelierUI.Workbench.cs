@@ -13,10 +13,10 @@ namespace PuppetAtelier
             shownTool = null;
             var group = new KeepGroup { container = Compact ? parent.GetFirstAncestorOfType<ScrollView>() : null, columns = columns };
             for (var index = 0; index < ToolDefs.Length; index++)
-            { var (tool, name, glyph, icon, tone, _) = ToolDefs[index];
+            { var (tool, name, glyph, ink, tone, _) = ToolDefs[index];
               var tile = Button(Cell(grid, index, columns), "tool-tile lift" + Gx(index, columns), () => app.Brush.tool = tool, ToolTip(index));
               tile.AddToClassList("tint-" + tone);
-              Icon(tile, glyph, iconSize, icon);
+              Icon(tile, glyph, iconSize, ink);
               if (Compact)
               { var label = Text(tile, Loc.T(name), "tool-name"); Fit(label, tile); Keep(label, tile, 1, group, 0, false, null, true); }
               Ghost(tile, "tile-ring"); KeyCap(tile, tool); toolTiles[tool] = tile; }
@@ -60,19 +60,19 @@ namespace PuppetAtelier
             colorShade = Box(root, "color-shade");
             colorShade.RegisterCallback<PointerDownEvent>(e => { DismissColors(); e.StopPropagation(); });
             colorPop = Box(root, "color-pop card soft");
-            VisualElement body = colorPop, text = colorPop, actions, sides;
+            VisualElement body = colorPop, head = colorPop, actions, sides;
             if (TextScale > 1 && Phone)
             { var scroll = new ScrollView(ScrollViewMode.Vertical) { verticalScrollerVisibility = ScrollerVisibility.Hidden, horizontalScrollerVisibility = ScrollerVisibility.Hidden };
               scroll.AddToClassList("color-scroll"); colorPop.Add(scroll); body = scroll; }
             sides = Phone ? Ghost(body, "color-side") : body;
 
-            text = Ghost(sides, "color-head");
-            colorTile = Ghost(text, "color-tile");
-            var name = Ghost(text, "color-name");
+            head = Ghost(sides, "color-head");
+            colorTile = Ghost(head, "color-tile");
+            var name = Ghost(head, "color-name");
             Keep(Text(name, Loc.T("colors.mix"), "color-title display"));
             if (Compact) { colorCode = Text(name, "", "color-code muted w700"); colorCode.languageDirection = LanguageDirection.LTR; }
             else HexEntry(name);
-            Icon(Button(text, "close-btn btn-lime", CloseColors, Loc.T("common.close")), "\uE4F6", Compact ? 15 : 16, null, true);
+            Icon(Button(head, "close-btn btn-lime", CloseColors, Loc.T("common.close")), "\uE4F6", Compact ? 15 : 16, null, true);
 
             actions = Phone ? sides : Ghost(body, "color-body");
             picker = new ColorPicker(app.Brush.color, c => { app.Brush.color = c; RefreshColor(); });
@@ -113,7 +113,7 @@ namespace PuppetAtelier
             if (colorPop == null || paletteHost?.panel == null || float.IsNaN(colorPop.layout.height)) return;
             var paletteRect = root.WorldToLocal(paletteHost.worldBound);
             var main = root.WorldToLocal(currentColor.worldBound);
-            var gap = Compact ? 8f : SearchAfter;
+            var gap = Compact ? 8f : 12f;
             var bottom = (actionBar?.panel == null ? root.layout.height : root.WorldToLocal(actionBar.worldBound).yMin) - gap;
             var left = Compact ? 12 : paletteRect.xMax + 12;
             var top = Mathf.Max(gap, Mathf.Min(main.yMin - (Compact ? 14 : 18), bottom - colorPop.layout.height));
@@ -134,13 +134,13 @@ namespace PuppetAtelier
         {
             shelfBox.Clear(); shelfWells.Clear(); shownShelf = app.Shelf.Version;
             Text(shelfBox, Loc.T("colors.recent"), "eyebrow shelf-label");
-            ShelfRow(app.Shelf.Recent, 0, 6);
+            ShelfRow(app.Shelf.Recent, 0, ColorShelf.RecentLimit);
             var head = Ghost(shelfBox, "shelf-head");
             Text(head, Loc.T("colors.my_palette"), "eyebrow shelf-label");
             saveColor = Button(head, "save-color btn-lime", ToggleSaved, Loc.T("colors.save.tip"));
             saveIcon = Icon(saveColor, "\uE3D6", 15);
             saveLabel = Text(saveColor, Loc.T("colors.save"), "save-color-label");
-            for (var start = 0; start < SearchAfter; start += 6)
+            for (var start = 0; start < ColorShelf.SavedLimit; start += 6)
                 ShelfRow(app.Shelf.Saved, start, 6).EnableInClassList("gy", start > 0);
             SyncShelf();
         }
@@ -160,7 +160,7 @@ namespace PuppetAtelier
             var color = app.Brush.color;
             var code = ColorShelf.Code(color);
             if (app.Shelf.Remove(color) || app.Shelf.Save(color))
-            { Shelves(); foreach (var (well, element) in shelfWells) if (well == code) Motion.Bounce(element); }
+            { Shelves(); foreach (var (hex, well) in shelfWells) if (hex == code) Motion.Bounce(well); }
         }
 
         void SyncShelf()
@@ -169,7 +169,7 @@ namespace PuppetAtelier
             var code = ColorShelf.Code(app.Brush.color);
             var saved = app.Shelf.Saved.Contains(code);
             var full = !saved && app.Shelf.Full;
-            foreach (var (well, element) in shelfWells) element.EnableInClassList("selected", well == code);
+            foreach (var (hex, well) in shelfWells) well.EnableInClassList("selected", hex == code);
             saveIcon.text = saved ? "\uE32C" : "\uE3D6";
             saveLabel.text = Loc.T(saved ? "colors.remove" : full ? "colors.full" : "colors.save");
             saveColor.tooltip = Loc.T(saved ? "colors.remove.tip" : "colors.save.tip");
@@ -267,10 +267,10 @@ namespace PuppetAtelier
 
         TextField NameEntry(string value)
         {
-            var field = new TextField { value = Graphemes.Cut(value, 80) };
+            var field = new TextField { value = Graphemes.Cut(value, CreationStore.NameLength) };
             Fonts.Cover(value);
             field.RegisterValueChangedCallback(e => Fonts.Cover(e.newValue));
-            field.RegisterCallback<FocusOutEvent>(_ => { var cut = Graphemes.Cut(field.value, 80); if (cut != field.value) field.SetValueWithoutNotify(cut); });
+            field.RegisterCallback<FocusOutEvent>(_ => { var cut = Graphemes.Cut(field.value, CreationStore.NameLength); if (cut != field.value) field.SetValueWithoutNotify(cut); });
             return field;
         }
 
@@ -320,10 +320,10 @@ namespace PuppetAtelier
               tipJarCheckout = checkout;
               checkout.name = "tip-stripe-checkout";
               Text(checkout, Loc.T("tips.stripe_continue"), "tip-choice-title w700"); Icon(checkout, "\uE288", 22); }
-            else foreach (var choice in (IEnumerable<TipDefinition>)app.Tips.Tips)
+            else foreach (var choice in app.Tips.Tips)
             { var id = choice.id;
               Button button = null;
-              button = Button(body, "tip-choice btn-white", () => { if (tipJarOpen && tipChoices.Exists(c => c.Item2 == button)) app.Tips.Buy(id); });
+              button = Button(body, "tip-choice btn-white", () => { if (tipJarOpen && tipChoices.Exists(c => c.buy == button)) app.Tips.Buy(id); });
               button.name = "buy-" + id;
               Text(button, Loc.Tip(choice), "tip-choice-title w700");
               var price = Text(button, Loc.T("tips.price_unavailable"), "tip-price w700");
@@ -347,8 +347,8 @@ namespace PuppetAtelier
             shownRegion = shown;
             var region = shown.Item3 > 0 ? Loc.Region(app.catalog.Find(app.Creation.dollId), shown.Item3) : null;
             if (Compact && toolTag != null)
-            { var index = System.Array.FindIndex(ToolDefs, t => t.Item1 == app.Brush.tool);
-              var name = app.Brush.tool == PaintTool.Stamp ? Loc.T("tool.stamp.named", "stamp", StampName) : Loc.T(ToolDefs[index].Item2);
+            { var index = System.Array.FindIndex(ToolDefs, t => t.tool == app.Brush.tool);
+              var name = app.Brush.tool == PaintTool.Stamp ? Loc.T("tool.stamp.named", "stamp", StampName) : Loc.T(ToolDefs[index].name);
               toolTag.text = region != null ? Loc.T("tool.with_region", "tool", name, "region", region) : name; }
         }
     }

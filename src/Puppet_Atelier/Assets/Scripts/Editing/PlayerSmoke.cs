@@ -30,7 +30,7 @@ namespace PuppetAtelier
             int duration = seconds > 0 ? Math.Clamp(seconds, 1, 1800) : 60;
             report.requestedSeconds = duration;
             app.NewResolution = resolution is 1024 or 2048 ? resolution :
-                (PlatformRuntime.Mobile ? 1024 : 2048);
+                PlatformRuntime.DefaultResolution(PlatformRuntime.Mobile);
             app.NewPuppet(app.catalog.Find("pebble"));
             app.Show(AppScreen.Atelier);
             app.Input.enabled = false;
@@ -50,7 +50,7 @@ namespace PuppetAtelier
                 if (performanceOutput != null) File.WriteAllText(performanceOutput, JsonUtility.ToJson(report, true));
             }
             // Reads the canvas in use now: it is a new one after reopening.
-            byte[] Hash() { probe.canvas = canvas; return probe.Snapshot(); }
+            byte[] Snapshot() { probe.canvas = canvas; return probe.Snapshot(); }
             SaveReportJson(0);
             int layers = 0;
             double start = clock.Elapsed.TotalSeconds, last = start;
@@ -111,11 +111,11 @@ namespace PuppetAtelier
             try
             {
                 Require(!report.interrupted, report.error);
-                byte[] before = Hash();
+                byte[] before = Snapshot();
                 int undo = Math.Min(10, canvas.History.UndoCount);
                 for (int i = 0; i < undo; i++) canvas.History.Undo();
                 for (int i = 0; i < undo; i++) canvas.History.Redo();
-                report.undoRedoExact = Hash().SequenceEqual(before);
+                report.undoRedoExact = Snapshot().SequenceEqual(before);
                 var stopwatch = System.Diagnostics.Stopwatch.StartNew();
                 Require(app.TrySave(), "Save failed");
                 report.saveMs = (float)stopwatch.Elapsed.TotalMilliseconds;
@@ -123,7 +123,7 @@ namespace PuppetAtelier
                 app.Show(AppScreen.Gallery);
                 Require(app.Open(id), "Reopen failed");
                 canvas = app.Canvas;
-                report.reopenExact = Hash().SequenceEqual(before);
+                report.reopenExact = Snapshot().SequenceEqual(before);
                 Require(report.dabs > 0 && undo > 0, "No painting/history was exercised");
                 Require(report.undoRedoExact && report.reopenExact,
                     "Paint changed across undo/redo or reopening");
@@ -161,10 +161,10 @@ namespace PuppetAtelier
                 List<string> poses = null;
                 try
                 {
-                    var outfit = app.catalog.Find(kind);
-                    Require(outfit != null && app.NewPuppet(outfit), "Could not start " + kind);
+                    var puppet = app.catalog.Find(kind);
+                    Require(puppet != null && app.NewPuppet(puppet), "Could not start " + kind);
                     saved.Add(app.Creation.id);
-                    for (int r = 1; r < outfit.regionNames.Length; r++)
+                    for (int r = 1; r < puppet.regionNames.Length; r++)
                         app.Canvas.Fill(r, new BrushSettings
                             { color = fillColors[(r - 1) % fillColors.Length] });
                     poses = app.Poses;
@@ -195,7 +195,7 @@ namespace PuppetAtelier
                 try
                 {
                     app.Show(AppScreen.Atelier);
-                    Require(app.PuppetDrawn == app.Canvas.Mesh && app.PoseShown == "neutral",
+                    Require(app.PuppetDrawn == app.Canvas.Mesh && app.PoseShown == PuppetPoses.Neutral,
                         kind + ": the workbench is not neutral after Photo mode");
                     report.figures++;
                 }
