@@ -208,7 +208,7 @@ namespace PuppetAtelier
             internal void ShowResetPrompt()
             {
                 app.Show(AppScreen.Atelier);
-                app.UI.Confirm(Phrase.Of("atelier.reset.title"), Phrase.Of("atelier.reset.message"), Phrase.Of("atelier.reset.action"), "\uEC54", () => { });
+                app.UI.Confirm(Phrase.Of("atelier.reset.title"), Phrase.Of("atelier.reset.message"), Phrase.Of("atelier.reset.action"), Glyph.Broom, () => { });
             }
 
             internal void DismissPrompt()

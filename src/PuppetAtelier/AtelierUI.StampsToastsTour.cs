@@ -149,7 +149,7 @@ namespace PuppetAtelier
             if (root == null) return;
             VisualElement piece = toastPiece = Box(root, "toast soft");
             piece.name = "toast";
-            Icon(piece, "\uE6A2", Compact ? 16 : 18, "blue", false).AddToClassList("toast-glyph");
+            Icon(piece, Glyph.Sparkle, Compact ? 16 : 18, "blue", false).AddToClassList("toast-glyph");
             string text = toastPhrase.Text;
             // Built only when a message arrives, so most screens never touch this code.
             Fonts.Cover(text);
@@ -494,14 +494,14 @@ namespace PuppetAtelier
                 cutoff = root.layout.height - (Compact ? 8 : 24);
             }
             Rect area = Rect.MinMaxRect(Compact ? 8 : 24, top, root.layout.width - (Compact ? 8 : 24), Mathf.Max(top + card.y, cutoff));
-            Vector2 target2 = PlaceTourCard(hole, card, area, gap: gap, rightToLeft: Loc.RightToLeft);
+            Vector2 cardTarget = PlaceTourCard(hole, card, area, gap: gap, rightToLeft: Loc.RightToLeft);
 
             float moving = tourMoved >= 0 ? Mathf.Clamp01((Time.unscaledTime - tourMoved) * 1000f / TourMoveMilliseconds) : 1;
             if (moving >= 1) tourMoved = -1;
             float eased = tourMoved >= 0 ? Motion.Spring(moving) : 1;
             holeShown = Lerp(holeFrom, hole, eased);
             radiusShown = Mathf.LerpUnclamped(radiusFrom, radius, eased);
-            cardShown = Vector2.LerpUnclamped(cardFrom, target2, eased);
+            cardShown = Vector2.LerpUnclamped(cardFrom, cardTarget, eased);
             Vector2 cover = CoverScreen(tourVeil);
             tourVeil.SetHole(new Rect(holeShown.position + cover, holeShown.size), radiusShown);
             tourCard.style.left = cardShown.x; tourCard.style.top = cardShown.y;

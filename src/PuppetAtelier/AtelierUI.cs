@@ -276,8 +276,8 @@ namespace PuppetAtelier
             shownView = null;
             foreach (var (view, glyph, fill) in new[]
                      {
-                         ("Front", "\uE436", false), ("Left", "\uE138", true),
-                         ("Right", "\uE13A", true), ("Back", "\uE094", true),
+                         ("Front", Glyph.Smiley, false), ("Left", Glyph.CaretLeft, true),
+                         ("Right", Glyph.CaretRight, true), ("Back", Glyph.Turn, true),
                      })
             {
                 var tile = Button(angles, "angle-tile" + (angles.childCount > 0 ? " gx" : ""),
@@ -350,8 +350,8 @@ namespace PuppetAtelier
             var exports = Ghost(card, "export-row");
             foreach (var (portrait, glyph, labelKey, tipKey) in new[]
                      {
-                         (false, "\uE45E", "photo.square", shares ? "photo.share.square" : "photo.export.square"),
-                         (true, "\uE1E0", "photo.portrait", shares ? "photo.share.portrait" : "photo.export.portrait"),
+                         (false, Glyph.Square, "photo.square", shares ? "photo.share.square" : "photo.export.square"),
+                         (true, Glyph.Phone, "photo.portrait", shares ? "photo.share.portrait" : "photo.export.portrait"),
                      })
             {
                 var export = Pill(exports, "export-btn btn-white" + (portrait ? " gx" : ""), glyph, Loc.T(labelKey),
@@ -367,18 +367,18 @@ namespace PuppetAtelier
             }
             if (PhotoClipboard.Supported)
             {
-                var copy = Pill(card, "copy-btn btn-lime", "\uE1CA", Loc.T("photo.copy"), size - 2f, "export-label",
+                var copy = Pill(card, "copy-btn btn-lime", Glyph.Copy, Loc.T("photo.copy"), size - 2f, "export-label",
                     app.CopyPhoto, "muted", false, Compact ? 6 : 8, 1, false);
                 copy.name = "copy-photo";
                 Tip(copy, Loc.T("photo.copy.tip"));
             }
             if (PhotoShare.CanReveal && !PlatformRuntime.Mobile && app.LastPhoto != null)
             {
-                Pill(card, "reveal-btn btn-lime", "\uE256", Loc.T("photo.reveal"), size - 2f, "export-label",
+                Pill(card, "reveal-btn btn-lime", Glyph.FolderOpen, Loc.T("photo.reveal"), size - 2f, "export-label",
                     () => Safe(() => PhotoShare.Reveal(app.LastPhoto)), "muted", false, Compact ? 8 : 10, 1, false)
                     .name = "show-in-folder";
             }
-            Flip(Pill(card, "back-paint btn-dark", "\uE024", Loc.T("common.back_to_painting"), Compact ? 16 : 18,
+            Flip(Pill(card, "back-paint btn-dark", Glyph.BendLeft, Loc.T("common.back_to_painting"), Compact ? 16 : 18,
                 "back-label", () => app.Show(AppScreen.Atelier), null, true, Compact ? 6 : 8, 1, false));
             if (!Compact) Text(card, Loc.T("photo.note"), "photo-note w700 wrap");
 
@@ -436,7 +436,7 @@ namespace PuppetAtelier
             photoLine.generateVisualContent += DrawFrame;
             photoChip = Ghost(guide, "frame-label");
             photoChip.name = "frame-label";
-            photoChipIcon = Icon(photoChip, "\uE45E", Compact ? 13 : 14, null, true);
+            photoChipIcon = Icon(photoChip, Glyph.Square, Compact ? 13 : 14, null, true);
             After(photoChipIcon, 6f);
             photoChipText = Text(photoChip, "", "frame-label-text");
             photoChip.style.height = StyleKeyword.Auto;

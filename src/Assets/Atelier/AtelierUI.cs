@@ -25,7 +25,7 @@ namespace PuppetAtelier
 
         public void AboutDialog()
         {
-            var body = Dialog(Loc.T("about.title"), "\uE3E8", false);
+            var body = Dialog(Loc.T("about.title"), Glyph.Question, false);
             aboutOpen = true;
 
             var panel = modal.Q(null, "dialog");
@@ -34,7 +34,7 @@ namespace PuppetAtelier
             var x = Button(modal.Q(null, "dialog-head"), "close-btn btn-white",
                 CloseModal, Loc.T("common.close"));
             x.name = "about-dismiss";
-            Icon(x, "\uE4F6", Compact ? 15 : 16, null, true);
+            Icon(x, Glyph.X, Compact ? 15 : 16, null, true);
             var icon = modal.Q(null, "dialog-icon");
             icon.Clear();
             Ghost(icon, "brand-mark");
@@ -44,8 +44,8 @@ namespace PuppetAtelier
             Text(body, Loc.T("about.description"), "dialog-copy muted w700 wrap");
             Text(body, Loc.T("about.text_size"), "dialog-note muted w700 wrap").name = "about-text-size";
 
-            FeedbackButton(body, false, "\uE6A2", "gold", "btn-yellow");
-            FeedbackButton(body, true, "\uE4E2", "blue", "btn-white");
+            FeedbackButton(body, false, Glyph.Sparkle, "gold", "btn-yellow");
+            FeedbackButton(body, true, Glyph.WarningCircle, "blue", "btn-white");
             Text(body, Loc.T("about.feedback_note"), "dialog-note muted w700 wrap");
 
             var legal = Ghost(body, "dialog-buttons about-legal");
@@ -95,7 +95,7 @@ namespace PuppetAtelier
             paletteHost = miniPalette;
             currentColor = Button(miniPalette, "current-color mini-swatch", ToggleColors, Loc.T("colors.mix"));
             currentColor.name = "mini-swatch";
-            Icon(Ghost(currentColor, "swatch-badge"), "\uE136", 10, null);
+            Icon(Ghost(currentColor, "swatch-badge"), Glyph.CaretDown, 10, null);
             miniRecent = Ghost(miniPalette, "mini-recent");
             shownMiniRecent = -1;
             shownMiniColor = null;
@@ -104,7 +104,7 @@ namespace PuppetAtelier
             miniTool = Button(miniPalette, "mini-tool",
                 () => ToggleTray("tools"), Loc.T("atelier.tools"));
             miniTool.name = "mini-tool";
-            miniToolIcon = Icon(miniTool, "\uE3AA", 22, null);
+            miniToolIcon = Icon(miniTool, Glyph.Pen, 22, null);
             miniInk = null;
             Ghost(miniTool, "mini-tool-ring");
             // Tips are hover prose with no body on touch — but desktop learns by
@@ -159,9 +159,9 @@ namespace PuppetAtelier
                     Loc.T("atelier.brush") + "\n" + Loc.T("tutorial.mobile.3"));
                 handle.name = "sheet-handle";
                 var pill = Ghost(handle, "sheet-pill");
-                Icon(pill, "\uE434", 16, null, true);
+                Icon(pill, Glyph.Sliders, 16, null, true);
                 sheetSummary = Text(pill, "", "sheet-summary");
-                Before(Icon(pill, "\uE13C", 14, "muted", true), 10);
+                Before(Icon(pill, Glyph.CaretUp, 14, "muted", true), 10);
                 After(pill[0], 10);
                 SheetDrag(handle, -1);
                 if (entering || animateTray)
@@ -180,7 +180,7 @@ namespace PuppetAtelier
             var grab = sheetHandle = Button(sheet, "sheet-close", () => ToggleTray("brush"),
                 Loc.T("common.close"));
             grab.name = "sheet-handle";
-            Icon(grab, "\uE136", 18, null, true);
+            Icon(grab, Glyph.CaretDown, 18, null, true);
             SheetDrag(grab, 1);
             brushCard = sheet;
             SheetBrush(sheet);
@@ -235,24 +235,24 @@ namespace PuppetAtelier
             var columns = Ghost(sheetScroll, "sheet-columns");
             var feel = Ghost(columns, "sheet-column");
             var gear = Ghost(columns, "sheet-column gx");
-            sizeSlider = SliderRow(feel, "\uE18A", false, "blue", "blue", Loc.T("brush.size"),
+            sizeSlider = SliderRow(feel, Glyph.Circle, false, "blue", "blue", Loc.T("brush.size"),
                 0.008f, 0.24f, app.Brush.EffectiveRadius, Centimetres,
                 v => app.Brush.radius = v, false, SizeTip, "mini-icon", true);
-            opacitySlider = SliderRow(feel, "\uE210", false, "green", "green", Loc.T("brush.opacity"),
+            opacitySlider = SliderRow(feel, Glyph.Drop, false, "green", "green", Loc.T("brush.opacity"),
                 0.05f, 1f, app.Brush.opacity, Percent, v => app.Brush.opacity = v,
                 tip: Loc.T("brush.opacity.tip"));
             // The hand shows the dial's OWN edge: the label reads the edge the
             // current tool actually paints with.
-            hardnessSlider = SliderRow(feel, "\uE18C", false, "pink", "pink", Loc.T("brush.hardness"),
+            hardnessSlider = SliderRow(feel, Glyph.CircleHalf, false, "pink", "pink", Loc.T("brush.hardness"),
                 0.05f, 0.98f, app.Brush.hardness,
                 v => Percent(BrushSettings.Edge(app.Brush.tool, v)),
                 v => app.Brush.hardness = v,
                 tip: Loc.T("brush.hardness.tip", "limit", Percent(0.6f)));
             if (stampSection)
-                rotationSlider = SliderRow(feel, "\uE036", true, "purple", "purple", Loc.T("brush.rotation"),
+                rotationSlider = SliderRow(feel, Glyph.Clockwise, true, "purple", "purple", Loc.T("brush.rotation"),
                     -180f, 180f, Wrap(app.Brush.rotation), Degrees,
                     v => app.Brush.rotation = v, tip: RotationTip);
-            mirrorSwitch = new ToySwitch(IconTile("\uED6A", false, "purple", "purple", "mini-icon", 15),
+            mirrorSwitch = new ToySwitch(IconTile(Glyph.Mirror, false, "purple", "purple", "mini-icon", 15),
                 Loc.T("brush.mirror"), app.Brush.mirror, v => app.Brush.mirror = v);
             Tip(mirrorSwitch, MirrorTip);
             feel.Add(mirrorSwitch);
@@ -262,7 +262,7 @@ namespace PuppetAtelier
             // Found AFTER Views built it.
             sheetDial = views.Q(null, "view-grid");
             Tip(views, Loc.T(PlatformRuntime.Mobile ? "tutorial.mobile.2" : "tutorial.desktop.2"));
-            var lockRow = new ToySwitch(IconTile("\uE392", false, "purple", "purple", "mini-icon", 15),
+            var lockRow = new ToySwitch(IconTile(Glyph.Bucket, false, "purple", "purple", "mini-icon", 15),
                 Loc.T("brush.lock_part"), app.Brush.lockRegion,
                 v => { app.Brush.lockRegion = v; app.Brush.lockedRegion = 0; });
             lockRow.name = "lock-region";
@@ -271,7 +271,7 @@ namespace PuppetAtelier
             // The switch's label is kept with the sheet, so touching the words does
             // not close the tray like tapping the canvas.
             Keep(lockRow.Q<Label>(null, "switch-label"), gear, 1, new KeepGroup { container = sheet });
-            neutralSwitch = new ToySwitch(IconTile("\uE566", false, "muted", "neutral", "mini-icon", 15),
+            neutralSwitch = new ToySwitch(IconTile(Glyph.DropHalf, false, "muted", "neutral", "mini-icon", 15),
                 Loc.T("brush.neutral"), app.Neutral, v => app.Neutral = v);
             Tip(neutralSwitch, Loc.T("brush.neutral.tip"));
             gear.Add(neutralSwitch);

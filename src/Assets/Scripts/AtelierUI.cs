@@ -51,7 +51,7 @@ namespace PuppetAtelier
         {
             toolChip = Ghost(root, "compact-tool-name tool-chip");
             toolChip.name = "tool-chip";
-            toolChipIcon = Icon(toolChip, "\uE3AA", 15f);
+            toolChipIcon = Icon(toolChip, Glyph.Pen, 15f);
             chipInk = null;
             toolTag = Text(toolChip, "", "tool-chip-label");
             shownBenchTool = null;
@@ -163,11 +163,11 @@ namespace PuppetAtelier
             var head = Ghost(card, "selection-head");
             // The back arrow is mirrored in right-to-left layouts.
             Flip(Icon(Button(head, "back-btn btn-lime", () => app.BackNavigation(),
-                Loc.T("common.back")), "\uE058", Compact ? 16 : 18, null, true));
+                Loc.T("common.back")), Glyph.ArrowLeft, Compact ? 16 : 18, null, true));
             Button pick = null;
             Keep(Text(head, Loc.T("selection.title"), "selection-title display"), limit: 2,
                 with: () => (this as LayoutAware)?.Relayout());
-            pick = Pill(head, "surprise-btn btn-lime", "\uE6A2", Loc.T("selection.surprise"),
+            pick = Pill(head, "surprise-btn btn-lime", Glyph.Sparkle, Loc.T("selection.surprise"),
                 Compact ? 16 : 18, "surprise-label", () => Surprise(), "gold", false, 8f, 1, false);
             pick.name = "surprise-me";
             Tip(pick, Loc.T("selection.surprise.tip"));
@@ -263,7 +263,7 @@ namespace PuppetAtelier
             }
             else partChips = Ghost(detail, "part-chips");
             var row = Ghost(detail, "preview-row");
-            Pill(row, "preview-start btn-yellow", "\uE6F0", Loc.T("selection.start"),
+            Pill(row, "preview-start btn-yellow", Glyph.Brush, Loc.T("selection.start"),
                 20f, "display", StartSelectedBlank, null, false, 10f, 3, false).name = "start-painting";
             Label hint = Text(row, Loc.T(PlatformRuntime.Mobile ? "selection.hint.touch" : "selection.hint"), "preview-hint muted wrap");
             Keep(hint, hint);

@@ -23,7 +23,7 @@ namespace PuppetAtelier
 
         struct TouchRun { public AtelierApp app; }
 
-        static Color32[] GrabScene(ref Grab a)
+        static Color32[] ReadTarget(ref Grab a)
         {
             Texture2D t = new Texture2D(
                 a.target.width, a.target.height, TextureFormat.RGBA32, false);
@@ -36,20 +36,20 @@ namespace PuppetAtelier
             return pixels;
         }
 
-        static float RepaintSum(string path, ref Grab a)
+        static float PeakChange(string path, ref Grab a)
         {
-            float sum = 0f;
+            float peak = 0f;
             foreach (RepaintFrame f in a.report.frames)
-                if (f.path == path && f.frame >= 0) sum = Mathf.Max(sum, f.changed);
-            return sum;
+                if (f.path == path && f.frame >= 0) peak = Mathf.Max(peak, f.changed);
+            return peak;
         }
 
-        static float RepaintCopy(string path, ref Grab a)
+        static float BaselineChange(string path, ref Grab a)
         {
-            float sum = 0f;
+            float peak = 0f;
             foreach (RepaintFrame f in a.report.frames)
-                if (f.path == path && f.frame < 0) sum = Mathf.Max(sum, f.changed);
-            return sum;
+                if (f.path == path && f.frame < 0) peak = Mathf.Max(peak, f.changed);
+            return peak;
         }
 
         internal static double Median(List<double> values)
@@ -385,7 +385,7 @@ namespace PuppetAtelier
                         app.Canvas.Reset();
                         app.Canvas.Fill(2, brush);
                         paint = app.Canvas.Readback();
-                        int sumR = 0, insideL = 0, eyes = 0, total = 0, side = paint.width;
+                        int filled = 0, leaked = 0, interiors = 0, total = 0, side = paint.width;
                         painted = paint.GetPixels32();
                         for (int p = 0; p < painted.Length; p++)
                             if (painted[p].a > 204) total++;
@@ -407,16 +407,16 @@ namespace PuppetAtelier
                                 float alpha = paint.GetPixel(py, px).a;
                                 if (region == 2)
                                 {
-                                    eyes++;
-                                    if (alpha > .8f) sumR++;
+                                    interiors++;
+                                    if (alpha > .8f) filled++;
                                 }
-                                else if (alpha > .01f) insideL++;
+                                else if (alpha > .01f) leaked++;
                             }
                         Destroy(paint);
-                        Require(eyes > 0 && sumR == eyes && total > 30 && insideL == 0,
-                            entry.model + " region fill failed: " + sumR + " / " +
-                            eyes + " interiors, " + total + " pixels, " +
-                            insideL + " leaked");
+                        Require(interiors > 0 && filled == interiors && total > 30 && leaked == 0,
+                            entry.model + " region fill failed: " + filled + " / " +
+                            interiors + " interiors, " + total + " pixels, " +
+                            leaked + " leaked");
                         entry.regionIsolated = true;
                         app.Canvas.Fill(1, new BrushSettings
                         {
@@ -511,7 +511,7 @@ namespace PuppetAtelier
             {
                 try
                 {
-                    puppet = (Vector2)app.View.WorldToScreenPoint(new Vector3(0, 1.2f, -.4f));
+                    puppet = app.View.WorldToScreenPoint(new Vector3(0, 1.2f, -.4f));
                     report.blocksWhileOpen = app.UI.Blocks(puppet);
                     Require(report.blocksWhileOpen, "The puppet could be painted through the color popover");
                     // Tap-away lands on the puppet, so the press-down is blocked
@@ -570,8 +570,8 @@ namespace PuppetAtelier
             app.Brush.tool = PaintTool.Marker;
             app.Brush.color = new Color(.9f, .52f, .42f);
             app.Brush.radius = .035f;
-            Vector2 start = (Vector2)app.View.WorldToScreenPoint(new Vector3(-.2f, 1.31f, -.4f));
-            Vector2 end = (Vector2)app.View.WorldToScreenPoint(new Vector3(-.1f, 1.31f, -.4f));
+            Vector2 start = app.View.WorldToScreenPoint(new Vector3(-.2f, 1.31f, -.4f));
+            Vector2 end = app.View.WorldToScreenPoint(new Vector3(-.1f, 1.31f, -.4f));
             app.Input.ProcessPaint(start, false, false, false, 1f);
             app.Input.ProcessPaint(start, true, true, false, 1f);
             app.Input.ProcessPaint(end, false, true, false, 1f);

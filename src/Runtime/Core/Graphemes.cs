@@ -34,8 +34,7 @@ namespace PuppetAtelier {
 		public static string Cut (string text, int limit) {
 			if (string.IsNullOrEmpty(text)) return text;
 			if (limit <= 0) return "";
-			bool fits = text.Length <= limit;
-			if (fits) return text;
+			if (text.Length <= limit) return text;
 			int n = 0;
 			while (n < text.Length) {
 				int m = Next(text, n);

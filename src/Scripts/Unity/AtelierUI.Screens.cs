@@ -102,7 +102,7 @@ namespace PuppetAtelier
             }
 
             var size = AtelierApp.PhotoSize(portrait);
-            photoChipIcon.text = portrait ? "\uE1E0" : "\uE45E";
+            photoChipIcon.text = portrait ? Glyph.Phone : Glyph.Square;
             photoChipText.text = Loc.T("photo.frame", "format", Loc.T(portrait ? "photo.portrait" : "photo.square"),
                 "width", Loc.Integer(size.x), "height", Loc.Integer(size.y));
 
@@ -261,7 +261,7 @@ namespace PuppetAtelier
         /// </summary>
         public void CannotSave(bool quitting, Action retry, Action go, Phrase shown = null)
         {
-            var dialog = Dialog(Loc.T("save.failed.title"), "\uE4E2", false, "failed", "danger");
+            var dialog = Dialog(Loc.T("save.failed.title"), Glyph.WarningCircle, false, "failed", "danger");
             var failure = app.SaveProblem?.Text ?? app.Saving.Error;
             // Shown again, it keeps what it last said.
             var status = shown ?? (string.IsNullOrEmpty(failure)
@@ -316,7 +316,7 @@ namespace PuppetAtelier
             var id = creation.metadata.id;
             var name = creation.metadata.name;
             Confirm(Phrase.Of("gallery.delete.title"), Phrase.Of("gallery.delete.message"), Phrase.Of("gallery.delete.action"),
-                "\uE4A6", () => Trash(id, name));
+                Glyph.Trash, () => Trash(id, name));
         }
 
         /// <summary>
@@ -377,10 +377,10 @@ namespace PuppetAtelier
             }
 
             var toast = Box(root, "undo-toast soft");
-            Icon(toast, "\uE4A6", Compact ? 16f : 18f, "danger", false);
+            Icon(toast, Glyph.Trash, Compact ? 16f : 18f, "danger", false);
             Fonts.Cover(trashed.name, false);
             Text(toast, Loc.T("gallery.deleted", "name", trashed.name), "toast-text w700");
-            var undo = Pill(toast, "toast-undo btn-yellow", "\uE038", Loc.T("gallery.undo"), Compact ? 14f : 16f,
+            var undo = Pill(toast, "toast-undo btn-yellow", Glyph.CounterClockwise, Loc.T("gallery.undo"), Compact ? 14f : 16f,
                 "toast-label", UndoDelete, null, true, 6f, 1, false);
             undo.name = "undo-delete";
 
@@ -454,7 +454,7 @@ namespace PuppetAtelier
             Icon(Button(header, "close-btn btn-lime", () =>
             {
                 ToggleSettings(false);
-            }, Loc.T("common.close")), "\uE4F6", Compact ? 15f : 16f, null, true);
+            }, Loc.T("common.close")), Glyph.X, Compact ? 15f : 16f, null, true);
 
             var stage = new ScrollView(ScrollViewMode.Vertical)
             {
@@ -478,9 +478,9 @@ namespace PuppetAtelier
             }
             Text(sizes, Loc.T("settings.text_size.detail"), "switch-sub muted w700 wrap");
 
-            SliderRow(stage, "\uE44A", false, "amber", "amber", Loc.T("settings.sound"), 0f, 1f, app.Sound, Percent,
+            SliderRow(stage, Glyph.Speaker, false, "amber", "amber", Loc.T("settings.sound"), 0f, 1f, app.Sound, Percent,
                 v => app.Sound = v, true, null, "set-icon", false).Released += app.SaveSettings;
-            SliderRow(stage, "\uE340", false, "purple", "purple", Loc.T("settings.music"), 0f, 1f, app.Music, Percent,
+            SliderRow(stage, Glyph.Music, false, "purple", "purple", Loc.T("settings.music"), 0f, 1f, app.Music, Percent,
                 v => app.Music = v, true, null, "set-icon", false).Released += app.SaveSettings;
             LanguageRow(stage);
 
@@ -488,12 +488,12 @@ namespace PuppetAtelier
             {
                 var rate = Button(stage, "switch-row rate-row", RateApp, Loc.T("settings.rate"));
                 rate.name = "rate-app";
-                rate.Add(IconTile("\uE46A", false, "gold", "gold", "set-icon", 16f));
+                rate.Add(IconTile(Glyph.Star, false, "gold", "gold", "set-icon", 16f));
                 Text(rate, Loc.T("settings.rate"), "switch-label");
-                Before(Flip(Icon(rate, "\uE13A", Compact ? 13f : 14f, null, true)), 6f);
+                Before(Flip(Icon(rate, Glyph.CaretRight, Compact ? 13f : 14f, null, true)), 6f);
             }
 
-            stage.Add(new ToySwitch(IconTile("\uE5D2", false, "blue", "blue", "set-icon", 16f)
+            stage.Add(new ToySwitch(IconTile(Glyph.Wind, false, "blue", "blue", "set-icon", 16f)
                 , Loc.T("settings.reduce_motion"), app.ReducedMotion, v =>
             {
                 app.ReducedMotion = v;
@@ -502,27 +502,27 @@ namespace PuppetAtelier
                 root.EnableInClassList("reduced", v);
             }));
 
-            SettingSwitch(stage, "hints-and-tour", "\uE6A2", false, "gold", "gold",
+            SettingSwitch(stage, "hints-and-tour", Glyph.Sparkle, false, "gold", "gold",
                 label: Loc.T("settings.hints"), detail: Loc.T("settings.hints.detail"),
                 () => Prefs.HintsAndTour, value => Prefs.HintsAndTour = value);
 
-            SettingSwitch(stage, "cursor-ring", "\uE18A", false, "blue", "blue",
+            SettingSwitch(stage, "cursor-ring", Glyph.Circle, false, "blue", "blue",
                 label: Loc.T("settings.cursor_ring"), null,
                 () => Prefs.CursorRing, value => Prefs.CursorRing = value);
 
             if (!PlatformRuntime.Mobile)
-                SettingSwitch(stage, "key-caps", "\uE2D8", false, "muted", "neutral",
+                SettingSwitch(stage, "key-caps", Glyph.Keyboard, false, "muted", "neutral",
                     label: Loc.T("settings.key_caps"), null,
                     () => Prefs.KeyCaps, value => Prefs.KeyCaps = value);
 
-            SettingSwitch(stage, "left-handed", "\uE094", true, "green", "green",
+            SettingSwitch(stage, "left-handed", Glyph.Turn, true, "green", "green",
                 label: Loc.T("settings.left_handed"), detail: Loc.T("settings.left_handed.detail"),
                 () => Prefs.LeftHanded, value => Prefs.LeftHanded = value);
 
             penShown = app.Input.PenAvailable;                       // A stylus detected while the page is open shows this then, below.
             if (penShown)
             {
-                var pressure = SettingSwitch(stage, "pen-pressure", "\uE3AA", false, "pink", "pink",
+                var pressure = SettingSwitch(stage, "pen-pressure", Glyph.Pen, false, "pink", "pink",
                     label: Loc.T("brush.pen"), detail: Loc.T("settings.pen.detail"),
                     () => app.Input.PenPressure, app.Input.SavePenPressure);
                 Tip(pressure, Loc.T("brush.pen.tip"));
@@ -534,7 +534,7 @@ namespace PuppetAtelier
             if (!PlatformRuntime.Mobile)
             {
                 var canvasRow = Ghost(stage, "canvas-row");
-                canvasRow.Add(IconTile("\uE626", true, "pink", "pink", "set-icon", 16f));
+                canvasRow.Add(IconTile(Glyph.Frame, true, "pink", "pink", "set-icon", 16f));
                 Text(canvasRow, Loc.T("settings.canvas"), "canvas-label");
                 segments = Box(canvasRow, "segmented");
                 foreach (var resolution in new[] { 2048, 1024 })
@@ -557,13 +557,13 @@ namespace PuppetAtelier
 
             var about = Button(stage, "switch-row language-row", AboutDialog, Loc.T("about.title"));
             about.name = "settings-about";
-            about.Add(IconTile("\uE3E8", false, "blue", "blue", "set-icon", 16f));
+            about.Add(IconTile(Glyph.Question, false, "blue", "blue", "set-icon", 16f));
             Text(about, Loc.T("about.title"), "switch-label");
-            Flip(Icon(about, "\uE13A", Compact ? 13f : 14f, null, true));
+            Flip(Icon(about, Glyph.CaretRight, Compact ? 13f : 14f, null, true));
 
             // No back control on a narrow screen: the close control in its corner already returns her.
             if (!Compact)
-                Pill(settings, "settings-back btn-dark", "\uE6F0", Loc.T("common.back_to_painting"), 18f,
+                Pill(settings, "settings-back btn-dark", Glyph.Brush, Loc.T("common.back_to_painting"), 18f,
                     "back-label", () =>
                     {
                         ToggleSettings(false);

@@ -123,10 +123,10 @@ public sealed partial class PlayerSmoke : MonoBehaviour {
             app.Show(AppScreen.Atelier);
             yield return null;
             try {
-                (Vector2 midStroke, Vector2 midStartsNoStroke) = Decorate(app);
+                (Vector2 strokeStart, Vector2 strokeEnd) = Decorate(app);
                 int undoBefore = app.Canvas.History.UndoCount;
-                app.Input.ProcessPaint(midStroke, true, true, true);
-                app.Input.ProcessPaint(midStartsNoStroke, false, false, false);
+                app.Input.ProcessPaint(strokeStart, true, true, true);
+                app.Input.ProcessPaint(strokeEnd, false, false, false);
                 Require(app.Canvas.History.UndoCount == undoBefore,
                     "UI-blocked input painted");
                 Require(app.TrySave(), "Could not save decorated puppet");
@@ -312,9 +312,9 @@ public sealed partial class PlayerSmoke : MonoBehaviour {
             yield return PolishFlows(app, directory);
             passed &= polishPassed;
         }
-        var studio = new ObjectVerificationReport();
-        yield return CatalogObjects(app, directory, reopened, studio);
-        passed &= studio.passed;
+        var objects = new ObjectVerificationReport();
+        yield return CatalogObjects(app, directory, reopened, objects);
+        passed &= objects.passed;
         if (!reopened) {
             yield return StudioFlows(app, directory);
             passed &= studioPassed;

@@ -116,7 +116,7 @@ namespace PuppetAtelier
             Ghost(pill, "name-divider");
             saveChip = Box(pill, "save-chip");
             saveChip.name = "save-chip";
-            saveChipIcon = Icon(saveChip, "\uE184", 15f, null, false);
+            saveChipIcon = Icon(saveChip, Glyph.CheckCircle, 15f, null, false);
             saveChipText = Text(saveChip, "", "save-chip-text");
             Tip(saveChip, "");
             shownChip = null;
@@ -158,9 +158,9 @@ namespace PuppetAtelier
             shownChipFailures = app.Saving.Failures;
             foreach (string styled in new[] { "unsaved", "saving", "failed" })
                 saveChip.EnableInClassList(styled, styled == state);
-            saveChipIcon.text = state == "failed" ? "\uE4E2"
-                : state == "unsaved" ? "\uE602"
-                : state == "saving" ? "\uE036" : "\uE184";
+            saveChipIcon.text = state == "failed" ? Glyph.WarningCircle
+                : state == "unsaved" ? Glyph.CircleDashed
+                : state == "saving" ? Glyph.Clockwise : Glyph.CheckCircle;
             saveChipIcon.EnableInClassList("bold", state == "unsaved" || state == "saving");
             saveChipText.text = Loc.T(state == "failed" ? "save.chip.failed"
                 : state == "unsaved" ? "save.chip.unsaved"
@@ -211,7 +211,7 @@ namespace PuppetAtelier
             Text(head, Loc.T("tool.stamp"), "flyout-title");
             Text(head, StampHint, "flyout-hint w700");
             StampPicker(flyout);
-            rotationSlider = SliderRow(flyout, "\uE036", true, "purple", "purple",
+            rotationSlider = SliderRow(flyout, Glyph.Clockwise, true, "purple", "purple",
                 Loc.T("brush.rotation"), -180f, 180f, Wrap(app.Brush.rotation),
                 Degrees, v => app.Brush.rotation = v, false, RotationTip, "mini-icon", false);
             sizeFloor = Text(flyout, Loc.T("brush.size.floor"), "flyout-note w700");
@@ -437,7 +437,7 @@ namespace PuppetAtelier
             progressRing = new ProgressRing { pickingMode = PickingMode.Ignore };
             progressRing.AddToClassList("progress-ring");
             head.Add(progressRing);
-            Icon(Ghost(progressRing, "ring-centre"), "\uE320", 11f, "gold", false);
+            Icon(Ghost(progressRing, "ring-centre"), Glyph.Medal, 11f, "gold", false);
             pillLabel = Keep(Text(head, "", "pill-label"), pill, 1, null, 0, false, null, false);
             challengeCount = Text(head, "", "count-chip");
             pillRows = Ghost(pill, "pill-rows");
@@ -524,15 +524,15 @@ namespace PuppetAtelier
             stampSection = false;
             rotationSlider = null;
             Text(card, Loc.T("brush.title"), "card-title");
-            sizeSlider = SliderRow(card, "\uE18A", false, "blue", "blue", Loc.T("brush.size"),
+            sizeSlider = SliderRow(card, Glyph.Circle, false, "blue", "blue", Loc.T("brush.size"),
                 BrushSettings.MinRadius, BrushSettings.MaxRadius, app.Brush.EffectiveRadius, Centimetres,
                 v => app.Brush.radius = v, false, SizeTip, "mini-icon", true);
             SliderKeys(sizeSlider, Smaller + " " + Larger);
             shownFloor = -1f; // fresh row: let the floor line arrive on its own tick.
-            opacitySlider = SliderRow(card, "\uE210", false, "green", "green",
+            opacitySlider = SliderRow(card, Glyph.Drop, false, "green", "green",
                 Loc.T("brush.opacity"), 0.05f, 1f, app.Brush.opacity, Percent,
                 v => app.Brush.opacity = v, false, Loc.T("brush.opacity.tip"), "mini-icon", false);
-            hardnessSlider = SliderRow(card, "\uE18C", false, "pink", "pink",
+            hardnessSlider = SliderRow(card, Glyph.CircleHalf, false, "pink", "pink",
                 Loc.T("brush.hardness"), BrushSettings.MinHardness, BrushSettings.MaxHardness, app.Brush.hardness,
                 v => Percent(BrushSettings.Edge(app.Brush.tool, v)),
                 v => app.Brush.hardness = v, false,
@@ -540,7 +540,7 @@ namespace PuppetAtelier
             edgeTool = app.Brush.tool;
             hardnessKeys = SliderKeys(hardnessSlider, "");
             shownSoft = null;
-            mirrorSwitch = new ToySwitch(IconTile("\uED6A", false, "purple", "purple", "mini-icon", 15f), Loc.T("brush.mirror"),
+            mirrorSwitch = new ToySwitch(IconTile(Glyph.Mirror, false, "purple", "purple", "mini-icon", 15f), Loc.T("brush.mirror"),
                 app.Brush.mirror, v => app.Brush.mirror = v);
             Tip(mirrorSwitch, MirrorTip);
             card.Add(mirrorSwitch);
@@ -582,7 +582,7 @@ namespace PuppetAtelier
         /// <summary>The fourth toggle: freeze the part under the first touch until the drag lets go.</summary>
         private void LockRow(VisualElement card)
         {
-            ToySwitch row = lockRow = new ToySwitch(IconTile("\uE392", false, "purple", "purple", "mini-icon", 15f), Loc.T("brush.lock_part"),
+            ToySwitch row = lockRow = new ToySwitch(IconTile(Glyph.Bucket, false, "purple", "purple", "mini-icon", 15f), Loc.T("brush.lock_part"),
                 app.Brush.lockRegion, v =>
                 {
                     app.Brush.lockRegion = v;

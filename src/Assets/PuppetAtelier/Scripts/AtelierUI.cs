@@ -222,7 +222,7 @@ public sealed partial class AtelierUI : MonoBehaviour
         var failed = state == SaveState.Failed;
         statusChip.EnableInClassList("unsaved", unsaved);
         statusChip.EnableInClassList("failed", failed);
-        statusIcon.text = failed ? "\uE4E2" : unsaved ? "\uE602" : "\uE184";
+        statusIcon.text = failed ? Glyph.WarningCircle : unsaved ? Glyph.CircleDashed : Glyph.CheckCircle;
         statusIcon.EnableInClassList("bold", unsaved);
         Fonts.Cover(app.Status);
         statusText.text = app.Status;

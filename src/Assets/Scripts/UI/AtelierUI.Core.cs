@@ -819,7 +819,7 @@ namespace PuppetAtelier
 
         void AskName(string title, string current, Action<string> named)
         {
-            VisualElement body = Dialog(title, "\uE6EE", true, "ink", "");
+            VisualElement body = Dialog(title, Glyph.TextAa, true, "ink", "");
             TextField field = NameEntry(current);
             field.AddToClassList("rename-field");
             body.Add(field);
@@ -947,7 +947,7 @@ namespace PuppetAtelier
             string shown = Loc.Locale?.endonym ?? "";
             Fonts.Cover(shown);
             Text(row, shown, "switch-sub muted w700");
-            Flip(Icon(row, "\uE13A", Compact ? 13f : 14f, null, true));
+            Flip(Icon(row, Glyph.CaretRight, Compact ? 13f : 14f, null, true));
         }
 
         /// <summary>The languages to choose from, narrowed by a search; every locale while Loc.EveryLocale is set.</summary>

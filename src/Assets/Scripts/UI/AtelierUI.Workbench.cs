@@ -27,7 +27,7 @@ namespace PuppetAtelier
             paletteHost = card;
             var top = Ghost(card, "color-row");
             currentColor = Button(top, "current-color", ToggleColors, Loc.T("colors.mix"));
-            Icon(Ghost(currentColor, "swatch-badge"), "\uE136", Compact ? 11 : 10);
+            Icon(Ghost(currentColor, "swatch-badge"), Glyph.CaretDown, Compact ? 11 : 10);
 
             if (!Compact) RecentStrip(top);
             else
@@ -40,7 +40,7 @@ namespace PuppetAtelier
               Ghost(Ghost(well, "well-ring"), "well-ring-inner");
               Well(well, "well", code, "Color " + code); wells.Add((code, well)); }
 
-            var baseCoat = Pill(card, "base-coat btn-lime", "\uE6F4", Loc.T(Compact ? "colors.base_coat.compact" : "colors.base_coat"), 16, "base-label", () =>
+            var baseCoat = Pill(card, "base-coat btn-lime", Glyph.Roller, Loc.T(Compact ? "colors.base_coat.compact" : "colors.base_coat"), 16, "base-label", () =>
             { app.Canvas.SetBase(app.Brush.color); app.RecordAction(); }, "orange", gap: 6);
             Tip(baseCoat, Loc.T("colors.base_coat.tip"));
         }
@@ -72,7 +72,7 @@ namespace PuppetAtelier
             Keep(Text(name, Loc.T("colors.mix"), "color-title display"));
             if (Compact) { colorCode = Text(name, "", "color-code muted w700"); colorCode.languageDirection = LanguageDirection.LTR; }
             else HexEntry(name);
-            Icon(Button(head, "close-btn btn-lime", CloseColors, Loc.T("common.close")), "\uE4F6", Compact ? 15 : 16, null, true);
+            Icon(Button(head, "close-btn btn-lime", CloseColors, Loc.T("common.close")), Glyph.X, Compact ? 15 : 16, null, true);
 
             actions = Phone ? sides : Ghost(body, "color-body");
             picker = new ColorPicker(app.Brush.color, c => { app.Brush.color = c; RefreshColor(); });
@@ -138,7 +138,7 @@ namespace PuppetAtelier
             var head = Ghost(shelfBox, "shelf-head");
             Text(head, Loc.T("colors.my_palette"), "eyebrow shelf-label");
             saveColor = Button(head, "save-color btn-lime", ToggleSaved, Loc.T("colors.save.tip"));
-            saveIcon = Icon(saveColor, "\uE3D6", 15);
+            saveIcon = Icon(saveColor, Glyph.PlusCircle, 15);
             saveLabel = Text(saveColor, Loc.T("colors.save"), "save-color-label");
             for (var start = 0; start < ColorShelf.SavedLimit; start += 6)
                 ShelfRow(app.Shelf.Saved, start, 6).EnableInClassList("gy", start > 0);
@@ -170,7 +170,7 @@ namespace PuppetAtelier
             var saved = app.Shelf.Saved.Contains(code);
             var full = !saved && app.Shelf.Full;
             foreach (var (hex, well) in shelfWells) well.EnableInClassList("selected", hex == code);
-            saveIcon.text = saved ? "\uE32C" : "\uE3D6";
+            saveIcon.text = saved ? Glyph.MinusCircle : Glyph.PlusCircle;
             saveLabel.text = Loc.T(saved ? "colors.remove" : full ? "colors.full" : "colors.save");
             saveColor.tooltip = Loc.T(saved ? "colors.remove.tip" : "colors.save.tip");
             saveColor.SetEnabled(!full);
@@ -230,17 +230,17 @@ namespace PuppetAtelier
             var dock = Ghost(root, "action-dock");
             var bar = actionBar = Box(dock, "action-bar card-cyan soft");
             var tall = Compact ? 22 : 24;
-            if (Compact) { toolsToggle = Pill(bar, "tray-toggle", "\uE6C8", Loc.T("atelier.tools"), tall, "", () => ToggleTray("tools"), gap: 5); Ghost(bar, "divider"); }
-            undoButton = Flip<Button>(Round(bar, "raised", "\uE038", tall, true, () => app.Canvas.History.Undo(), UndoTip));
-            redoButton = Flip<Button>(Round(bar, "raised", "\uE036", tall, true, () => app.Canvas.History.Redo(), RedoTip));
+            if (Compact) { toolsToggle = Pill(bar, "tray-toggle", Glyph.Palette, Loc.T("atelier.tools"), tall, "", () => ToggleTray("tools"), gap: 5); Ghost(bar, "divider"); }
+            undoButton = Flip<Button>(Round(bar, "raised", Glyph.CounterClockwise, tall, true, () => app.Canvas.History.Undo(), UndoTip));
+            redoButton = Flip<Button>(Round(bar, "raised", Glyph.Clockwise, tall, true, () => app.Canvas.History.Redo(), RedoTip));
             if (!Compact) { history = Text(bar, "", "history"); Ghost(bar, "divider"); }
-            Round(bar, "", "\uEC54", tall, false, () => Confirm(Phrase.Of("atelier.reset.title"), Phrase.Of("atelier.reset.message"),
-                Phrase.Of("atelier.reset.action"), "\uEC54", ResetPaint), Loc.T("atelier.reset.tip"));
-            Round(bar, "", "\uE10E", tall, false, () => app.Show(AppScreen.Photo), Loc.T("atelier.photo.tip"));
-            saveButton = Pill(bar, "save-btn btn-yellow lift", "\uE248", Loc.T(Compact ? "atelier.save.short" : "atelier.save"), Compact ? 20 : 22,
+            Round(bar, "", Glyph.Broom, tall, false, () => Confirm(Phrase.Of("atelier.reset.title"), Phrase.Of("atelier.reset.message"),
+                Phrase.Of("atelier.reset.action"), Glyph.Broom, ResetPaint), Loc.T("atelier.reset.tip"));
+            Round(bar, "", Glyph.Camera, tall, false, () => app.Show(AppScreen.Photo), Loc.T("atelier.photo.tip"));
+            saveButton = Pill(bar, "save-btn btn-yellow lift", Glyph.Floppy, Loc.T(Compact ? "atelier.save.short" : "atelier.save"), Compact ? 20 : 22,
                 "save-label display", Save, gap: Compact ? 8 : 10, steps: 1);
             Tip(saveButton, Loc.T("atelier.save"));
-            helpButton = Round(bar, "", "\uE3E8", tall, true, ReplayTour, Loc.T("atelier.help.tip")); helpButton.name = "help";
+            helpButton = Round(bar, "", Glyph.Question, tall, true, ReplayTour, Loc.T("atelier.help.tip")); helpButton.name = "help";
             return bar;
         }
 
@@ -253,7 +253,7 @@ namespace PuppetAtelier
 
         void Rename(StoredCreation creation, string typed = null)
         {
-            var body = Dialog(Loc.T("gallery.rename.title"), "\uE6EE", true, "ink", "");
+            var body = Dialog(Loc.T("gallery.rename.title"), Glyph.TextAa, true, "ink", "");
             var field = NameEntry(typed ?? creation.metadata.name);
             field.AddToClassList("rename-field");
             body.Add(field);
@@ -310,7 +310,7 @@ namespace PuppetAtelier
 
         void ShowTipJar()
         {
-            var body = Dialog(Loc.T("tips.title"), "\uE2A8", false, "red", "");
+            var body = Dialog(Loc.T("tips.title"), Glyph.Heart, false, "red", "");
             tipJarOpen = true;
             Text(body, Loc.T("tips.intro", "app", Loc.T("app.name")), "dialog-copy muted w700 wrap");
             Text(body, Loc.T("tips.terms"), "dialog-note muted w700 wrap");
@@ -319,7 +319,7 @@ namespace PuppetAtelier
               checkout = Button(body, "tip-choice btn-white", () => { if (tipJarOpen && checkout == tipJarCheckout) app.Tips.OpenCheckout(); });
               tipJarCheckout = checkout;
               checkout.name = "tip-stripe-checkout";
-              Text(checkout, Loc.T("tips.stripe_continue"), "tip-choice-title w700"); Icon(checkout, "\uE288", 22); }
+              Text(checkout, Loc.T("tips.stripe_continue"), "tip-choice-title w700"); Icon(checkout, Glyph.Globe, 22); }
             else foreach (var choice in app.Tips.Tips)
             { var id = choice.id;
               Button button = null;

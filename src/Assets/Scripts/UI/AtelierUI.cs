@@ -17,7 +17,7 @@ namespace PuppetAtelier
         void TileActions(VisualElement tile, string id)
         {
             var row = Ghost(tile, "tile-actions");
-            var edit = Pill(row, "tile-edit btn-yellow lift", "\uE3B4", Loc.T("gallery.edit"), Compact ? 14 : 16,
+            var edit = Pill(row, "tile-edit btn-yellow lift", Glyph.Pencil, Loc.T("gallery.edit"), Compact ? 14 : 16,
                 "tile-edit-label", () => app.Open(id), null, false, 6, 2, true);
             edit.name = "edit-" + id;
 
@@ -42,7 +42,7 @@ namespace PuppetAtelier
 
             var menu = tileMenu = Box(root, "tile-menu card soft");
             menu.name = "tile-menu";
-            TileMenuRow("\uE6EE", true, Loc.T("gallery.rename.tip"), "rename-" + id, () =>
+            TileMenuRow(Glyph.TextAa, true, Loc.T("gallery.rename.tip"), "rename-" + id, () =>
             {
                 CloseTileMenu();
                 AskName(Loc.T("dialog.rename.title"), creation.metadata.name, r =>
@@ -51,13 +51,13 @@ namespace PuppetAtelier
                     catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { app.Toast(Phrase.Of("status.save_failed")); }
                 });
             });
-            TileMenuRow("\uE1CA", false, Loc.T("gallery.duplicate.tip"), "duplicate-" + id, () =>
+            TileMenuRow(Glyph.Copy, false, Loc.T("gallery.duplicate.tip"), "duplicate-" + id, () =>
             {
                 CloseTileMenu();
                 try { app.Open(app.Store.Duplicate(id)); }
                 catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { app.Toast(Phrase.Of("status.save_failed")); }
             });
-            TileMenuRow("\uE4A6", false, Loc.T("gallery.delete.tip"), "delete-" + id, () =>
+            TileMenuRow(Glyph.Trash, false, Loc.T("gallery.delete.tip"), "delete-" + id, () =>
             {
                 CloseTileMenu();
                 Confirm(Loc.T("dialog.delete.title"), Loc.T("dialog.delete.message", "name", creation.metadata.name),
@@ -124,7 +124,7 @@ namespace PuppetAtelier
             // the challenge already on the table stays. `next` runs once the
             // answer is right.
             if (fresh) Gate.Ask();
-            var card = Dialog(Loc.T("gate.title"), "\uE2FA");
+            var card = Dialog(Loc.T("gate.title"), Glyph.Lock);
             gateOpen = true; gateContinue = next; gateIntroKey = introKey;
             modal.Q(null, "dialog").name = "parental-gate";
 
@@ -162,12 +162,12 @@ namespace PuppetAtelier
                 else if (key == -1)
                 {
                     b = Button(rowEl, "key btn-lime" + Gx(i, 3), GateErase, Loc.T("gate.erase.tip"));
-                    Icon(b, "\uE0AE", glyph); b.name = "gate-erase";
+                    Icon(b, Glyph.Backspace, glyph); b.name = "gate-erase";
                 }
                 else
                 {
                     b = Button(rowEl, "key btn-yellow" + Gx(i, 3), GateSubmit, Loc.T("gate.check.tip"));
-                    Icon(b, "\uE182", glyph); b.name = "gate-check";
+                    Icon(b, Glyph.Check, glyph); b.name = "gate-check";
                 }
                 gateKeys.Add(b);
             }
@@ -348,7 +348,7 @@ namespace PuppetAtelier
                 // into the count.
                 var row = Ghost(progressBox, "progress-row");
                 Text(row, Loc.T("home.challenges"), "progress-title");
-                Before(Icon(row, "\uE320", 15, "gold", bold: false), 4);
+                Before(Icon(row, Glyph.Medal, 15, "gold", bold: false), 4);
                 fill = Ghost(Ghost(row, "bar"), "bar-fill");
                 Text(row, Progress(unlocked), "bar-count");
             }
@@ -357,7 +357,7 @@ namespace PuppetAtelier
                 var head = Ghost(progressBox, "progress-head");
                 var progressLabel = Box(head, "progress-label");
                 Text(progressLabel, Loc.T("challenge.title"), "progress-title");
-                Before(Icon(progressLabel, "\uE320", 18, "gold", bold: false), 8);
+                Before(Icon(progressLabel, Glyph.Medal, 18, "gold", bold: false), 8);
                 Tip(progressLabel, Loc.T("home.challenges.title"));
                 var meter = Box(head, "progress-meter");
                 fill = Ghost(Ghost(meter, "bar home-bar"), "bar-fill");
@@ -389,20 +389,20 @@ namespace PuppetAtelier
             var create = Ghost(column, "menu-row");
             if (freshInstall && Compact) { rows.Add(create); create.AddToClassList("primary-row"); }
             var choose = Pill(create, freshInstall ? "menu-pill primary btn-yellow lift" : "menu-pill btn-white",
-                "\uE6A2", Loc.T(freshInstall ? "home.choose" : Compact ? "home.choose_new.short" : "home.choose_new"),
+                Glyph.Sparkle, Loc.T(freshInstall ? "home.choose" : Compact ? "home.choose_new.short" : "home.choose_new"),
                 Compact ? 16 : 20, freshInstall ? "menu-pill-label cta-label display" : "menu-pill-label", () => app.Show(AppScreen.Selection),
                 accent: freshInstall ? null : "gold", bold: false, gap: Compact ? 6 : 8);
             choose.name = "choose-blank";
 
             var visitRow = freshInstall && Compact ? Ghost(column, "menu-row") : create;
             var gallery = Pill(visitRow, "menu-pill btn-white" + (visitRow.childCount > 0 ? " gx" : ""),
-                "\uE834", Loc.T(Compact ? "home.gallery.short" : "home.gallery"),
+                Glyph.Images, Loc.T(Compact ? "home.gallery.short" : "home.gallery"),
                 Compact ? 16 : 20, "menu-pill-label", () => app.Show(AppScreen.Gallery), accent: "rose",
                 bold: false, gap: Compact ? 6 : 8);
             gallery.name = "visit-gallery";
             rows.Add(visitRow);
 
-            var tipPill = Pill(Phone ? visitRow : column, Phone ? "menu-pill gx btn-white" : "tip-jar-entry btn-white", "\uE2A8", Loc.T("home.tip_jar"),
+            var tipPill = Pill(Phone ? visitRow : column, Phone ? "menu-pill gx btn-white" : "tip-jar-entry btn-white", Glyph.Heart, Loc.T("home.tip_jar"),
                 Compact ? 16 : 18, "menu-pill-label", TipJarDialog, accent: "red",
                 bold: false, gap: Phone ? 6 : 10);
             tipPill.name = "tip-jar-entry";
@@ -477,7 +477,7 @@ namespace PuppetAtelier
             homeMeta = Text(text, homeMetaText(), "creation-meta muted w700");
             homeMetaUntil = Time.unscaledTime + 20f;
 
-            var continueButton = Pill(card, "continue-btn btn-yellow lift", "\uE6F0", Loc.T("home.continue.short"),
+            var continueButton = Pill(card, "continue-btn btn-yellow lift", Glyph.Brush, Loc.T("home.continue.short"),
                 Compact ? 18 : 20, "continue-label display",
                 () => { if (onBench) app.Show(AppScreen.Atelier); else app.Open(id); }, null, false, 8, 1, false);
             continueButton.name = "continue";

@@ -343,7 +343,7 @@ namespace PuppetAtelier
                 ClearDisplayedModel();
                 var empty = Ghost(card, "gallery-empty");
                 Text(empty, Loc.T("gallery.empty"), "empty-copy muted w700 wrap");
-                Pill(empty, "empty-cta btn-yellow lift", "\uE6A2", Loc.T("gallery.first"), 20f, "cta-label display",
+                Pill(empty, "empty-cta btn-yellow lift", Glyph.Sparkle, Loc.T("gallery.first"), 20f, "cta-label display",
                     () => app.Show(AppScreen.Selection), null, false, 10f, 1, false);
             }
             else

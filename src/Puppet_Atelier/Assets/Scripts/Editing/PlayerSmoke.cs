@@ -261,9 +261,9 @@ namespace PuppetAtelier
             var panel = app.UI.document.panelSettings;
             var target = panel.targetTexture;
             var fixedScreen = AtelierUI.FixedScreen;
-            Color32[] Pixels() { var grab = new Grab { target = target }; return GrabScene(ref grab); }
-            float Change(RepaintReport r, string path) { var grab = new Grab { report = r }; return RepaintSum(path, ref grab); }
-            float Immediate(RepaintReport r, string path) { var grab = new Grab { report = r }; return RepaintCopy(path, ref grab); }
+            Color32[] Pixels() { var grab = new Grab { target = target }; return ReadTarget(ref grab); }
+            float Change(RepaintReport r, string path) { var grab = new Grab { report = r }; return PeakChange(path, ref grab); }
+            float Immediate(RepaintReport r, string path) { var grab = new Grab { report = r }; return BaselineChange(path, ref grab); }
             app.ReducedMotion = true;
             app.Show(AppScreen.Atelier);
             app.UI.Build();
