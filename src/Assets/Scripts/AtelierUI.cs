@@ -230,9 +230,9 @@ namespace PuppetAtelier
                 it.name = "blank-" + one.id;
                 Ghost(Ghost(it, "puppet-circle"), "puppet-portrait").style.backgroundImage =
                     new StyleBackground(PuppetPortraits.For(app.catalog, one));
-                Label name2 = Text(it, Loc.PuppetName(one), "puppet-name display");
-                this.Fit(name2, it);
-                Keep(name2, null, 3, null, 0, false, () => DropToTwoColumns(), true);
+                Label nameLabel = Text(it, Loc.PuppetName(one), "puppet-name display");
+                this.Fit(nameLabel, it);
+                Keep(nameLabel, null, 3, null, 0, false, () => DropToTwoColumns(), true);
                 if (!Phone) Text(it, Loc.Plural("selection.part_count", PaintableParts(one)), "part-count");
                 cells++;
             }
