@@ -102,7 +102,7 @@ sealed class Game
     }
 
     /// <summary>A file where the creation's folder belongs makes every write of it throw (as PlayerSmoke's
-    /// Backoff does).</summary>
+    /// SaveFailure does).</summary>
     public string Block()
     {
         var folder = Path.Combine(App.Store.Root, App.Creation.id);
