@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
 
-// Issue 9: AtelierUI, the UI core, on a running game.
+// AtelierUI, the UI core, on a running game.
 [Collection("Engine")]
 public class AtelierUITests
 {
