@@ -236,7 +236,7 @@ namespace PuppetAtelier
             var feel = Ghost(columns, "sheet-column");
             var gear = Ghost(columns, "sheet-column gx");
             sizeSlider = SliderRow(feel, Glyph.Circle, false, "blue", "blue", Loc.T("brush.size"),
-                0.008f, 0.24f, app.Brush.EffectiveRadius, Centimetres,
+                BrushSettings.MinRadius, BrushSettings.MaxRadius, app.Brush.EffectiveRadius, Centimetres,
                 v => app.Brush.radius = v, false, SizeTip, "mini-icon", true);
             opacitySlider = SliderRow(feel, Glyph.Drop, false, "green", "green", Loc.T("brush.opacity"),
                 0.05f, 1f, app.Brush.opacity, Percent, v => app.Brush.opacity = v,
@@ -244,10 +244,10 @@ namespace PuppetAtelier
             // The hand shows the dial's OWN edge: the label reads the edge the
             // current tool actually paints with.
             hardnessSlider = SliderRow(feel, Glyph.CircleHalf, false, "pink", "pink", Loc.T("brush.hardness"),
-                0.05f, 0.98f, app.Brush.hardness,
+                BrushSettings.MinHardness, BrushSettings.MaxHardness, app.Brush.hardness,
                 v => Percent(BrushSettings.Edge(app.Brush.tool, v)),
                 v => app.Brush.hardness = v,
-                tip: Loc.T("brush.hardness.tip", "limit", Percent(0.6f)));
+                tip: Loc.T("brush.hardness.tip", "limit", Percent(BrushSettings.SoftHardness)));
             if (stampSection)
                 rotationSlider = SliderRow(feel, Glyph.Clockwise, true, "purple", "purple", Loc.T("brush.rotation"),
                     -180f, 180f, Wrap(app.Brush.rotation), Degrees,

@@ -238,7 +238,7 @@ namespace PuppetAtelier
                 Phrase.Of("atelier.reset.action"), Glyph.Broom, ResetPaint), Loc.T("atelier.reset.tip"));
             Round(bar, "", Glyph.Camera, tall, false, () => app.Show(AppScreen.Photo), Loc.T("atelier.photo.tip"));
             saveButton = Pill(bar, "save-btn btn-yellow lift", Glyph.Floppy, Loc.T(Compact ? "atelier.save.short" : "atelier.save"), Compact ? 20 : 22,
-                "save-label display", Save, gap: Compact ? 8 : 10, steps: 1);
+                "save-label display", Save, gap: Compact ? 8 : 10);
             Tip(saveButton, Loc.T("atelier.save"));
             helpButton = Round(bar, "", Glyph.Question, tall, true, ReplayTour, Loc.T("atelier.help.tip")); helpButton.name = "help";
             return bar;
